@@ -1,0 +1,67 @@
+using System;
+using System.Buffers.Binary;
+using System.IO;
+using System.IO.Compression;
+using System.Runtime.InteropServices;
+using System.Text;
+
+namespace RalvoRio;
+
+internal static class FssVfs
+{
+    public readonly record struct CycleInfo(string Provider, string Supplier, string Cycle, string Build,
+        string Revision, string ValidFrom, string ValidTo, string Format)
+    {
+        // ValidFrom/ValidTo 是 QuickStore 的 ddMMyy，不是 ISO。显式放进 UI 文本，
+        // 避免原始 "190526" 被读者误解成六位版本号或 2019-05-26。
+        public string VersionKey => Cycle + Revision;
+
+        public override string ToString()
+        {
+            string from = Date(ValidFrom);
+            string to = Date(ValidTo);
+            return $"周期 {Cycle}  修订 {Revision}  有效期 {from}~{to}";
+        }
+
+        /// <summary>
+        /// Only exact six-character ddMMyy strings are reformatted, e.g. "190526" becomes
+        /// "2026-05-19"; anything else is shown unchanged.
+        /// </summary>
+        private static string Date(string value) =>
+            value.Length == 6 &&
+            DateTime.TryParseExact(value, "ddMMyy", null,
+                System.Globalization.DateTimeStyles.None, out DateTime parsed)
+                ? parsed.ToString("yyyy-MM-dd")
+                : value;
+    }
+
+    private static string ReadLengthPrefixedString(ref ByteCursor cursor)
+    {
+        // A four-byte length prefix must fit before it is read, so a truncated body raises
+        // InvalidDataException instead of reading past the array.
+        if (cursor.read + 4 > cursor.body.Length) throw new InvalidDataException();
+
+        // 读取字符串长度 (4 字节小端序)
+        int length = (int)BinaryPrimitives.ReadUInt32LittleEndian(cursor.body.AsSpan(cursor.read));
+        cursor.read += 4;
+
+        // A prefix above int.MaxValue casts to a negative length, so the negative check also
+        // rejects oversized lengths.
+        if (length < 0 || cursor.read + length > cursor.body.Length) throw new InvalidDataException();
+
+        // FSS 内部元数据仅使用 UTF-8
+        string text = Encoding.UTF8.GetString(cursor.body, cursor.read, length);
+
+        // The cursor only advances after a successful decode, so a failed read leaves the position
+        // unchanged.
+        cursor.read += length;
+        return text;
+    }
+
+    [StructLayout(LayoutKind.Auto)]
+    private struct ByteCursor
+    {
+        public int read;
+        public byte[] body;
+    }
+}
