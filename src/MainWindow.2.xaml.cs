@@ -32,7 +32,6 @@ using Microsoft.UI.Dispatching;
 using Velopack;
 using Velopack.Sources;
 using Microsoft.UI.Text;
-using CommunityToolkit.WinUI.Notifications;
 using Windows.ApplicationModel.DataTransfer;
 using App1;
 

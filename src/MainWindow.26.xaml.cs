@@ -30,49 +30,6 @@ namespace RalvoRio
 {
     public sealed partial class MainWindow : Window
     {
-        // MD5 缓存 key
-        static string GetIniCacheDir()
-        {
-            // Every branch except PMDG shares this folder under the user's temp directory, so a
-            // package fetched by one aircraft tab is reused by any other tab that asks for the
-            // same URL. Nothing in this handler empties it, so entries outlive a single install.
-            return Path.Combine(Path.GetTempPath(), "ZenreDex-cache");
-        }
-
-        /// <summary>
-        /// Builds the cache file name from the download URL alone, so two installs of the same URL
-        /// always map to the same cached file, whichever branch asks.
-        /// </summary>
-        static string GetIniCacheKey(string url)
-        {
-            // The name is the 32-character lowercase hex MD5 of the URL's UTF-8 bytes plus ".zip",
-            // 36 characters in all. The FSS branch swaps the suffix for ".vfs" so its files never
-            // collide with a zip for the same URL.
-            return BitConverter.ToString(MD5.HashData(Encoding.UTF8.GetBytes(url))).Replace("-", "").ToLowerInvariant() + ".zip";
-        }
-
-        /// <summary>
-        /// 强制清空指定目录内的所有文件和子目录（保留目录本身）
-        /// </summary>
-        static void ClearDirectoryContents(string dir)
-        {
-            // A null, blank or missing path is a no-op, so callers can pass a path they have not
-            // checked yet.
-            if (string.IsNullOrWhiteSpace(dir) || !Directory.Exists(dir)) return;
-            foreach (var f in Directory.GetFiles(dir))
-            {
-                // Each delete failure is swallowed, so a locked file simply stays. Afterwards the
-                // directory is not guaranteed to be empty.
-                try { File.Delete(f); } catch { }
-            }
-            foreach (var d in Directory.GetDirectories(dir))
-            {
-                // Subdirectories are removed recursively, each in its own try, so one locked tree
-                // does not stop the rest from being cleared.
-                try { Directory.Delete(d, true); } catch { }
-            }
-        }
-
         /// <summary>
         /// This is a single async void handler for every install button. The button's Name picks
         /// the branch, and exceptions must be caught inside each branch because nothing above an

@@ -5,7 +5,7 @@ namespace WinRT.RalvoRioVtableClasses
 {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2602")]
     [global::System.Diagnostics.StackTraceHiddenAttribute()]
-    internal sealed unsafe class RalvoRio_MainWindowWinRTTypeDetails : global::Microsoft.UI.Xaml.Markup.IWinRTExposedTypeDetails
+    internal sealed unsafe class RalvoRio_MainWindowWinRTTypeDetails : global::WinRT.IWinRTExposedTypeDetails
     {
         public global::System.Runtime.InteropServices.ComWrappers.ComInterfaceEntry[] GetExposedInterfaces()
         {
@@ -20,7 +20,7 @@ namespace WinRT.RalvoRioVtableClasses
 
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2602")]
     [global::System.Diagnostics.StackTraceHiddenAttribute()]
-    internal sealed unsafe class RalvoRio_RalvoRio_XamlTypeInfo_XamlMemberWinRTTypeDetails : global::Microsoft.UI.Xaml.Markup.IWinRTExposedTypeDetails
+    internal sealed unsafe class RalvoRio_RalvoRio_XamlTypeInfo_XamlMemberWinRTTypeDetails : global::WinRT.IWinRTExposedTypeDetails
     {
         public global::System.Runtime.InteropServices.ComWrappers.ComInterfaceEntry[] GetExposedInterfaces()
         {
@@ -35,7 +35,7 @@ namespace WinRT.RalvoRioVtableClasses
 
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2602")]
     [global::System.Diagnostics.StackTraceHiddenAttribute()]
-    internal sealed unsafe class RalvoRio_RalvoRio_XamlTypeInfo_XamlSystemBaseTypeWinRTTypeDetails : global::Microsoft.UI.Xaml.Markup.IWinRTExposedTypeDetails
+    internal sealed unsafe class RalvoRio_RalvoRio_XamlTypeInfo_XamlSystemBaseTypeWinRTTypeDetails : global::WinRT.IWinRTExposedTypeDetails
     {
         public global::System.Runtime.InteropServices.ComWrappers.ComInterfaceEntry[] GetExposedInterfaces()
         {
@@ -50,7 +50,7 @@ namespace WinRT.RalvoRioVtableClasses
 
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2602")]
     [global::System.Diagnostics.StackTraceHiddenAttribute()]
-    internal sealed unsafe class RalvoRio_RalvoRio_XamlTypeInfo_XamlMetaDataProviderWinRTTypeDetails : global::Microsoft.UI.Xaml.Markup.IWinRTExposedTypeDetails
+    internal sealed unsafe class RalvoRio_RalvoRio_XamlTypeInfo_XamlMetaDataProviderWinRTTypeDetails : global::WinRT.IWinRTExposedTypeDetails
     {
         public global::System.Runtime.InteropServices.ComWrappers.ComInterfaceEntry[] GetExposedInterfaces()
         {
@@ -65,7 +65,7 @@ namespace WinRT.RalvoRioVtableClasses
 
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2602")]
     [global::System.Diagnostics.StackTraceHiddenAttribute()]
-    internal sealed unsafe class RalvoRio_AppWinRTTypeDetails : global::Microsoft.UI.Xaml.Markup.IWinRTExposedTypeDetails
+    internal sealed unsafe class RalvoRio_AppWinRTTypeDetails : global::WinRT.IWinRTExposedTypeDetails
     {
         public global::System.Runtime.InteropServices.ComWrappers.ComInterfaceEntry[] GetExposedInterfaces()
         {
