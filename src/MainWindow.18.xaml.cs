@@ -22,7 +22,7 @@ namespace RalvoRio
 {
     public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window, global::Microsoft.UI.Xaml.Markup.IComponentConnector
     {
-private async void WebView_NavigationStarting(global::Microsoft.UI.Xaml.Controls.WebView2 s, global::Microsoft.Web.WebView2.Core.CoreWebView2NavigationStartingEventArgs e)
+private async void MyWebView_NavigationStarting(global::Microsoft.UI.Xaml.Controls.WebView2 s, global::Microsoft.Web.WebView2.Core.CoreWebView2NavigationStartingEventArgs e)
         {
             if (WebLoadingOverlay != null) WebLoadingOverlay.Visibility = Visibility.Visible;
             if (WebProgressRing != null) WebProgressRing.Visibility = Visibility.Visible;
@@ -45,7 +45,7 @@ private async void WebView_NavigationStarting(global::Microsoft.UI.Xaml.Controls
                 if (WebRetryBtn != null) WebRetryBtn.Visibility = Visibility.Visible;
             }
         }
-private void WebView_NavigationCompleted(global::Microsoft.UI.Xaml.Controls.WebView2 s, global::Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs e)
+private void MyWebView_NavigationCompleted(global::Microsoft.UI.Xaml.Controls.WebView2 s, global::Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs e)
         {
             // Bumping the counter here invalidates the pending timeout of the navigation that just
             // finished, so a page that loaded in time never shows the timeout message.
@@ -176,11 +176,12 @@ private async Task DelayedLoadMainWebViews()
                 LoadWebPageIfNeeded("Chart");
     });
         }
+private Task RunAfterWebViewReadyAsync() => Task.WhenAll(DelayedLoadMainWebViews(), DelayedLoadOtherPages());
 /// <summary>
 /// Builds one row per installed PMDG aircraft folder found under the path. Returns an empty list
-/// when the path is blank or missing. The cachedTuple is taken by ref but is only read here.
+/// when the path is blank or missing. latestVersion is only read here.
 /// </summary>
-private List<PmdgAircraftModel> SetupPmdgData(string path, string prefix, string version, ref PmdgCachedVersionInfo cachedTuple)
+private List<PmdgAircraftModel> ScanPmdgCommunity(string path, string prefix, string version, string latestVersion)
         {
             string pmdgDirPath = path;
             List<PmdgAircraftModel> foundAircrafts = new List<PmdgAircraftModel>();
@@ -259,9 +260,9 @@ private List<PmdgAircraftModel> SetupPmdgData(string path, string prefix, string
 
                                 // When no latest version is known, the installed one is shown in
                                 // grey without a current or updatable mark.
-                                if (!string.IsNullOrEmpty(cachedTuple.latestVersion))
+                                if (!string.IsNullOrEmpty(latestVersion))
                                 {
-                                    if (currentVersion != cachedTuple.latestVersion)
+                                    if (currentVersion != latestVersion)
                                     {
                                         aircraftModel.VersionInfo = currentVersion + " (可更新)";
                                         aircraftModel.VersionColor = new SolidColorBrush(Microsoft.UI.Colors.OrangeRed);
@@ -296,7 +297,7 @@ private List<PmdgAircraftModel> SetupPmdgData(string path, string prefix, string
 /// Same scan as the PMDG method for the three iniBuilds folders. Here the version is read from the
 /// simulator cache, not from the package.
 /// </summary>
-private List<PmdgAircraftModel> SetupIniAircraftData(string path, string prefix, string version, ref IniCachedVersionInfo cachedTuple)
+private List<PmdgAircraftModel> ScanIniCommunity(string path, string prefix, string version, string latestVersion)
         {
             string iniDirPath = path;
             List<PmdgAircraftModel> foundAircrafts = new();
@@ -388,9 +389,9 @@ private List<PmdgAircraftModel> SetupIniAircraftData(string path, string prefix,
                                     // "24031".
                                     string currentVersion = cycleVal + revVal;
 
-                                    if (!string.IsNullOrEmpty(cachedTuple.latestVersion))
+                                    if (!string.IsNullOrEmpty(latestVersion))
                                     {
-                                        if (currentVersion != cachedTuple.latestVersion)
+                                        if (currentVersion != latestVersion)
                                         {
                                             aircraftModel.VersionInfo = currentVersion + " (可更新)";
                                             aircraftModel.VersionColor = new SolidColorBrush(Microsoft.UI.Colors.OrangeRed);
@@ -431,7 +432,7 @@ private List<PmdgAircraftModel> SetupIniAircraftData(string path, string prefix,
 /// <summary>
 /// Handles only the BlueBird 757 folder and returns at most one row.
 /// </summary>
-private List<PmdgAircraftModel> SetupBlueBirdData(string path, string prefix, string version, ref BlueBirdCachedVersionInfo cachedTuple)
+private List<PmdgAircraftModel> ScanBlueBirdCommunity(string path, string prefix, string version, string latestVersion)
         {
             List<PmdgAircraftModel> foundAircrafts = new List<PmdgAircraftModel>();
             if (string.IsNullOrWhiteSpace(path) || !Directory.Exists(path))
@@ -480,9 +481,9 @@ private List<PmdgAircraftModel> SetupBlueBirdData(string path, string prefix, st
                         string revVal = json["revision"]?.ToString() ?? "";
                         string currentVersion = cycleVal + revVal;
 
-                        if (!string.IsNullOrEmpty(cachedTuple.latestVersion))
+                        if (!string.IsNullOrEmpty(latestVersion))
                         {
-                            if (currentVersion != cachedTuple.latestVersion)
+                            if (currentVersion != latestVersion)
                             {
                                 aircraftModel.VersionInfo = currentVersion + " (可更新)";
                                 aircraftModel.VersionColor = new SolidColorBrush(Microsoft.UI.Colors.OrangeRed);
@@ -520,7 +521,7 @@ private List<PmdgAircraftModel> SetupBlueBirdData(string path, string prefix, st
 /// Builds the row for the Aerosoft A346 Pro. The version is read from the cache first and then from
 /// the package FMSData folder.
 /// </summary>
-private List<PmdgAircraftModel> SetupAerosoftA346Data(string path, string prefix, string version, ref AerosoftCachedVersionInfo cachedTuple)
+private List<PmdgAircraftModel> ScanAerosoftModels(string path, string prefix, string version, ref string latestVersion)
         {
             string aerosoftDirPath = path;
             List<PmdgAircraftModel> foundAircrafts = new List<PmdgAircraftModel>();
@@ -574,9 +575,9 @@ private List<PmdgAircraftModel> SetupAerosoftA346Data(string path, string prefix
 
                 if (!string.IsNullOrEmpty(currentVersion))
                 {
-                    if (!string.IsNullOrEmpty(cachedTuple.latestVersion))
+                    if (!string.IsNullOrEmpty(latestVersion))
                     {
-                        if (currentVersion != cachedTuple.latestVersion)
+                        if (currentVersion != latestVersion)
                         {
                             aircraftModel.VersionInfo = currentVersion + " (可更新)";
                             aircraftModel.VersionColor = new SolidColorBrush(Microsoft.UI.Colors.OrangeRed);

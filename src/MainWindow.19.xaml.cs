@@ -33,7 +33,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         public SolidColorBrush StatusColor { get; set; } = new SolidColorBrush(Colors.Gray);
     }
 
-    private List<PmdgAircraftModel> BuildStorePackages(string path, string prefix, string version)
+    private List<PmdgAircraftModel> ScanAerosoftCrjModels(string path, string prefix, string version, ref string latestVersionCrj)
     {
         var list = new List<PmdgAircraftModel>();
         if (string.IsNullOrWhiteSpace(path) || !Directory.Exists(path)) return list;
@@ -123,7 +123,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     /// Reads the FYCYC cycle from the SQLite header table in the work folder. It does not look in
     /// the package folder.
     /// </summary>
-    private List<PmdgAircraftModel> BuildFycycPackages(string path, string prefix, string version)
+    private List<PmdgAircraftModel> ScanFYCYCModels(string path, string prefix, string version, ref string latestVersion)
     {
         var list = new List<PmdgAircraftModel>();
         if (string.IsNullOrWhiteSpace(path) || !Directory.Exists(path)) return list;
@@ -197,7 +197,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     /// version with no known latest stays gray, and otherwise it is compared by exact string
     /// equality with latestVersionCss.
     /// </summary>
-    private PmdgAircraftModel BuildCssCorePackage(string label, string version)
+    private PmdgAircraftModel CreateCssModel(string label, string version, string latestVersionCss)
     {
         string ver;
         SolidColorBrush col;
@@ -233,7 +233,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     /// Reads the iFly cycle only from the work copy under navdata\Permanent. The package's own
     /// Permanent folder is kept in NavDataPath for display.
     /// </summary>
-    private List<PmdgAircraftModel> BuildIflyPackages(string path, string prefix, string version)
+    private List<PmdgAircraftModel> ScanIflyModels(string path, string prefix, string version, ref string latestVersion)
     {
         var list = new List<PmdgAircraftModel>();
         if (string.IsNullOrWhiteSpace(path) || !Directory.Exists(path)) return list;
@@ -289,7 +289,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     /// The TFDi MD-11 uses Nav-Primary in the work folder, and under 2024 its folder sits in
     /// WASM\MSFS2024, not MSFS2020 as for the other aircraft.
     /// </summary>
-    private List<PmdgAircraftModel> BuildTfdiPackages(string path, string prefix, string version)
+    private List<PmdgAircraftModel> ScanAircraftsForPmdg(string path, string prefix, string version, string latestVersion)
     {
         var list = new List<PmdgAircraftModel>();
         if (string.IsNullOrWhiteSpace(path) || !Directory.Exists(path)) return list;
@@ -349,7 +349,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     /// Scans every folder in FssAircraftFolders and skips the ones that are not installed. The
     /// cache folder is worked out separately for each aircraft.
     /// </summary>
-    private List<PmdgAircraftModel> BuildFssPackages(string path, string prefix, string version)
+    private List<PmdgAircraftModel> ScanAircraftsForFss(string path, string prefix, string version, string latestVersionFss)
     {
         var list = new List<PmdgAircraftModel>();
         if (string.IsNullOrWhiteSpace(path) || !Directory.Exists(path)) return list;
@@ -409,7 +409,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         return $"  • {GetBackupManageDisplayName(kv.Key)}: {kv.Value} 个";
     }
 
-    internal static void SetOptionalRow(Grid row, TextBlock tb, string val)
+    internal static void SetRow(Grid row, TextBlock tb, string val)
     {
         // A whitespace-only value collapses the row and leaves the TextBlock's old text in place.
         if (!string.IsNullOrWhiteSpace(val))
