@@ -652,53 +652,55 @@ namespace RalvoRio
             try
             {
                 DispatcherQueue.TryEnqueue(() => AddLog("准备备份所选机型数据..."));
-                await Task.Run(() =>
-                {
-                    var backupBaseDir = Path.Combine(baseDir, "backup", "bluebird");
-                    // The timestamp is taken once, so every archive from one run shares the same
-                    // date and time suffix.
-                    var timestamp = System.DateTime.Now.ToString("yyyyMMdd_HHmmss");
-
-                    foreach (var aircraft in selectedAircrafts)
-                    {
-                        string folderToBackup = "";
-                        // The cache folder is preferred when it holds at least one file directly
-                        // inside it. Files in subfolders are not counted by GetFiles here.
-                        if (!string.IsNullOrEmpty(aircraft.CacheDataPath) && Directory.Exists(aircraft.CacheDataPath) && Directory.GetFiles(aircraft.CacheDataPath).Length > 0)
-                        {
-                            folderToBackup = aircraft.CacheDataPath;
-                        }
-                        else if (Directory.Exists(aircraft.NavDataPath) && Directory.GetFiles(aircraft.NavDataPath).Length > 0)
-                        {
-                            folderToBackup = aircraft.NavDataPath;
-                        }
-
-                        if (!string.IsNullOrEmpty(folderToBackup))
-                        {
-                            // 隔离存储：按 2020 / 2024 分文件夹
-                            string year = aircraft.DisplayName.Contains("[2024]") ? "2024" : "2020";
-                            string targetBackupDir = Path.Combine(backupBaseDir, year);
-                            Directory.CreateDirectory(targetBackupDir);
-
-                            // 生成压缩包路径：bluebird_机型_日期时间.zip
-                            var backupZipPath = Path.Combine(targetBackupDir, $"bluebird_{aircraft.FolderName}_{timestamp}.zip");
-
-                            // 打包成 zip，只存储不压缩
-                            ZipFile.CreateFromDirectory(folderToBackup, backupZipPath, CompressionLevel.NoCompression, false);
-
-                            DispatcherQueue.TryEnqueue(() => AddLog($"已备份 {aircraft.DisplayName} 至: {backupZipPath}"));
-                        }
-                        else
-                        {
-                            DispatcherQueue.TryEnqueue(() => AddLog($"{aircraft.DisplayName} 暂无旧数据，跳过备份"));
-                        }
-                    }
-                });
+                await Task.Run(() => BackupBlueBirdData(baseDir, selectedAircrafts));
             }
             catch
             {
                 DispatcherQueue.TryEnqueue(() => AddLog("备份失败"));
                 throw;
+            }
+        }
+
+        private void BackupBlueBirdData(string baseDir, System.Collections.Generic.List<PmdgAircraftModel> selectedAircrafts)
+        {
+            var backupBaseDir = Path.Combine(baseDir, "backup", "bluebird");
+            // The timestamp is taken once, so every archive from one run shares the same
+            // date and time suffix.
+            var timestamp = System.DateTime.Now.ToString("yyyyMMdd_HHmmss");
+
+            foreach (var aircraft in selectedAircrafts)
+            {
+                string folderToBackup = "";
+                // The cache folder is preferred when it holds at least one file directly
+                // inside it. Files in subfolders are not counted by GetFiles here.
+                if (!string.IsNullOrEmpty(aircraft.CacheDataPath) && Directory.Exists(aircraft.CacheDataPath) && Directory.GetFiles(aircraft.CacheDataPath).Length > 0)
+                {
+                    folderToBackup = aircraft.CacheDataPath;
+                }
+                else if (Directory.Exists(aircraft.NavDataPath) && Directory.GetFiles(aircraft.NavDataPath).Length > 0)
+                {
+                    folderToBackup = aircraft.NavDataPath;
+                }
+
+                if (!string.IsNullOrEmpty(folderToBackup))
+                {
+                    // 隔离存储：按 2020 / 2024 分文件夹
+                    string year = aircraft.DisplayName.Contains("[2024]") ? "2024" : "2020";
+                    string targetBackupDir = Path.Combine(backupBaseDir, year);
+                    Directory.CreateDirectory(targetBackupDir);
+
+                    // 生成压缩包路径：bluebird_机型_日期时间.zip
+                    var backupZipPath = Path.Combine(targetBackupDir, $"bluebird_{aircraft.FolderName}_{timestamp}.zip");
+
+                    // 打包成 zip，只存储不压缩
+                    ZipFile.CreateFromDirectory(folderToBackup, backupZipPath, CompressionLevel.NoCompression, false);
+
+                    DispatcherQueue.TryEnqueue(() => AddLog($"已备份 {aircraft.DisplayName} 至: {backupZipPath}"));
+                }
+                else
+                {
+                    DispatcherQueue.TryEnqueue(() => AddLog($"{aircraft.DisplayName} 暂无旧数据，跳过备份"));
+                }
             }
         }
     }

@@ -57,7 +57,7 @@ namespace RalvoRio
             DispatcherQueue.TryEnqueue(() => AddLog(status));
         }
 
-        private async Task DownloadAerosoftNavDataAsync(App1.DownloadFileInfo file, string zipFilePath, string proxy)
+        private async Task DownloadAerosoftPackageAsync(App1.DownloadFileInfo file, string zipFilePath, string proxy)
         {
             // The cache file name comes from the download URL, so the same URL within a session
             // reuses one cached archive.
@@ -94,7 +94,7 @@ namespace RalvoRio
             AerosoftInstallProgress.IsIndeterminate = true;
         }
 
-        private async Task DownloadAerosoftCrjNavDataAsync(App1.DownloadFileInfo file, string zipFilePath, string proxy)
+        private async Task DownloadAerosoftCrjPackageAsync(App1.DownloadFileInfo file, string zipFilePath, string proxy)
         {
             string cacheDir = GetIniCacheDir();
             string cachedFile = Path.Combine(cacheDir, GetIniCacheKey(file.url));
@@ -124,7 +124,7 @@ namespace RalvoRio
             AerosoftCrjInstallProgress.IsIndeterminate = true;
         }
 
-        private void BackupFenixData(string baseDir, string installPath)
+        private void BackupFenixData(string installPath, string baseDir)
         {
             string backupDir = Path.Combine(baseDir, "backup", "fenix");
             Directory.CreateDirectory(backupDir);
@@ -189,22 +189,24 @@ namespace RalvoRio
             }
         }
 
-        private void BackupFycycData(string baseDir, List<PmdgAircraftModel> selectedAircrafts)
+        private void BackupFycycAircrafts(List<PmdgAircraftModel> selectedAircrafts, string baseDir)
         {
             BackupAircraftCacheData(baseDir, selectedAircrafts, "fycyc", "fycyc-aircraft-");
         }
 
-        private void BackupIflyData(string baseDir, List<PmdgAircraftModel> selectedAircrafts)
+        private void BackupIflyAircrafts(List<PmdgAircraftModel> selectedAircrafts, string baseDir)
         {
             BackupAircraftCacheData(baseDir, selectedAircrafts, "ifly", "ifly-aircraft-");
         }
 
-        private void BackupTfdiData(string baseDir, List<PmdgAircraftModel> selectedAircrafts)
+        private void BackupTfdiAircrafts(List<PmdgAircraftModel> selectedAircrafts, string baseDir)
         {
             BackupAircraftCacheData(baseDir, selectedAircrafts, "tfdi", "tfdidesign-aircraft-");
         }
 
-        private void BackupFslData(string baseDir, string installPath)
+        private void BackupIniAircrafts(List<PmdgAircraftModel> selectedAircrafts, string baseDir) => BackupAircraftCacheData(baseDir, selectedAircrafts, "ini", "inibuilds-aircraft-");
+
+        private void BackupFslData(string installPath, string baseDir)
         {
             string backupDir = Path.Combine(baseDir, "backup", "fsl");
             Directory.CreateDirectory(backupDir);
@@ -221,7 +223,7 @@ namespace RalvoRio
             DispatcherQueue.TryEnqueue(() => AddLog("暂无旧数据，跳过备份"));
         }
 
-        private void BackupFssData(string baseDir, List<PmdgAircraftModel> selectedAircrafts, string gameVer)
+        private void BackupFssAircrafts(List<PmdgAircraftModel> selectedAircrafts, string gameVer, string baseDir)
         {
             string backupRoot = Path.Combine(baseDir, "backup", "fss", gameVer);
             string timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
@@ -254,7 +256,7 @@ namespace RalvoRio
             }
         }
 
-        private void BackupCssData(string baseDir, string activePath)
+        private void BackupCssData(string activePath, string baseDir)
         {
             string backupDir = Path.Combine(baseDir, "backup", "css");
             Directory.CreateDirectory(backupDir);
@@ -266,7 +268,7 @@ namespace RalvoRio
             DispatcherQueue.TryEnqueue(() => AddLog("备份完成: " + backupZipPath));
         }
 
-        private void BackupPmdgData(string baseDir, List<PmdgAircraftModel> selectedAircrafts)
+        private void BackupPmdgAircrafts(List<PmdgAircraftModel> selectedAircrafts, string baseDir)
         {
             string backupRoot = Path.Combine(baseDir, "backup", "pmdg");
             string timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
@@ -294,24 +296,24 @@ namespace RalvoRio
             }
         }
 
-        private void LogCacheSynced(PmdgAircraftModel aircraft)
+        private void LogPmdgCacheSynced(PmdgAircraftModel aircraft)
         {
             DispatcherQueue.TryEnqueue(() => AddLog("已同步数据至缓存目录: " + aircraft.CacheDataPath));
         }
 
-        private void LogCacheFileCleaned(string cacheFile)
+        private void LogPmdgCacheFileDeleted(PmdgAircraftModel aircraft, string cacheFile)
         {
             DispatcherQueue.TryEnqueue(() => AddLog("已清理机模缓存: " + Path.GetFileName(cacheFile)));
         }
 
-        private static void ZipCycleFolder(string cycleFolder, string backupZipPath)
+        private static void BackupAerosoftCycle(string cycleFolder, string backupZipPath)
         {
             // Entries are stored uncompressed and relative to cycleFolder, with no top-level
             // folder entry.
             ZipFile.CreateFromDirectory(cycleFolder, backupZipPath, CompressionLevel.NoCompression, false);
         }
 
-        private void BackupAerosoftData(string baseDir, List<PmdgAircraftModel> selectedAircrafts, string gameVer)
+        private void BackupAerosoftCrjAircrafts(List<PmdgAircraftModel> selectedAircrafts, string gameVer, string baseDir)
         {
             string backupRoot = Path.Combine(baseDir, "backup", "aerosoft");
             string timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");

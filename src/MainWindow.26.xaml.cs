@@ -503,8 +503,8 @@ namespace RalvoRio
                     if (Directory.Exists(extractDir)) Directory.Delete(extractDir, true);
                     Directory.CreateDirectory(extractDir);
 
-                    // This branch downloads through its own helper, with no session cache and no
-                    // per-thread bars.
+                    // This branch downloads through its own helper, which reuses the session cache
+                    // and shows per-thread bars.
                     await DownloadAerosoftPackageAsync(aerosoftInfo, zipFilePath, proxy);
                     await ExtractZipAsync(zipFilePath, extractDir, false);
 
@@ -714,8 +714,8 @@ namespace RalvoRio
                         AerosoftCrjInstallProgress.IsIndeterminate = false;
                     }
 
-                    // The download has no session cache, and this call is not given the token or
-                    // the pause event.
+                    // The helper reuses the session cache; this call is not given the token or the
+                    // pause event (the helper reads the CRJ fields itself).
                     await DownloadAerosoftCrjPackageAsync(crjInfo, zipFilePath, proxy);
 
                     // Each aircraft counts as two steps, so the counter runs to total × 2. With 3
