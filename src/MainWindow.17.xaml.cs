@@ -447,7 +447,7 @@ namespace RalvoRio
             }
             else if (result == Microsoft.UI.Xaml.Controls.ContentDialogResult.Secondary)
             {
-                _closeBehavior = CloseBehavior.Exit;
+                _closeBehavior = CloseBehavior.ExitDirectly;
                 SaveCloseBehaviorSetting();
                 CleanupIniCache();
                 CleanupPmdgCache();

@@ -22,6 +22,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Diagnostics.CodeAnalysis;
 using SQLitePCL;
 using Windows.Storage;
+using FileAttributes = System.IO.FileAttributes;
 using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
 using WinRT.Interop;
@@ -84,6 +85,8 @@ namespace RalvoRio
             toastTimer.Start();
         }
 
+        private void ShowInfoBar(string message, InfoBarSeverity severity) => ShowToast("", message, severity);
+
         // === 应用启动时即刻进行版本检查（早于登录，避免遗漏更新）===
         private async void RootGrid_Loaded(object sender, RoutedEventArgs e)
         {
@@ -132,7 +135,7 @@ namespace RalvoRio
                 WriteUpdateLog($"版本检测返回: {updateCheckResult}");
 
                 if (StartupProgressRing != null) StartupProgressRing.Visibility = Visibility.Collapsed;
-                if (updateCheckResult == UpdateCheckResult.AlreadyLatest)
+                if (updateCheckResult == UpdateCheckResult.Latest)
                 {
                     if (StartupSuccessIcon != null) StartupSuccessIcon.Visibility = Visibility.Visible;
                     if (StartupStatusText != null) StartupStatusText.Text = "已是最新版本";
@@ -187,7 +190,7 @@ namespace RalvoRio
         private async Task<UpdateCheckResult> CheckForUpdatesEarlyAsync()
         {
             var version = Assembly.GetEntryAssembly()?.GetName().Version;
-            if (version == null) return UpdateCheckResult.CheckFailed;
+            if (version == null) return UpdateCheckResult.Error;
 
             // Inno Setup 安装版：优先请求 update.json
             try
@@ -328,10 +331,10 @@ namespace RalvoRio
                     {
                         // Inno Setup 安装版已是最新，继续检查 portable 包更新
                         var portableResult = await CheckPortableUpdateAsync();
-                        if (portableResult) return UpdateCheckResult.AlreadyLatest;
-                        return UpdateCheckResult.AlreadyLatest;
+                        if (portableResult) return UpdateCheckResult.Latest;
+                        return UpdateCheckResult.Latest;
                     }
-                    return UpdateCheckResult.AlreadyLatest;
+                    return UpdateCheckResult.Latest;
                 }
             }
             catch (System.Exception ex)
@@ -344,7 +347,7 @@ namespace RalvoRio
             var portableUpdated = await CheckPortableUpdateAsync();
             if (portableUpdated) return UpdateCheckResult.UpdateAvailable;
             // Portable 版也未找到更新 → 视为已是最新版本
-            return UpdateCheckResult.AlreadyLatest;
+            return UpdateCheckResult.Latest;
         }
 
         private void TryOpenDownloadPage(string updateUrl)
@@ -367,6 +370,8 @@ namespace RalvoRio
         }
 
         // === 应用更新下载引导窗口 ===
+        private void ShowAppUpdateDialog(string version, string installerUrl) => _ = ShowAppUpdateDownloadDialogAsync(installerUrl, version);
+
         private async Task<bool> ShowAppUpdateDownloadDialogAsync(string installerUrl, string latestVersionStr)
         {
             var cacheDir = GetAppUpdateCacheDir();

@@ -25,6 +25,7 @@ using Windows.Storage.Search;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Path = System.IO.Path;
+using FileAttributes = System.IO.FileAttributes;
 
 namespace RalvoRio
 {

@@ -520,10 +520,10 @@ namespace RalvoRio
         }
 
         // 返回整个 Community 文件夹所在的根容器目录
-        private static string? FindStorePackageRoot(bool is2024)
+        private static string? FindStorePackageRoot(bool isMsfs2024)
         {
             string homeDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            string opt = is2024
+            string opt = isMsfs2024
                 ? System.IO.Path.Combine(homeDir, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt")
                 : System.IO.Path.Combine(homeDir, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
             if (!File.Exists(opt)) return null;
