@@ -39,11 +39,7 @@ namespace RalvoRio
             {
                 AddLog("正在获取导航数据版本列表...");
                 
-                var options = new JsonSerializerOptions
-                {
-                    PropertyNameCaseInsensitive = true,
-                    TypeInfoResolver = AppJsonSerializerContext.Default
-                };
+                var options = JsonLowerCaseOptions;
                 
                 // The tick count is a cache-busting query value, so each call requests latest.json
                 // under a new URL.
