@@ -82,6 +82,20 @@ namespace App1
         /// hashing.
         /// </summary>
         public string sha256 { get; set; }
+        /// <summary>
+        /// Parts of a split archive, joined in index order to give the file above; null or empty
+        /// for a single-file package.
+        /// </summary>
+        public List<DownloadVolumeInfo> volumes { get; set; }
+    }
+
+    // 分卷压缩包的单个分卷
+    public class DownloadVolumeInfo
+    {
+        public int index { get; set; }
+        public string name { get; set; }
+        public long size { get; set; }
+        public string sha256 { get; set; }
     }
 
     // VFS (FSS) 清单：fss-quickstore-manifest.json
