@@ -406,6 +406,8 @@ namespace RalvoRio
                 CloseWithStateSafety();
             }
             progressDialog.Closed += ProgressDialog_Closed;
+            // 「取消下载」按钮中止正在进行的下载（DownloadUpdatesZipAsync 监听 _appUpdateCts）
+            progressDialog.CloseButtonClick += (s, a) => _appUpdateCts?.Cancel();
 
             try
             {
