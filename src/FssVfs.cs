@@ -35,6 +35,65 @@ internal static class FssVfs
                 : value;
     }
 
+    /// <summary>
+    /// Reads the cycle metadata at the head of an FSS navdata.vfs. Returns null when the file is
+    /// missing, cannot be read, or its head is not in the layout below.
+    /// <code>
+    /// offset 0      u32 little-endian  n: byte length of the metadata block
+    /// offset 4      n bytes            metadata block, raw Deflate (RFC 1951)
+    /// offset 4 + n  ...                the packed navdata itself (not read here)
+    ///
+    /// metadata block, inflated: eight strings in this order, each a u32 little-endian byte
+    /// length followed by that many bytes of UTF-8:
+    ///   Provider, Supplier, Cycle, Build, Revision, ValidFrom (ddMMyy), ValidTo (ddMMyy), Format
+    /// </code>
+    /// Only the head is read, so a large navdata file costs one small read.
+    /// </summary>
+    public static CycleInfo? TryReadCycle(string path)
+    {
+        try
+        {
+            if (!File.Exists(path)) return null;
+
+            byte[] packed;
+            using (var file = File.OpenRead(path))
+            {
+                Span<byte> prefix = stackalloc byte[4];
+                // A file shorter than the prefix ends in EndOfStreamException, an IOException.
+                file.ReadExactly(prefix);
+                uint packedLength = BinaryPrimitives.ReadUInt32LittleEndian(prefix);
+                // The block must fit in what is left of the file, so a damaged prefix cannot ask
+                // for a huge buffer.
+                if (packedLength > file.Length - 4) throw new InvalidDataException();
+                packed = new byte[packedLength];
+                file.ReadExactly(packed);
+            }
+
+            byte[] body;
+            using (var inflater = new DeflateStream(new MemoryStream(packed), CompressionMode.Decompress))
+            using (var inflated = new MemoryStream())
+            {
+                // Data that is not Deflate raises InvalidDataException here.
+                inflater.CopyTo(inflated);
+                body = inflated.ToArray();
+            }
+
+            var cursor = new ByteCursor { read = 0, body = body };
+            string provider = ReadLengthPrefixedString(ref cursor);
+            string supplier = ReadLengthPrefixedString(ref cursor);
+            string cycle = ReadLengthPrefixedString(ref cursor);
+            string build = ReadLengthPrefixedString(ref cursor);
+            string revision = ReadLengthPrefixedString(ref cursor);
+            string validFrom = ReadLengthPrefixedString(ref cursor);
+            string validTo = ReadLengthPrefixedString(ref cursor);
+            string format = ReadLengthPrefixedString(ref cursor);
+            return new CycleInfo(provider, supplier, cycle, build, revision, validFrom, validTo, format);
+        }
+        catch (IOException) { return null; }
+        catch (UnauthorizedAccessException) { return null; }
+        catch (InvalidDataException) { return null; }
+    }
+
     private static string ReadLengthPrefixedString(ref ByteCursor cursor)
     {
         // A four-byte length prefix must fit before it is read, so a truncated body raises
