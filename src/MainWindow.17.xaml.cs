@@ -451,13 +451,8 @@ namespace RalvoRio
                 SaveCloseBehaviorSetting();
                 CleanupIniCache();
                 CleanupPmdgCache();
-                CleanupIflyCache();
-                CleanupTfdiCache();
-                CleanupBlueBirdCache();
-                CleanupFyCycCache();
-                CleanupMsfs2020AICache();
-                CleanupAprontCache();
-                CleanupFenixCache();
+                // Every download but PMDG's (iFly, TFDi, BlueBird, FYCYC, Fenix V3 included) is
+                // cached in the INI session cache removed above, and Fenix V1 keeps no cache.
                 if (IsAppUpdatePreparing) { CleanupAppUpdateCache(); }
                 // The flag is set before Exit so close handling during shutdown does not prompt
                 // again.
