@@ -563,7 +563,7 @@ namespace RalvoRio
                     Tag = typeId,
                     Style = (Style)Application.Current.Resources["DefaultButtonStyle"]
                 };
-                delBtn.Click += BackupManageDeleteOne_Click;
+                delBtn.Click += DeleteVendorBackup_Click;
                 btngrid.Children.Add(delBtn);
                 Grid.SetColumn(btngrid, 1);
                 grid.Children.Add(label);

@@ -515,7 +515,7 @@ namespace RalvoRio
                 // 弹窗登录成功后关闭弹窗
                 if (isFromPopup)
                 {
-                    ((Microsoft.UI.Xaml.Controls.ContentDialog)this.Content.XamlRoot.Content).Hide();
+                    NativeLoginGrid.Visibility = Visibility.Collapsed;
                 }
             }
             catch (Exception ex)

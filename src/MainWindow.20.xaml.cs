@@ -648,7 +648,7 @@ namespace RalvoRio
 
         private async Task BackupAircrafts(System.Collections.Generic.List<PmdgAircraftModel> selectedAircrafts)
         {
-            var baseDir = AppContext.BaseDirectory;
+            var baseDir = WritableDir;
             try
             {
                 DispatcherQueue.TryEnqueue(() => AddLog("准备备份所选机型数据..."));

@@ -64,7 +64,7 @@ namespace RalvoRio
             var selectedAircrafts = _pmdgAircrafts.Where(a => _enabledAircraftFolders.Contains(a.FolderName)).ToList();
             if (selectedAircrafts.Count == 0) return;
 
-            var baseDir = AppDomain.CurrentDomain.BaseDirectory;
+            var baseDir = WritableDir;
             var backupBaseDir = Path.Combine(baseDir, "backup", "ini");
             // The timestamp has one-second resolution. Two clicks within the same second produce
             // the same zip path, and ZipFile.CreateFromDirectory then throws on the existing file.
@@ -119,7 +119,7 @@ namespace RalvoRio
         /// </summary>
         private async Task BackupAllSelectedAircraftAsync(List<PmdgAircraftModel> selectedAircrafts)
         {
-            var baseDir = AppDomain.CurrentDomain.BaseDirectory;
+            var baseDir = WritableDir;
 
             await Task.Run(() =>
             {
@@ -175,8 +175,8 @@ namespace RalvoRio
             if (sender is not Button btn || btn.Tag is not string vendorKey) return;
             var vendorDisplayName = GetBackupManageDisplayName(vendorKey);
 
-            // Backups are looked up under WritableDir, while the backup methods above write under
-            // AppDomain BaseDirectory. The vendor key is lowercased to form the folder name.
+            // Backups are looked up under WritableDir, where the backup methods above write. The
+            // vendor key is lowercased to form the folder name.
             var backupDir = Path.Combine(WritableDir, "backup", vendorKey.ToLower());
             if (!Directory.Exists(backupDir))
             {

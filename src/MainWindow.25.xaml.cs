@@ -31,16 +31,7 @@ namespace RalvoRio
             ChartWebView.CoreWebView2.NavigationStarting += CoreWebView2_NavigationStarting;
             ConfigureWebView(MyWebView);
             ConfigureWebView(ChartWebView);
-
-            await MyWebView.EnsureCoreWebView2Async();
-            await ChartWebView.EnsureCoreWebView2Async();
-
-            MyWebView.CoreWebView2.ScriptDialogOpening += CoreWebView2_ScriptDialogOpening;
-            ChartWebView.CoreWebView2.ScriptDialogOpening += CoreWebView2_ScriptDialogOpening;
-            MyWebView.CoreWebView2.NavigationStarting += CoreWebView2_NavigationStarting;
-            ChartWebView.CoreWebView2.NavigationStarting += CoreWebView2_NavigationStarting;
-            ConfigureWebView(MyWebView);
-            ConfigureWebView(ChartWebView);
+            ApplyChartShareSetting(MyWebView); // 启动时应用保存的「同步航图与行程图」设置
 
             // These are the XAML control's own navigation events, separate from the CoreWebView2
             // events wired above.

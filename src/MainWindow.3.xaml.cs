@@ -176,7 +176,7 @@ namespace RalvoRio
             }
 
             // 初始化 WebView
-            InitializeWebViewAsync();
+            InitializeWebViews();
             
             // 探测网络状态和 Manifest
             await FetchAllManifestsAsync();
@@ -490,7 +490,7 @@ namespace RalvoRio
         // === App cleanup：清理应用更新临时缓存目录 ===
         private static string GetAppUpdateCacheDir()
         {
-            if (_appUpdateCacheDir != null) return _appUpdateCacheDir;
+            if (!string.IsNullOrEmpty(_appUpdateCacheDir)) return _appUpdateCacheDir;
             _appUpdateCacheDir = Path.Combine(Path.GetTempPath(), "RalvoRio_Update");
             Directory.CreateDirectory(_appUpdateCacheDir);
             return _appUpdateCacheDir;

@@ -292,6 +292,8 @@ public sealed partial class MainWindow : Window
 
     private async System.Threading.Tasks.Task FetchAllManifestsAsync()
     {
+        // latest.json, notes, banner and every other product's manifest and cycle pickers
+        await UpdateNotesShimmer();
         try
         {
             // Main thread for UI updates
