@@ -158,15 +158,21 @@ namespace RalvoRio.RalvoRio_XamlTypeInfo
 
         private void InitTypeTables()
         {
-            _typeNameTable = new string[3];
+            _typeNameTable = new string[6];
             _typeNameTable[0] = "RalvoRio.MainWindow";
             _typeNameTable[1] = "Microsoft.UI.Xaml.Window";
             _typeNameTable[2] = "Object";
+            _typeNameTable[3] = "RalvoRio.WebAccountPage";
+            _typeNameTable[4] = "Microsoft.UI.Xaml.Controls.Page";
+            _typeNameTable[5] = "Microsoft.UI.Xaml.Controls.UserControl";
 
-            _typeTable = new global::System.Type[3];
+            _typeTable = new global::System.Type[6];
             _typeTable[0] = typeof(global::RalvoRio.MainWindow);
             _typeTable[1] = typeof(global::Microsoft.UI.Xaml.Window);
             _typeTable[2] = typeof(global::System.Object);
+            _typeTable[3] = typeof(global::RalvoRio.WebAccountPage);
+            _typeTable[4] = typeof(global::Microsoft.UI.Xaml.Controls.Page);
+            _typeTable[5] = typeof(global::Microsoft.UI.Xaml.Controls.UserControl);
         }
 
         private int LookupTypeIndexByName(string typeName)
@@ -202,6 +208,7 @@ namespace RalvoRio.RalvoRio_XamlTypeInfo
         }
 
         private object Activate_0_MainWindow() { return new global::RalvoRio.MainWindow(); }
+        private object Activate_3_WebAccountPage() { return new global::RalvoRio.WebAccountPage(); }
 
         private global::Microsoft.UI.Xaml.Markup.IXamlType CreateXamlType(int typeIndex)
         {
@@ -225,6 +232,21 @@ namespace RalvoRio.RalvoRio_XamlTypeInfo
                 break;
 
             case 2:   //  Object
+                xamlType = new global::RalvoRio.RalvoRio_XamlTypeInfo.XamlSystemBaseType(typeName, type);
+                break;
+
+            case 3:   //  RalvoRio.WebAccountPage
+                userType = new global::RalvoRio.RalvoRio_XamlTypeInfo.XamlUserType(this, typeName, type, GetXamlTypeByName("Microsoft.UI.Xaml.Controls.Page"));
+                userType.Activator = Activate_3_WebAccountPage;
+                userType.SetIsLocalType();
+                xamlType = userType;
+                break;
+
+            case 4:   //  Microsoft.UI.Xaml.Controls.Page
+                xamlType = new global::RalvoRio.RalvoRio_XamlTypeInfo.XamlSystemBaseType(typeName, type);
+                break;
+
+            case 5:   //  Microsoft.UI.Xaml.Controls.UserControl
                 xamlType = new global::RalvoRio.RalvoRio_XamlTypeInfo.XamlSystemBaseType(typeName, type);
                 break;
             }
@@ -546,7 +568,7 @@ namespace RalvoRio.RalvoRio_XamlTypeInfo
             _boxedType = boxedType;
         }
 
-        public object BoxType<T>(object instance)
+        public object BoxType<T>(object instance) where T: struct
         {
             T unwrapped = (T)instance;
             return new global::System.Nullable<T>(unwrapped);
