@@ -4,6 +4,9 @@ using System.Runtime.CompilerServices;
 using HarmonyLib;
 using RalvoRio;
 
+// Tests point process-wide folders (XDG_*) at their own data, so they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>
 /// Reaches MainWindow without a window: an uninitialized instance runs every method that touches
 /// no WinUI object, and reflection reaches the private members the jobs are made of.
