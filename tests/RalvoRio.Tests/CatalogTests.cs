@@ -8,7 +8,6 @@ using Xunit;
 /// the cycle and revision pickers show. The pickers themselves only fill ComboBoxes (WinUI), so the
 /// tests stop at the data step and the helpers the pickers sort and select with.
 /// </summary>
-[Collection(nameof(LocalServer))] // LocalServer takes one fixed port: one server at a time
 public class CatalogTests
 {
     static readonly JsonSerializerOptions Options = Win.Get<JsonSerializerOptions>(null, "JsonLowerCaseOptions");

@@ -18,14 +18,37 @@ static class TestZip
 }
 
 /// <summary>
-/// The shared download machinery used by every install (J27–J39): the session cache, the extract
-/// step, the mirror rewrite and the FSS URL resolution. DownloadFileAsync and DownloadFileParallelAsync
-/// read the window's DispatcherQueue before they write a byte, so they do not run without a window.
+/// The shared download machinery used by every install (J27–J39): the downloads, the session
+/// cache, the extract step, the mirror rewrite and the FSS URL resolution.
 /// </summary>
-[Collection(nameof(LocalServer))] // LocalServer takes one fixed port: one server at a time
 public class DownloadTests
 {
     static Task Extract(string zip, string dir, bool strip) => (Task)Win.Call(Win.New(), "ExtractZipAsync", zip, dir, strip);
+
+    [Fact]
+    public async Task Downloads_SingleStreamAndParallelRanges_FromTheServer()
+    {
+        using var server = new LocalServer();
+        var small = Encoding.UTF8.GetBytes("navdata");
+        var large = new byte[6 * 1024 * 1024 + 3];
+        new Random(7).NextBytes(large);
+        server.Files["/small.zip"] = small;
+        server.Files["/large.zip"] = large;
+        string dir = Win.TempDir("dl");
+        var w = Win.New();
+
+        // Under 5 MB the parallel downloader hands over to the single-stream one.
+        await (Task)Win.Call(w, "DownloadFileParallelAsync", server.BaseUrl + "small.zip", Path.Combine(dir, "s.zip"), null, null, null, CancellationToken.None, null, 4, null);
+        Assert.Equal(small, File.ReadAllBytes(Path.Combine(dir, "s.zip")));
+
+        // Larger files come in four ranges, merged in order, and the part files are removed.
+        await (Task)Win.Call(w, "DownloadFileParallelAsync", server.BaseUrl + "large.zip", Path.Combine(dir, "l.zip"), null, null, null, CancellationToken.None, null, 4, null);
+        Assert.Equal(large, File.ReadAllBytes(Path.Combine(dir, "l.zip")));
+        Assert.Equal(new[] { "l.zip", "s.zip" }, Directory.GetFiles(dir).Select(Path.GetFileName).Order());
+
+        // A missing file is an HTTP error, not an empty download.
+        await Assert.ThrowsAsync<HttpRequestException>(() => (Task)Win.Call(w, "DownloadFileAsync", server.BaseUrl + "none.zip", Path.Combine(dir, "n.zip"), null, null, null, CancellationToken.None, null));
+    }
 
     [Fact]
     public void SessionCaches_KeyByUrlInSeparateFolders()

@@ -21,18 +21,11 @@ static class ScanPatches
         var h = new Harmony("ralvorio.tests.scan");
         const BindingFlags any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic;
         HarmonyMethod Prefix(string name) => new(typeof(ScanPatches).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic));
-        h.Patch(typeof(MainWindow).GetMethod("AddLog", any), prefix: Prefix(nameof(LogOnly)));
         h.Patch(typeof(MainWindow).GetMethod("UpdateNavDataBadges", any), prefix: Prefix(nameof(Skip)));
         h.Patch(typeof(MainWindow).GetMethod("GetFenixDfdDir", any), prefix: Prefix(nameof(Dfd)));
     }
 
     public static void Init() { }
-
-    static bool LogOnly(string message)
-    {
-        Win.Static("WriteUpdateLog", message);
-        return false;
-    }
 
     static bool Skip() => false;
 

@@ -9,7 +9,6 @@ using Xunit;
 /// SaveCloseBehaviorSetting go through the Windows registry (absent here) and the combo boxes;
 /// CheckUpdateButton_Click shows its verdict only in the window.
 /// </summary>
-[Collection(nameof(LocalServer))]
 public class SettingsTests
 {
     /// <summary>

@@ -27,22 +27,45 @@ static class Win
     }
 
     /// <summary>
-    /// The aircraft rows colour their version with a SolidColorBrush from Microsoft.UI.Colors, both
-    /// WinRT objects that need a window system. In the tests the colour getters give a plain Color
-    /// and the brush constructors do nothing, so the rows' text and paths can be checked.
+    /// The window-less instance has no window system behind it. The aircraft rows colour their
+    /// version with a SolidColorBrush from Microsoft.UI.Colors: here the colour getters give a plain
+    /// Color and the brush constructors do nothing, so the rows' text and paths can be checked.
+    /// The work the jobs hand to the UI thread (progress, status text) is dropped, and AddLog
+    /// keeps only its update.log line.
     /// </summary>
     static void InertBrushes()
     {
         var harmony = new Harmony("ralvorio.tests");
-        var skip = new HarmonyMethod(typeof(Win).GetMethod(nameof(SkipOriginal), BindingFlags.Static | BindingFlags.NonPublic));
-        var color = new HarmonyMethod(typeof(Win).GetMethod(nameof(PlainColor), BindingFlags.Static | BindingFlags.NonPublic));
+        HarmonyMethod Prefix(string name) => new(typeof(Win).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic));
         foreach (var ctor in typeof(Microsoft.UI.Xaml.Media.SolidColorBrush).GetConstructors())
-            harmony.Patch(ctor, prefix: skip);
+            harmony.Patch(ctor, prefix: Prefix(nameof(SkipOriginal)));
         foreach (var p in typeof(Microsoft.UI.Colors).GetProperties(BindingFlags.Public | BindingFlags.Static))
-            harmony.Patch(p.GetGetMethod(), prefix: color);
+            harmony.Patch(p.GetGetMethod(), prefix: Prefix(nameof(PlainColor)));
+        harmony.Patch(typeof(Microsoft.UI.Xaml.Window).GetProperty("DispatcherQueue")!.GetGetMethod(), prefix: Prefix(nameof(NoQueue)));
+        foreach (var m in typeof(Microsoft.UI.Dispatching.DispatcherQueue).GetMethods().Where(m => m.Name == "TryEnqueue"))
+            harmony.Patch(m, prefix: Prefix(nameof(Dropped)));
+        harmony.Patch(typeof(MainWindow).GetMethod("AddLog", All), prefix: Prefix(nameof(LogFileOnly)));
     }
 
     static bool SkipOriginal() => false;
+
+    static bool NoQueue(ref Microsoft.UI.Dispatching.DispatcherQueue __result)
+    {
+        __result = (Microsoft.UI.Dispatching.DispatcherQueue)RuntimeHelpers.GetUninitializedObject(typeof(Microsoft.UI.Dispatching.DispatcherQueue));
+        return false;
+    }
+
+    static bool Dropped(ref bool __result)
+    {
+        __result = true;
+        return false;
+    }
+
+    static bool LogFileOnly(string message)
+    {
+        Static("WriteUpdateLog", message);
+        return false;
+    }
 
     static bool PlainColor(ref Windows.UI.Color __result)
     {
@@ -105,7 +128,7 @@ static class Win
 /// </summary>
 sealed class LocalServer : IDisposable
 {
-    readonly HttpListener _listener = new();
+    readonly HttpListener _listener;
     public readonly Dictionary<string, byte[]> Files = new();
     public string BaseUrl { get; }
 
@@ -113,12 +136,13 @@ sealed class LocalServer : IDisposable
     {
         for (int port = 47000 + Environment.ProcessId % 1000; ; port++)
         {
+            var listener = new HttpListener();
             try
             {
                 BaseUrl = $"http://127.0.0.1:{port}/";
-                _listener.Prefixes.Clear();
-                _listener.Prefixes.Add(BaseUrl);
-                _listener.Start();
+                listener.Prefixes.Add(BaseUrl);
+                listener.Start();
+                _listener = listener;
                 break;
             }
             catch (HttpListenerException) when (port < 47990) { }
