@@ -282,6 +282,7 @@ namespace RalvoRio
                         break;
                 }
             };
+            Closed += Window_Closed;
 
             if (Microsoft.UI.Composition.SystemBackdrops.MicaController.IsSupported())
             {
