@@ -308,7 +308,7 @@ namespace RalvoRio
             string path = is2020 ? pmdgPath2020 : pmdgPath2024;
             PMDGCurrentPath.Text = path;
             ScanPmdgAircrafts(path);
-            SavePathSettings();
+            if (!_isLoadingSettings) SavePathSettings();
         }
 
         private async void PMDGBrowse_Click(object sender, RoutedEventArgs e)
