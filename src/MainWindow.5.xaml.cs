@@ -156,6 +156,7 @@ namespace RalvoRio
                     break;
                 case "BackupManage":
                     if (BackupManageGrid != null) BackupManageGrid.Visibility = Visibility.Visible;
+                    RefreshBackupManage();
                     break;
                 case "Logs":
                     if (LogGrid != null) LogGrid.Visibility = Visibility.Visible;
