@@ -50,10 +50,9 @@ public sealed partial class MainWindow : Window
             if (iniManifest.releases.TryGetValue(cycleKey, out var release) &&
                 release?.revisions != null && release.revisions.Any(x => x.rev == rev && x.file != null))
             {
-                // This string is compared to "<cycle> r<rev>" by plain equality, so
-                // FormatFenixRevision must produce the " rN" form or every install will show as
-                // updatable.
-                currentIniFullVersion = cycleKey + FormatFenixRevision(rev.ToString());
+                // This string is compared to "<cycle> r<rev>" by plain equality, so it takes the
+                // same " r" form around the revision FormatFenixRevision gives.
+                currentIniFullVersion = cycleKey + " r" + FormatFenixRevision(rev.ToString());
             }
         }
 
