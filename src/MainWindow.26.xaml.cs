@@ -583,7 +583,8 @@ namespace RalvoRio
                             // same cycle from overwriting each other, unless two happen within the
                             // same second.
                             string timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
-                            string backupZipPath = Path.Combine(backupDir, $"aerosoft_{aircraft.FolderName}_cycle{cycle}_{timestamp}.zip");
+                            // "cache" tells RestoreConfirm_Click to restore into the cache cycle folder.
+                            string backupZipPath = Path.Combine(backupDir, $"aerosoft_{aircraft.FolderName}_cycle{cycle}_cache_{timestamp}.zip");
                             await Task.Run(() => BackupAerosoftCycle(cycleFolder, backupZipPath));
                             AddLog("已备份原 " + Path.GetFileName(cycleFolder) + " 至: " + backupZipPath);
                             // The old folder is deleted only after its backup zip is written. If
