@@ -171,6 +171,7 @@ namespace RalvoRio
                 _fenixPauseEvent = new ManualResetEventSlim(true);
                 if (FenixDownloadControls != null) FenixDownloadControls.Visibility = Visibility.Visible;
                 if (FenixPauseBtn != null) FenixPauseBtn.Content = "暂停";
+                if (FenixPauseBtn != null && FenixCancelBtn != null) FenixPauseBtn.IsEnabled = FenixCancelBtn.IsEnabled = true; // a cancel in the last run left both disabled
 
                 try
                 {
@@ -285,6 +286,7 @@ namespace RalvoRio
                 _fenixV3PauseEvent = new ManualResetEventSlim(true);
                 if (FenixV3DownloadControls != null) FenixV3DownloadControls.Visibility = Visibility.Visible;
                 if (FenixV3PauseBtn != null) FenixV3PauseBtn.Content = "暂停";
+                if (FenixV3PauseBtn != null && FenixV3CancelBtn != null) FenixV3PauseBtn.IsEnabled = FenixV3CancelBtn.IsEnabled = true;
 
                 try
                 {
@@ -494,6 +496,7 @@ namespace RalvoRio
                     _aerosoftPauseEvent = new ManualResetEventSlim(true);
                     if (AerosoftDownloadControls != null) AerosoftDownloadControls.Visibility = Visibility.Visible;
                     if (AerosoftPauseBtn != null) AerosoftPauseBtn.Content = "暂停";
+                    if (AerosoftPauseBtn != null && AerosoftCancelBtn != null) AerosoftPauseBtn.IsEnabled = AerosoftCancelBtn.IsEnabled = true;
 
                     // The fixed extraction folder is wiped first so stale .s3db files from an
                     // earlier run cannot be picked. On success it is removed after the aircraft
@@ -703,6 +706,7 @@ namespace RalvoRio
                     _aerosoftCrjPauseEvent = new ManualResetEventSlim(true);
                     if (AerosoftCrjDownloadControls != null) AerosoftCrjDownloadControls.Visibility = Visibility.Visible;
                     if (AerosoftCrjPauseBtn != null) AerosoftCrjPauseBtn.Content = "暂停";
+                    if (AerosoftCrjPauseBtn != null && AerosoftCrjCancelBtn != null) AerosoftCrjPauseBtn.IsEnabled = AerosoftCrjCancelBtn.IsEnabled = true;
 
                     if (doBackup)
                     {
@@ -828,6 +832,7 @@ namespace RalvoRio
                     _iniPauseEvent = new ManualResetEventSlim(true);
                     if (IniDownloadControls != null) IniDownloadControls.Visibility = Visibility.Visible;
                     if (IniPauseBtn != null) IniPauseBtn.Content = "暂停";
+                    if (IniPauseBtn != null && IniCancelBtn != null) IniPauseBtn.IsEnabled = IniCancelBtn.IsEnabled = true;
 
                     // A cache hit is copied, not moved, so the cached zip outlives the deletion of
                     // zipFilePath in finally.
@@ -985,6 +990,7 @@ namespace RalvoRio
                     _fycycPauseEvent = new ManualResetEventSlim(true);
                     if (FYCYCDownloadControls != null) FYCYCDownloadControls.Visibility = Visibility.Visible;
                     if (FYCYCPauseBtn != null) FYCYCPauseBtn.Content = "暂停";
+                    if (FYCYCPauseBtn != null && FYCYCCancelBtn != null) FYCYCPauseBtn.IsEnabled = FYCYCCancelBtn.IsEnabled = true;
 
                     string cacheDir = GetIniCacheDir();
                     string cachedZip = Path.Combine(cacheDir, GetIniCacheKey(fileInfo.url));
@@ -1146,6 +1152,7 @@ namespace RalvoRio
                     _iflyPauseEvent = new ManualResetEventSlim(true);
                     if (IflyDownloadControls != null) IflyDownloadControls.Visibility = Visibility.Visible;
                     if (IflyPauseBtn != null) IflyPauseBtn.Content = "暂停";
+                    if (IflyPauseBtn != null && IflyCancelBtn != null) IflyPauseBtn.IsEnabled = IflyCancelBtn.IsEnabled = true;
 
                     string cacheDir = GetIniCacheDir();
                     string cachedZip = Path.Combine(cacheDir, GetIniCacheKey(fileInfo.url));
@@ -1274,6 +1281,7 @@ namespace RalvoRio
                     _tfdiPauseEvent = new ManualResetEventSlim(true);
                     if (TfdiDownloadControls != null) TfdiDownloadControls.Visibility = Visibility.Visible;
                     if (TfdiPauseBtn != null) TfdiPauseBtn.Content = "暂停";
+                    if (TfdiPauseBtn != null && TfdiCancelBtn != null) TfdiPauseBtn.IsEnabled = TfdiCancelBtn.IsEnabled = true;
 
                     string cacheDir = GetIniCacheDir();
                     string cachedZip = Path.Combine(cacheDir, GetIniCacheKey(fileInfo.url));
@@ -1401,6 +1409,7 @@ namespace RalvoRio
                     _fslPauseEvent = new ManualResetEventSlim(true);
                     if (FslDownloadControls != null) FslDownloadControls.Visibility = Visibility.Visible;
                     if (FslPauseBtn != null) FslPauseBtn.Content = "暂停";
+                    if (FslPauseBtn != null && FslCancelBtn != null) FslPauseBtn.IsEnabled = FslCancelBtn.IsEnabled = true;
 
                     string cacheDir = GetIniCacheDir();
                     string cachedZip = Path.Combine(cacheDir, GetIniCacheKey(fileInfo.url));
@@ -1679,6 +1688,7 @@ namespace RalvoRio
                     _cssPauseEvent = new ManualResetEventSlim(true);
                     if (CSSDownloadControls != null) CSSDownloadControls.Visibility = Visibility.Visible;
                     if (CSSPauseBtn != null) CSSPauseBtn.Content = "暂停";
+                    if (CSSPauseBtn != null && CSSCancelBtn != null) CSSPauseBtn.IsEnabled = CSSCancelBtn.IsEnabled = true;
 
                     string cacheDir = GetIniCacheDir();
                     string cachedZip = Path.Combine(cacheDir, GetIniCacheKey(fileInfo.url));
@@ -1863,6 +1873,7 @@ namespace RalvoRio
                     _pmdgPauseEvent = new ManualResetEventSlim(true);
                     if (PMDGDownloadControls != null) PMDGDownloadControls.Visibility = Visibility.Visible;
                     if (PMDGPauseBtn != null) PMDGPauseBtn.Content = "暂停";
+                    if (PMDGPauseBtn != null && PMDGCancelBtn != null) PMDGPauseBtn.IsEnabled = PMDGCancelBtn.IsEnabled = true;
 
                     // PMDG has its own cache folder and key helpers, separate from the shared one
                     // above.
