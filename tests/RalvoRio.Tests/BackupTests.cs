@@ -5,20 +5,6 @@ using RalvoRio;
 using Xunit;
 
 /// <summary>
-/// The backup writers and SyncFenixNavCache end with a log line through the window (its
-/// DispatcherQueue, or LogTextBox in AddLog). Without a window that last step throws
-/// NullReferenceException after the files are written; only that exception is let through.
-/// </summary>
-static class UiTail
-{
-    public static void Run(Action work)
-    {
-        try { work(); }
-        catch (NullReferenceException ex) when (ex.StackTrace!.Contains("Window.get_DispatcherQueue") || ex.TargetSite?.Name == "AddLog") { }
-    }
-}
-
-/// <summary>
 /// %ProgramData% is /usr/share on Linux; SyncFenixNavCache writes there. For the calling test only,
 /// Environment.GetFolderPath(CommonApplicationData) points into a temp folder.
 /// </summary>
@@ -70,7 +56,7 @@ public class BackupTests
         string cache = Dir(root, "work");
         File.WriteAllText(Path.Combine(cache, "navdata.vfs"), "vfs-2402");
         var w = Win.New();
-        UiTail.Run(() => Win.Call(w, "BackupFssAircrafts", new List<MainWindow.PmdgAircraftModel> { Aircraft(folder, "[2024] E19X", cache: cache) }, "2024", root));
+        Win.Call(w, "BackupFssAircrafts", new List<MainWindow.PmdgAircraftModel> { Aircraft(folder, "[2024] E19X", cache: cache) }, "2024", root);
         File.WriteAllText(Path.Combine(cache, "navdata.vfs"), "vfs-2403");
 
         string zip = Directory.GetFiles(Path.Combine(root, "backup", "fss"), "*.zip", SearchOption.AllDirectories).Single();
@@ -96,7 +82,7 @@ public class BackupTests
         File.WriteAllText(Path.Combine(iniCache, "db.s3db"), "db");
         File.WriteAllText(Path.Combine(iniCache, "cycle.json"), "{}");
         var w = Win.New();
-        UiTail.Run(() => Win.Call(w, "BackupIniAircrafts", new List<MainWindow.PmdgAircraftModel> { Aircraft("inibuilds-aircraft-a350", "[2024] A350", cache: iniCache) }, root));
+        Win.Call(w, "BackupIniAircrafts", new List<MainWindow.PmdgAircraftModel> { Aircraft("inibuilds-aircraft-a350", "[2024] A350", cache: iniCache) }, root);
 
         string zip = Directory.GetFiles(Path.Combine(root, "backup", "ini", "2024", "a350")).Single();
         Assert.Equal(new[] { "cycle.json", "db.s3db" }, Entries(zip));
@@ -106,7 +92,7 @@ public class BackupTests
         // BlueBird: an empty cache folder falls back to the Community NavigationData folder.
         string bbNav = Dir(root, "bb", "Data", "NavigationData");
         File.WriteAllText(Path.Combine(bbNav, "db.s3db"), "bb");
-        UiTail.Run(() => Win.Call(w, "BackupBlueBirdData", root, new List<MainWindow.PmdgAircraftModel> { Aircraft("bluebirdsim-aircraft-757-200", "[2020] 757", bbNav, Dir(root, "bb-work")) }));
+        Win.Call(w, "BackupBlueBirdData", root, new List<MainWindow.PmdgAircraftModel> { Aircraft("bluebirdsim-aircraft-757-200", "[2020] 757", bbNav, Dir(root, "bb-work")) });
         zip = Directory.GetFiles(Path.Combine(root, "backup", "bluebird", "2020")).Single();
         Assert.StartsWith("bluebird_bluebirdsim-aircraft-757-200_", Path.GetFileName(zip));
         Assert.Equal(new[] { "db.s3db" }, Entries(zip));
@@ -118,7 +104,7 @@ public class BackupTests
         string root = Win.TempDir("fenix-backup");
         string install = Dir(root, "DefaultData");
         foreach (var f in new[] { "nd.db3", "cycle.json", "other.db3" }) File.WriteAllText(Path.Combine(install, f), f);
-        UiTail.Run(() => Win.Call(Win.New(), "BackupFenixData", install, root));
+        Win.Call(Win.New(), "BackupFenixData", install, root);
 
         string zip = Directory.GetFiles(Path.Combine(root, "backup", "fenix")).Single();
         Assert.Matches(@"^fenix_backup_\d{8}_\d{6}\.zip$", Path.GetFileName(zip));
@@ -147,7 +133,7 @@ public class BackupTests
         File.WriteAllText(Path.Combine(install, "cycle.json"), "{\"cycle\":\"2403\"}");
         string fenixCache = Dir(root, "ProgramData", "Fenix", "Navdata");
         foreach (var f in new[] { "imported.db3", "navdata-2401.db3" }) File.WriteAllText(Path.Combine(fenixCache, f), "2401");
-        ProgramData.Run(Path.Combine(root, "ProgramData"), () => UiTail.Run(() => Win.Call(Win.New(), "SyncFenixNavCache", install)));
+        ProgramData.Run(Path.Combine(root, "ProgramData"), () => Win.Call(Win.New(), "SyncFenixNavCache", install));
         Assert.Equal(new[] { "cycle.json", "imported.db3" }, Directory.GetFiles(fenixCache).Select(Path.GetFileName).OrderBy(f => f));
         Assert.Equal("2403", File.ReadAllText(Path.Combine(fenixCache, "imported.db3")));
     }
@@ -184,8 +170,8 @@ public class BackupTests
             Assert.Equal("", Win.Static<string>("FssFolderFromBackupName", name));
 
         // Nothing to back up writes no archive; an aircraft without paths gets nothing installed.
-        UiTail.Run(() => Win.Call(w, "BackupFenixData", Dir(root, "empty"), root));
-        UiTail.Run(() => Win.Call(w, "BackupFssAircrafts", new List<MainWindow.PmdgAircraftModel> { Aircraft("fss-aircraft-e17x", "[2020] E17X") }, "2020", root));
+        Win.Call(w, "BackupFenixData", Dir(root, "empty"), root);
+        Win.Call(w, "BackupFssAircrafts", new List<MainWindow.PmdgAircraftModel> { Aircraft("fss-aircraft-e17x", "[2020] E17X") }, "2020", root);
         Assert.Empty(Directory.GetFiles(root, "*.zip", SearchOption.AllDirectories));
         File.WriteAllText(Path.Combine(root, "navdata.vfs"), "v");
         Win.Static("InstallFssNavData", Path.Combine(root, "navdata.vfs"), Aircraft("fss-aircraft-e17x", "E17X"));

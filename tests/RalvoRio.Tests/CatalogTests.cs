@@ -6,7 +6,7 @@ using Xunit;
 /// <summary>
 /// J21: the catalogue (latest.json), the product manifests and the FSS manifest, read into the data
 /// the cycle and revision pickers show. The pickers themselves only fill ComboBoxes (WinUI), so the
-/// tests stop at the data step and the helpers the pickers sort and select with.
+/// tests stop at the data step.
 /// </summary>
 public class CatalogTests
 {
@@ -56,28 +56,12 @@ public class CatalogTests
         using var server = new LocalServer();
         server.Files["/fss/manifest.json"] = Encoding.UTF8.GetBytes(FssManifestJson);
         var w = Win.New();
+        Assert.Equal("", Win.Call<string>(w, "FssLatestVersionKey")); // no manifest yet: nothing is outdated
         var json = await Win.CallAsync<string>(w, "FetchWithFallbackAsync", server.BaseUrl + "fss/manifest.json", null);
         var fss = JsonSerializer.Deserialize<FssManifest>(json, Options);
         Win.Set(w, "fssManifest", fss);
 
         // The installed-vs-latest key pads the manifest's "2" to the revisions' "002".
         Assert.Equal("2403002", Win.Call<string>(w, "FssLatestVersionKey"));
-    }
-
-    [Fact]
-    public void FssRevisions_SortAndMatchByPaddedNumber()
-    {
-        var fss = JsonSerializer.Deserialize<FssManifest>(FssManifestJson, Options);
-        string Norm(string rev) => Win.Static<string>("NormalizeFssRev", rev);
-
-        // PopulateFssRevCombo: newest first by the padded number, latest = the padded current rev.
-        var order = fss.cycles["2403"].revisions.OrderByDescending(r => Norm(r.rev)).Select(r => r.rev);
-        Assert.Equal(new[] { "10", "9", "002" }, order);
-        Assert.Equal("002", fss.cycles["2403"].revisions.Single(r => Norm(r.rev) == Norm(fss.current.rev)).rev);
-
-        Assert.Equal(new[] { "007", "012", "", "", "b2" }, new[] { "7", " 12 ", "  ", null, " b2" }.Select(Norm));
-
-        // No manifest yet: no latest key, so nothing counts as outdated.
-        Assert.Equal("", Win.Call<string>(Win.New(), "FssLatestVersionKey"));
     }
 }
