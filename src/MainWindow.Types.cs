@@ -35,9 +35,11 @@ namespace RalvoRio
         private double dynamicScale => Content?.XamlRoot?.RasterizationScale ?? 1.0;
 
         // ==================== INI 备份 ====================
-        private string _ofpDirectory;
-        private List<PmdgAircraftModel> _pmdgAircrafts = new List<PmdgAircraftModel>();
-        private HashSet<string> _enabledAircraftFolders = new HashSet<string>();
+        // BackupIni_Click reads the iniBuilds page's own state: its Community folder (null when
+        // empty), the rows ScanIniAircrafts lists and the FolderNames of the rows selected there.
+        private string _ofpDirectory => string.IsNullOrEmpty(IniCurrentPath?.Text) ? null : IniCurrentPath.Text;
+        private List<PmdgAircraftModel> _pmdgAircrafts => IniAircraftListView?.ItemsSource as List<PmdgAircraftModel> ?? new List<PmdgAircraftModel>();
+        private HashSet<string> _enabledAircraftFolders => IniAircraftListView?.SelectedItems.Cast<PmdgAircraftModel>().Select(a => a.FolderName).ToHashSet() ?? new HashSet<string>();
 
         // 关闭窗口时的行为（注册表中按 0–2 存储）
         private enum CloseBehavior

@@ -1120,6 +1120,7 @@ namespace RalvoRio
                     ((global::Microsoft.UI.Xaml.Controls.Image)this.BannerImage).ImageOpened += this.BannerImage_ImageOpened;
                     ((global::Microsoft.UI.Xaml.Controls.Image)this.BannerImage).ImageFailed += this.BannerImage_ImageFailed;
                     ((global::Microsoft.UI.Xaml.UIElement)this.BannerImage).Tapped += this.BannerImage_Tapped;
+                    ((global::Microsoft.UI.Xaml.UIElement)this.BannerImage).DoubleTapped += this.ViewBackupImage_Click;
                 }
                 break;
             case 67: // MainWindow.xaml line 197
@@ -1778,1457 +1779,1457 @@ namespace RalvoRio
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element184).Click += this.HomePage_DeleteIniAircraftClick;
                 }
                 break;
-            case 185: // MainWindow.xaml line 477
+            case 185: // MainWindow.xaml line 478
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element185 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element185).Click += this.IniRestoreButton_Click;
                 }
                 break;
-            case 186: // MainWindow.xaml line 479
+            case 186: // MainWindow.xaml line 480
                 {
                     this.IniInstallProgress = (global::Microsoft.UI.Xaml.Controls.ProgressBar)target;
                 }
                 break;
-            case 187: // MainWindow.xaml line 480
+            case 187: // MainWindow.xaml line 481
                 {
                     this.IniStatusText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 188: // MainWindow.xaml line 481
+            case 188: // MainWindow.xaml line 482
                 {
                     this.IniDownloadControls = (global::Microsoft.UI.Xaml.Controls.StackPanel)target;
                 }
                 break;
-            case 189: // MainWindow.xaml line 483
+            case 189: // MainWindow.xaml line 484
                 {
                     this.IniPauseBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.IniPauseBtn).Click += this.IniPause_Click;
                 }
                 break;
-            case 190: // MainWindow.xaml line 484
+            case 190: // MainWindow.xaml line 485
                 {
                     this.IniCancelBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.IniCancelBtn).Click += this.IniCancel_Click;
                 }
                 break;
-            case 191: // MainWindow.xaml line 486
+            case 191: // MainWindow.xaml line 487
                 {
                     this.IniThreadProgressPanel = (global::Microsoft.UI.Xaml.Controls.StackPanel)target;
                 }
                 break;
-            case 192: // MainWindow.xaml line 492
+            case 192: // MainWindow.xaml line 493
                 {
                     this.AerosoftGrid = (global::Microsoft.UI.Xaml.Controls.Grid)target;
                 }
                 break;
-            case 193: // MainWindow.xaml line 496
+            case 193: // MainWindow.xaml line 497
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element193 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element193).Click += this.BackToAerosoftSelect_Click;
                 }
                 break;
-            case 194: // MainWindow.xaml line 500
+            case 194: // MainWindow.xaml line 501
                 {
                     this.TabAerosoft2020 = (global::Microsoft.UI.Xaml.Controls.RadioButton)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.TabAerosoft2020).Checked += this.AerosoftTab_Checked;
                 }
                 break;
-            case 195: // MainWindow.xaml line 501
+            case 195: // MainWindow.xaml line 502
                 {
                     this.TabAerosoft2024 = (global::Microsoft.UI.Xaml.Controls.RadioButton)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.TabAerosoft2024).Checked += this.AerosoftTab_Checked;
                 }
                 break;
-            case 196: // MainWindow.xaml line 509
+            case 196: // MainWindow.xaml line 510
                 {
                     this.AerosoftPath = (global::Microsoft.UI.Xaml.Controls.TextBox)target;
                 }
                 break;
-            case 197: // MainWindow.xaml line 510
+            case 197: // MainWindow.xaml line 511
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element197 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element197).Click += this.AerosoftBrowse_Click;
                 }
                 break;
-            case 198: // MainWindow.xaml line 511
+            case 198: // MainWindow.xaml line 512
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element198 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element198).Click += this.AerosoftAutoDetect_Click;
                 }
                 break;
-            case 199: // MainWindow.xaml line 513
+            case 199: // MainWindow.xaml line 514
                 {
                     this.AerosoftSelectAllCheck = (global::Microsoft.UI.Xaml.Controls.CheckBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.AerosoftSelectAllCheck).Checked += this.AerosoftSelectAll_Checked;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.AerosoftSelectAllCheck).Unchecked += this.AerosoftSelectAll_Unchecked;
                 }
                 break;
-            case 200: // MainWindow.xaml line 514
+            case 200: // MainWindow.xaml line 515
                 {
                     this.AerosoftAircraftListView = (global::Microsoft.UI.Xaml.Controls.ListView)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.AerosoftAircraftListView).SelectionChanged += this.AerosoftAircraftListView_SelectionChanged;
                 }
                 break;
-            case 201: // MainWindow.xaml line 516
+            case 201: // MainWindow.xaml line 517
                 {
                     this.AerosoftCycleCombo = (global::Microsoft.UI.Xaml.Controls.ComboBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.AerosoftCycleCombo).SelectionChanged += this.AerosoftCycleCombo_SelectionChanged;
                 }
                 break;
-            case 202: // MainWindow.xaml line 517
+            case 202: // MainWindow.xaml line 518
                 {
                     this.AerosoftRevCombo = (global::Microsoft.UI.Xaml.Controls.ComboBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.AerosoftRevCombo).SelectionChanged += this.AerosoftRevCombo_SelectionChanged;
                 }
                 break;
-            case 203: // MainWindow.xaml line 520
+            case 203: // MainWindow.xaml line 521
                 {
                     this.AerosoftInstallButton = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.AerosoftInstallButton).Click += this.InstallButton_Click;
                 }
                 break;
-            case 204: // MainWindow.xaml line 521
+            case 204: // MainWindow.xaml line 522
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element204 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element204).Click += this.AerosoftRestoreButton_Click;
                 }
                 break;
-            case 205: // MainWindow.xaml line 523
+            case 205: // MainWindow.xaml line 524
                 {
                     this.AerosoftInstallProgress = (global::Microsoft.UI.Xaml.Controls.ProgressBar)target;
                 }
                 break;
-            case 206: // MainWindow.xaml line 524
+            case 206: // MainWindow.xaml line 525
                 {
                     this.AerosoftStatusText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 207: // MainWindow.xaml line 525
+            case 207: // MainWindow.xaml line 526
                 {
                     this.AerosoftDownloadControls = (global::Microsoft.UI.Xaml.Controls.StackPanel)target;
                 }
                 break;
-            case 208: // MainWindow.xaml line 527
+            case 208: // MainWindow.xaml line 528
                 {
                     this.AerosoftPauseBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.AerosoftPauseBtn).Click += this.AerosoftPause_Click;
                 }
                 break;
-            case 209: // MainWindow.xaml line 528
+            case 209: // MainWindow.xaml line 529
                 {
                     this.AerosoftCancelBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.AerosoftCancelBtn).Click += this.AerosoftCancel_Click;
                 }
                 break;
-            case 210: // MainWindow.xaml line 530
+            case 210: // MainWindow.xaml line 531
                 {
                     this.AerosoftThreadProgressPanel = (global::Microsoft.UI.Xaml.Controls.StackPanel)target;
                 }
                 break;
-            case 211: // MainWindow.xaml line 536
+            case 211: // MainWindow.xaml line 537
                 {
                     this.AerosoftCrjGrid = (global::Microsoft.UI.Xaml.Controls.Grid)target;
                 }
                 break;
-            case 212: // MainWindow.xaml line 540
+            case 212: // MainWindow.xaml line 541
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element212 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element212).Click += this.BackToAerosoftSelect_Click;
                 }
                 break;
-            case 213: // MainWindow.xaml line 544
+            case 213: // MainWindow.xaml line 545
                 {
                     this.TabAerosoftCrj2020 = (global::Microsoft.UI.Xaml.Controls.RadioButton)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.TabAerosoftCrj2020).Checked += this.AerosoftCrjTab_Checked;
                 }
                 break;
-            case 214: // MainWindow.xaml line 545
+            case 214: // MainWindow.xaml line 546
                 {
                     this.TabAerosoftCrj2024 = (global::Microsoft.UI.Xaml.Controls.RadioButton)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.TabAerosoftCrj2024).Checked += this.AerosoftCrjTab_Checked;
                 }
                 break;
-            case 215: // MainWindow.xaml line 553
+            case 215: // MainWindow.xaml line 554
                 {
                     this.AerosoftCrjPath = (global::Microsoft.UI.Xaml.Controls.TextBox)target;
                 }
                 break;
-            case 216: // MainWindow.xaml line 554
+            case 216: // MainWindow.xaml line 555
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element216 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element216).Click += this.AerosoftCrjBrowse_Click;
                 }
                 break;
-            case 217: // MainWindow.xaml line 555
+            case 217: // MainWindow.xaml line 556
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element217 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element217).Click += this.AerosoftCrjAutoDetect_Click;
                 }
                 break;
-            case 218: // MainWindow.xaml line 557
+            case 218: // MainWindow.xaml line 558
                 {
                     this.AerosoftCrjSelectAllCheck = (global::Microsoft.UI.Xaml.Controls.CheckBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.AerosoftCrjSelectAllCheck).Checked += this.AerosoftCrjSelectAll_Checked;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.AerosoftCrjSelectAllCheck).Unchecked += this.AerosoftCrjSelectAll_Unchecked;
                 }
                 break;
-            case 219: // MainWindow.xaml line 558
+            case 219: // MainWindow.xaml line 559
                 {
                     this.AerosoftCrjAircraftListView = (global::Microsoft.UI.Xaml.Controls.ListView)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.AerosoftCrjAircraftListView).SelectionChanged += this.AerosoftCrjAircraftListView_SelectionChanged;
                 }
                 break;
-            case 220: // MainWindow.xaml line 560
+            case 220: // MainWindow.xaml line 561
                 {
                     this.AerosoftCrjCycleCombo = (global::Microsoft.UI.Xaml.Controls.ComboBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.AerosoftCrjCycleCombo).SelectionChanged += this.AerosoftCrjCycleCombo_SelectionChanged;
                 }
                 break;
-            case 221: // MainWindow.xaml line 561
+            case 221: // MainWindow.xaml line 562
                 {
                     this.AerosoftCrjRevCombo = (global::Microsoft.UI.Xaml.Controls.ComboBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.AerosoftCrjRevCombo).SelectionChanged += this.AerosoftCrjRevCombo_SelectionChanged;
                 }
                 break;
-            case 222: // MainWindow.xaml line 564
+            case 222: // MainWindow.xaml line 565
                 {
                     this.AerosoftCrjInstallButton = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.AerosoftCrjInstallButton).Click += this.InstallButton_Click;
                 }
                 break;
-            case 223: // MainWindow.xaml line 565
+            case 223: // MainWindow.xaml line 566
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element223 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element223).Click += this.AerosoftCrjRestoreButton_Click;
                 }
                 break;
-            case 224: // MainWindow.xaml line 567
+            case 224: // MainWindow.xaml line 568
                 {
                     this.AerosoftCrjInstallProgress = (global::Microsoft.UI.Xaml.Controls.ProgressBar)target;
                 }
                 break;
-            case 225: // MainWindow.xaml line 568
+            case 225: // MainWindow.xaml line 569
                 {
                     this.AerosoftCrjStatusText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 226: // MainWindow.xaml line 569
+            case 226: // MainWindow.xaml line 570
                 {
                     this.AerosoftCrjDownloadControls = (global::Microsoft.UI.Xaml.Controls.StackPanel)target;
                 }
                 break;
-            case 227: // MainWindow.xaml line 571
+            case 227: // MainWindow.xaml line 572
                 {
                     this.AerosoftCrjPauseBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.AerosoftCrjPauseBtn).Click += this.AerosoftCrjPause_Click;
                 }
                 break;
-            case 228: // MainWindow.xaml line 572
+            case 228: // MainWindow.xaml line 573
                 {
                     this.AerosoftCrjCancelBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.AerosoftCrjCancelBtn).Click += this.AerosoftCrjCancel_Click;
                 }
                 break;
-            case 229: // MainWindow.xaml line 574
+            case 229: // MainWindow.xaml line 575
                 {
                     this.AerosoftCrjThreadProgressPanel = (global::Microsoft.UI.Xaml.Controls.StackPanel)target;
                 }
                 break;
-            case 230: // MainWindow.xaml line 580
+            case 230: // MainWindow.xaml line 581
                 {
                     this.FYCYCGrid = (global::Microsoft.UI.Xaml.Controls.Grid)target;
                 }
                 break;
-            case 231: // MainWindow.xaml line 584
+            case 231: // MainWindow.xaml line 585
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element231 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element231).Click += this.BackToNavData_Click;
                 }
                 break;
-            case 232: // MainWindow.xaml line 588
+            case 232: // MainWindow.xaml line 589
                 {
                     this.TabFycyc2020 = (global::Microsoft.UI.Xaml.Controls.RadioButton)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.TabFycyc2020).Checked += this.FycycTab_Checked;
                 }
                 break;
-            case 233: // MainWindow.xaml line 589
+            case 233: // MainWindow.xaml line 590
                 {
                     this.TabFycyc2024 = (global::Microsoft.UI.Xaml.Controls.RadioButton)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.TabFycyc2024).Checked += this.FycycTab_Checked;
                 }
                 break;
-            case 234: // MainWindow.xaml line 597
+            case 234: // MainWindow.xaml line 598
                 {
                     this.FYCYCPath = (global::Microsoft.UI.Xaml.Controls.TextBox)target;
                 }
                 break;
-            case 235: // MainWindow.xaml line 598
+            case 235: // MainWindow.xaml line 599
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element235 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element235).Click += this.FYCYCBrowse_Click;
                 }
                 break;
-            case 236: // MainWindow.xaml line 599
+            case 236: // MainWindow.xaml line 600
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element236 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element236).Click += this.FycycAutoDetect_Click;
                 }
                 break;
-            case 237: // MainWindow.xaml line 601
+            case 237: // MainWindow.xaml line 602
                 {
                     this.FYCYCSelectAllCheck = (global::Microsoft.UI.Xaml.Controls.CheckBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.FYCYCSelectAllCheck).Checked += this.FycycSelectAll_Checked;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.FYCYCSelectAllCheck).Unchecked += this.FycycSelectAll_Unchecked;
                 }
                 break;
-            case 238: // MainWindow.xaml line 602
+            case 238: // MainWindow.xaml line 603
                 {
                     this.FYCYCAircraftListView = (global::Microsoft.UI.Xaml.Controls.ListView)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.FYCYCAircraftListView).SelectionChanged += this.FYCYCAircraftListView_SelectionChanged;
                 }
                 break;
-            case 239: // MainWindow.xaml line 604
+            case 239: // MainWindow.xaml line 605
                 {
                     this.FYCYCCycleCombo = (global::Microsoft.UI.Xaml.Controls.ComboBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.FYCYCCycleCombo).SelectionChanged += this.FYCYCCycleCombo_SelectionChanged;
                 }
                 break;
-            case 240: // MainWindow.xaml line 605
+            case 240: // MainWindow.xaml line 606
                 {
                     this.FYCYCRevCombo = (global::Microsoft.UI.Xaml.Controls.ComboBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.FYCYCRevCombo).SelectionChanged += this.FYCYCRevCombo_SelectionChanged;
                 }
                 break;
-            case 241: // MainWindow.xaml line 608
+            case 241: // MainWindow.xaml line 609
                 {
                     this.FYCYCInstallButton = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.FYCYCInstallButton).Click += this.InstallButton_Click;
                 }
                 break;
-            case 242: // MainWindow.xaml line 609
+            case 242: // MainWindow.xaml line 610
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element242 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element242).Click += this.FycycRestoreButton_Click;
                 }
                 break;
-            case 243: // MainWindow.xaml line 611
+            case 243: // MainWindow.xaml line 612
                 {
                     this.FYCYCInstallProgress = (global::Microsoft.UI.Xaml.Controls.ProgressBar)target;
                 }
                 break;
-            case 244: // MainWindow.xaml line 612
+            case 244: // MainWindow.xaml line 613
                 {
                     this.FYCYCStatusText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 245: // MainWindow.xaml line 613
+            case 245: // MainWindow.xaml line 614
                 {
                     this.FYCYCDownloadControls = (global::Microsoft.UI.Xaml.Controls.StackPanel)target;
                 }
                 break;
-            case 246: // MainWindow.xaml line 615
+            case 246: // MainWindow.xaml line 616
                 {
                     this.FYCYCPauseBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.FYCYCPauseBtn).Click += this.FYCYCPause_Click;
                 }
                 break;
-            case 247: // MainWindow.xaml line 616
+            case 247: // MainWindow.xaml line 617
                 {
                     this.FYCYCCancelBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.FYCYCCancelBtn).Click += this.FYCYCCancel_Click;
                 }
                 break;
-            case 248: // MainWindow.xaml line 618
+            case 248: // MainWindow.xaml line 619
                 {
                     this.FYCYCThreadProgressPanel = (global::Microsoft.UI.Xaml.Controls.StackPanel)target;
                 }
                 break;
-            case 249: // MainWindow.xaml line 624
+            case 249: // MainWindow.xaml line 625
                 {
                     this.CSSGrid = (global::Microsoft.UI.Xaml.Controls.Grid)target;
                 }
                 break;
-            case 250: // MainWindow.xaml line 628
+            case 250: // MainWindow.xaml line 629
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element250 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element250).Click += this.BackToNavData_Click;
                 }
                 break;
-            case 251: // MainWindow.xaml line 632
+            case 251: // MainWindow.xaml line 633
                 {
                     this.TabCss2020 = (global::Microsoft.UI.Xaml.Controls.RadioButton)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.TabCss2020).Checked += this.CssTab_Checked;
                 }
                 break;
-            case 252: // MainWindow.xaml line 633
+            case 252: // MainWindow.xaml line 634
                 {
                     this.TabCss2024 = (global::Microsoft.UI.Xaml.Controls.RadioButton)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.TabCss2024).Checked += this.CssTab_Checked;
                 }
                 break;
-            case 253: // MainWindow.xaml line 641
+            case 253: // MainWindow.xaml line 642
                 {
                     this.CSSPath = (global::Microsoft.UI.Xaml.Controls.TextBox)target;
                 }
                 break;
-            case 254: // MainWindow.xaml line 642
+            case 254: // MainWindow.xaml line 643
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element254 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element254).Click += this.CSSBrowse_Click;
                 }
                 break;
-            case 255: // MainWindow.xaml line 643
+            case 255: // MainWindow.xaml line 644
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element255 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element255).Click += this.CssAutoDetect_Click;
                 }
                 break;
-            case 256: // MainWindow.xaml line 645
+            case 256: // MainWindow.xaml line 646
                 {
                     this.CSSCurrentVersionText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 257: // MainWindow.xaml line 647
+            case 257: // MainWindow.xaml line 648
                 {
                     this.CSSCycleCombo = (global::Microsoft.UI.Xaml.Controls.ComboBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.CSSCycleCombo).SelectionChanged += this.CSSCycleCombo_SelectionChanged;
                 }
                 break;
-            case 258: // MainWindow.xaml line 648
+            case 258: // MainWindow.xaml line 649
                 {
                     this.CSSRevCombo = (global::Microsoft.UI.Xaml.Controls.ComboBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.CSSRevCombo).SelectionChanged += this.CSSRevCombo_SelectionChanged;
                 }
                 break;
-            case 259: // MainWindow.xaml line 651
+            case 259: // MainWindow.xaml line 652
                 {
                     this.CSSInstallButton = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.CSSInstallButton).Click += this.InstallButton_Click;
                 }
                 break;
-            case 260: // MainWindow.xaml line 652
+            case 260: // MainWindow.xaml line 653
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element260 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element260).Click += this.OnCssUninstallClick;
                 }
                 break;
-            case 261: // MainWindow.xaml line 653
+            case 261: // MainWindow.xaml line 654
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element261 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element261).Click += this.CssRestoreButton_Click;
                 }
                 break;
-            case 262: // MainWindow.xaml line 655
+            case 262: // MainWindow.xaml line 656
                 {
                     this.CSSInstallProgress = (global::Microsoft.UI.Xaml.Controls.ProgressBar)target;
                 }
                 break;
-            case 263: // MainWindow.xaml line 656
+            case 263: // MainWindow.xaml line 657
                 {
                     this.CSSStatusText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 264: // MainWindow.xaml line 657
+            case 264: // MainWindow.xaml line 658
                 {
                     this.CSSDownloadControls = (global::Microsoft.UI.Xaml.Controls.StackPanel)target;
                 }
                 break;
-            case 265: // MainWindow.xaml line 659
+            case 265: // MainWindow.xaml line 660
                 {
                     this.CSSPauseBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.CSSPauseBtn).Click += this.CSSPause_Click;
                 }
                 break;
-            case 266: // MainWindow.xaml line 660
+            case 266: // MainWindow.xaml line 661
                 {
                     this.CSSCancelBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.CSSCancelBtn).Click += this.CSSCancel_Click;
                 }
                 break;
-            case 267: // MainWindow.xaml line 662
+            case 267: // MainWindow.xaml line 663
                 {
                     this.CSSThreadProgressPanel = (global::Microsoft.UI.Xaml.Controls.StackPanel)target;
                 }
                 break;
-            case 268: // MainWindow.xaml line 668
+            case 268: // MainWindow.xaml line 669
                 {
                     this.IflyGrid = (global::Microsoft.UI.Xaml.Controls.Grid)target;
                 }
                 break;
-            case 269: // MainWindow.xaml line 672
+            case 269: // MainWindow.xaml line 673
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element269 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element269).Click += this.BackToNavData_Click;
                 }
                 break;
-            case 270: // MainWindow.xaml line 676
+            case 270: // MainWindow.xaml line 677
                 {
                     this.TabIfly2020 = (global::Microsoft.UI.Xaml.Controls.RadioButton)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.TabIfly2020).Checked += this.IflyTab_Checked;
                 }
                 break;
-            case 271: // MainWindow.xaml line 677
+            case 271: // MainWindow.xaml line 678
                 {
                     this.TabIfly2024 = (global::Microsoft.UI.Xaml.Controls.RadioButton)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.TabIfly2024).Checked += this.IflyTab_Checked;
                 }
                 break;
-            case 272: // MainWindow.xaml line 685
+            case 272: // MainWindow.xaml line 686
                 {
                     this.IflyPath = (global::Microsoft.UI.Xaml.Controls.TextBox)target;
                 }
                 break;
-            case 273: // MainWindow.xaml line 686
+            case 273: // MainWindow.xaml line 687
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element273 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element273).Click += this.IflyBrowse_Click;
                 }
                 break;
-            case 274: // MainWindow.xaml line 687
+            case 274: // MainWindow.xaml line 688
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element274 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element274).Click += this.IflyAutoDetect_Click;
                 }
                 break;
-            case 275: // MainWindow.xaml line 689
+            case 275: // MainWindow.xaml line 690
                 {
                     this.IflySelectAllCheck = (global::Microsoft.UI.Xaml.Controls.CheckBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.IflySelectAllCheck).Checked += this.IflySelectAll_Checked;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.IflySelectAllCheck).Unchecked += this.IflySelectAll_Unchecked;
                 }
                 break;
-            case 276: // MainWindow.xaml line 690
+            case 276: // MainWindow.xaml line 691
                 {
                     this.IflyAircraftListView = (global::Microsoft.UI.Xaml.Controls.ListView)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.IflyAircraftListView).SelectionChanged += this.IflyAircraftListView_SelectionChanged;
                 }
                 break;
-            case 277: // MainWindow.xaml line 692
+            case 277: // MainWindow.xaml line 693
                 {
                     this.IflyCycleCombo = (global::Microsoft.UI.Xaml.Controls.ComboBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.IflyCycleCombo).SelectionChanged += this.IflyCycleCombo_SelectionChanged;
                 }
                 break;
-            case 278: // MainWindow.xaml line 693
+            case 278: // MainWindow.xaml line 694
                 {
                     this.IflyRevCombo = (global::Microsoft.UI.Xaml.Controls.ComboBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.IflyRevCombo).SelectionChanged += this.IflyRevCombo_SelectionChanged;
                 }
                 break;
-            case 279: // MainWindow.xaml line 696
+            case 279: // MainWindow.xaml line 697
                 {
                     this.IflyInstallButton = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.IflyInstallButton).Click += this.InstallButton_Click;
                 }
                 break;
-            case 280: // MainWindow.xaml line 697
+            case 280: // MainWindow.xaml line 698
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element280 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element280).Click += this.HomePage_DeleteIflyAircraftClick;
                 }
                 break;
-            case 281: // MainWindow.xaml line 698
+            case 281: // MainWindow.xaml line 699
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element281 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element281).Click += this.IflyRestoreButton_Click;
                 }
                 break;
-            case 282: // MainWindow.xaml line 700
+            case 282: // MainWindow.xaml line 701
                 {
                     this.IflyInstallProgress = (global::Microsoft.UI.Xaml.Controls.ProgressBar)target;
                 }
                 break;
-            case 283: // MainWindow.xaml line 701
+            case 283: // MainWindow.xaml line 702
                 {
                     this.IflyStatusText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 284: // MainWindow.xaml line 702
+            case 284: // MainWindow.xaml line 703
                 {
                     this.IflyDownloadControls = (global::Microsoft.UI.Xaml.Controls.StackPanel)target;
                 }
                 break;
-            case 285: // MainWindow.xaml line 704
+            case 285: // MainWindow.xaml line 705
                 {
                     this.IflyPauseBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.IflyPauseBtn).Click += this.IflyPause_Click;
                 }
                 break;
-            case 286: // MainWindow.xaml line 705
+            case 286: // MainWindow.xaml line 706
                 {
                     this.IflyCancelBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.IflyCancelBtn).Click += this.IflyCancel_Click;
                 }
                 break;
-            case 287: // MainWindow.xaml line 707
+            case 287: // MainWindow.xaml line 708
                 {
                     this.IflyThreadProgressPanel = (global::Microsoft.UI.Xaml.Controls.StackPanel)target;
                 }
                 break;
-            case 288: // MainWindow.xaml line 713
+            case 288: // MainWindow.xaml line 714
                 {
                     this.TfdiGrid = (global::Microsoft.UI.Xaml.Controls.Grid)target;
                 }
                 break;
-            case 289: // MainWindow.xaml line 717
+            case 289: // MainWindow.xaml line 718
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element289 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element289).Click += this.BackToNavData_Click;
                 }
                 break;
-            case 290: // MainWindow.xaml line 721
+            case 290: // MainWindow.xaml line 722
                 {
                     this.TabTfdi2020 = (global::Microsoft.UI.Xaml.Controls.RadioButton)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.TabTfdi2020).Checked += this.TfdiTab_Checked;
                 }
                 break;
-            case 291: // MainWindow.xaml line 722
+            case 291: // MainWindow.xaml line 723
                 {
                     this.TabTfdi2024 = (global::Microsoft.UI.Xaml.Controls.RadioButton)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.TabTfdi2024).Checked += this.TfdiTab_Checked;
                 }
                 break;
-            case 292: // MainWindow.xaml line 730
+            case 292: // MainWindow.xaml line 731
                 {
                     this.TfdiPath = (global::Microsoft.UI.Xaml.Controls.TextBox)target;
                 }
                 break;
-            case 293: // MainWindow.xaml line 731
+            case 293: // MainWindow.xaml line 732
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element293 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element293).Click += this.TfdiBrowse_Click;
                 }
                 break;
-            case 294: // MainWindow.xaml line 732
+            case 294: // MainWindow.xaml line 733
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element294 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element294).Click += this.TfdiAutoDetect_Click;
                 }
                 break;
-            case 295: // MainWindow.xaml line 734
+            case 295: // MainWindow.xaml line 735
                 {
                     this.TfdiSelectAllCheck = (global::Microsoft.UI.Xaml.Controls.CheckBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.TfdiSelectAllCheck).Checked += this.TfdiSelectAll_Checked;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.TfdiSelectAllCheck).Unchecked += this.TfdiSelectAll_Unchecked;
                 }
                 break;
-            case 296: // MainWindow.xaml line 735
+            case 296: // MainWindow.xaml line 736
                 {
                     this.TfdiAircraftListView = (global::Microsoft.UI.Xaml.Controls.ListView)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.TfdiAircraftListView).SelectionChanged += this.TfdiAircraftListView_SelectionChanged;
                 }
                 break;
-            case 297: // MainWindow.xaml line 737
+            case 297: // MainWindow.xaml line 738
                 {
                     this.TfdiCycleCombo = (global::Microsoft.UI.Xaml.Controls.ComboBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.TfdiCycleCombo).SelectionChanged += this.TfdiCycleCombo_SelectionChanged;
                 }
                 break;
-            case 298: // MainWindow.xaml line 738
+            case 298: // MainWindow.xaml line 739
                 {
                     this.TfdiRevCombo = (global::Microsoft.UI.Xaml.Controls.ComboBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.TfdiRevCombo).SelectionChanged += this.TfdiRevCombo_SelectionChanged;
                 }
                 break;
-            case 299: // MainWindow.xaml line 741
+            case 299: // MainWindow.xaml line 742
                 {
                     this.TfdiInstallButton = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.TfdiInstallButton).Click += this.InstallButton_Click;
                 }
                 break;
-            case 300: // MainWindow.xaml line 742
+            case 300: // MainWindow.xaml line 743
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element300 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element300).Click += this.TfdiRestoreButton_Click;
                 }
                 break;
-            case 301: // MainWindow.xaml line 744
+            case 301: // MainWindow.xaml line 745
                 {
                     this.TfdiInstallProgress = (global::Microsoft.UI.Xaml.Controls.ProgressBar)target;
                 }
                 break;
-            case 302: // MainWindow.xaml line 745
+            case 302: // MainWindow.xaml line 746
                 {
                     this.TfdiStatusText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 303: // MainWindow.xaml line 746
+            case 303: // MainWindow.xaml line 747
                 {
                     this.TfdiDownloadControls = (global::Microsoft.UI.Xaml.Controls.StackPanel)target;
                 }
                 break;
-            case 304: // MainWindow.xaml line 748
+            case 304: // MainWindow.xaml line 749
                 {
                     this.TfdiPauseBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.TfdiPauseBtn).Click += this.TfdiPause_Click;
                 }
                 break;
-            case 305: // MainWindow.xaml line 749
+            case 305: // MainWindow.xaml line 750
                 {
                     this.TfdiCancelBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.TfdiCancelBtn).Click += this.TfdiCancel_Click;
                 }
                 break;
-            case 306: // MainWindow.xaml line 751
+            case 306: // MainWindow.xaml line 752
                 {
                     this.TfdiThreadProgressPanel = (global::Microsoft.UI.Xaml.Controls.StackPanel)target;
                 }
                 break;
-            case 307: // MainWindow.xaml line 757
+            case 307: // MainWindow.xaml line 758
                 {
                     this.FslGrid = (global::Microsoft.UI.Xaml.Controls.Grid)target;
                 }
                 break;
-            case 308: // MainWindow.xaml line 761
+            case 308: // MainWindow.xaml line 762
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element308 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element308).Click += this.BackToNavData_Click;
                 }
                 break;
-            case 309: // MainWindow.xaml line 770
+            case 309: // MainWindow.xaml line 771
                 {
                     this.FslPath = (global::Microsoft.UI.Xaml.Controls.TextBox)target;
                 }
                 break;
-            case 310: // MainWindow.xaml line 771
+            case 310: // MainWindow.xaml line 772
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element310 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element310).Click += this.FslBrowse_Click;
                 }
                 break;
-            case 311: // MainWindow.xaml line 772
+            case 311: // MainWindow.xaml line 773
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element311 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element311).Click += this.FslAutoDetect_Click;
                 }
                 break;
-            case 312: // MainWindow.xaml line 774
+            case 312: // MainWindow.xaml line 775
                 {
                     this.FslCurrentVersionText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 313: // MainWindow.xaml line 776
+            case 313: // MainWindow.xaml line 777
                 {
                     this.FslCycleCombo = (global::Microsoft.UI.Xaml.Controls.ComboBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.FslCycleCombo).SelectionChanged += this.FslCycleCombo_SelectionChanged;
                 }
                 break;
-            case 314: // MainWindow.xaml line 777
+            case 314: // MainWindow.xaml line 778
                 {
                     this.FslRevCombo = (global::Microsoft.UI.Xaml.Controls.ComboBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.FslRevCombo).SelectionChanged += this.FslRevCombo_SelectionChanged;
                 }
                 break;
-            case 315: // MainWindow.xaml line 780
+            case 315: // MainWindow.xaml line 781
                 {
                     this.FslInstallButton = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.FslInstallButton).Click += this.InstallButton_Click;
                 }
                 break;
-            case 316: // MainWindow.xaml line 781
+            case 316: // MainWindow.xaml line 782
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element316 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element316).Click += this.FslDeleteButton_Click;
                 }
                 break;
-            case 317: // MainWindow.xaml line 782
+            case 317: // MainWindow.xaml line 783
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element317 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element317).Click += this.FslRestoreButton_Click;
                 }
                 break;
-            case 318: // MainWindow.xaml line 784
+            case 318: // MainWindow.xaml line 785
                 {
                     this.FslInstallProgress = (global::Microsoft.UI.Xaml.Controls.ProgressBar)target;
                 }
                 break;
-            case 319: // MainWindow.xaml line 785
+            case 319: // MainWindow.xaml line 786
                 {
                     this.FslStatusText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 320: // MainWindow.xaml line 786
+            case 320: // MainWindow.xaml line 787
                 {
                     this.FslDownloadControls = (global::Microsoft.UI.Xaml.Controls.StackPanel)target;
                 }
                 break;
-            case 321: // MainWindow.xaml line 788
+            case 321: // MainWindow.xaml line 789
                 {
                     this.FslPauseBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.FslPauseBtn).Click += this.FslPause_Click;
                 }
                 break;
-            case 322: // MainWindow.xaml line 789
+            case 322: // MainWindow.xaml line 790
                 {
                     this.FslCancelBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.FslCancelBtn).Click += this.FslCancel_Click;
                 }
                 break;
-            case 323: // MainWindow.xaml line 791
+            case 323: // MainWindow.xaml line 792
                 {
                     this.FslThreadProgressPanel = (global::Microsoft.UI.Xaml.Controls.StackPanel)target;
                 }
                 break;
-            case 324: // MainWindow.xaml line 797
+            case 324: // MainWindow.xaml line 798
                 {
                     this.FssGrid = (global::Microsoft.UI.Xaml.Controls.Grid)target;
                 }
                 break;
-            case 325: // MainWindow.xaml line 801
+            case 325: // MainWindow.xaml line 802
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element325 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element325).Click += this.BackToNavData_Click;
                 }
                 break;
-            case 326: // MainWindow.xaml line 805
+            case 326: // MainWindow.xaml line 806
                 {
                     this.TabFss2020 = (global::Microsoft.UI.Xaml.Controls.RadioButton)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.TabFss2020).Checked += this.FssTab_Checked;
                 }
                 break;
-            case 327: // MainWindow.xaml line 806
+            case 327: // MainWindow.xaml line 807
                 {
                     this.TabFss2024 = (global::Microsoft.UI.Xaml.Controls.RadioButton)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.TabFss2024).Checked += this.FssTab_Checked;
                 }
                 break;
-            case 328: // MainWindow.xaml line 814
+            case 328: // MainWindow.xaml line 815
                 {
                     this.FssPath = (global::Microsoft.UI.Xaml.Controls.TextBox)target;
                 }
                 break;
-            case 329: // MainWindow.xaml line 815
+            case 329: // MainWindow.xaml line 816
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element329 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element329).Click += this.FssBrowse_Click;
                 }
                 break;
-            case 330: // MainWindow.xaml line 816
+            case 330: // MainWindow.xaml line 817
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element330 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element330).Click += this.FssAutoDetect_Click;
                 }
                 break;
-            case 331: // MainWindow.xaml line 818
+            case 331: // MainWindow.xaml line 819
                 {
                     this.FssSelectAllCheck = (global::Microsoft.UI.Xaml.Controls.CheckBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.FssSelectAllCheck).Checked += this.FssSelectAll_Checked;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.FssSelectAllCheck).Unchecked += this.FssSelectAll_Unchecked;
                 }
                 break;
-            case 332: // MainWindow.xaml line 819
+            case 332: // MainWindow.xaml line 820
                 {
                     this.FssAircraftListView = (global::Microsoft.UI.Xaml.Controls.ListView)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.FssAircraftListView).SelectionChanged += this.FssAircraftListView_SelectionChanged;
                 }
                 break;
-            case 333: // MainWindow.xaml line 821
+            case 333: // MainWindow.xaml line 822
                 {
                     this.FssCycleCombo = (global::Microsoft.UI.Xaml.Controls.ComboBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.FssCycleCombo).SelectionChanged += this.FssCycleCombo_SelectionChanged;
                 }
                 break;
-            case 334: // MainWindow.xaml line 822
+            case 334: // MainWindow.xaml line 823
                 {
                     this.FssRevCombo = (global::Microsoft.UI.Xaml.Controls.ComboBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.FssRevCombo).SelectionChanged += this.FssRevCombo_SelectionChanged;
                 }
                 break;
-            case 335: // MainWindow.xaml line 825
+            case 335: // MainWindow.xaml line 826
                 {
                     this.FssInstallButton = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.FssInstallButton).Click += this.InstallButton_Click;
                 }
                 break;
-            case 336: // MainWindow.xaml line 826
+            case 336: // MainWindow.xaml line 827
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element336 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element336).Click += this.OnCleanFssClick;
                 }
                 break;
-            case 337: // MainWindow.xaml line 827
+            case 337: // MainWindow.xaml line 828
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element337 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element337).Click += this.FssRestoreButton_Click;
                 }
                 break;
-            case 338: // MainWindow.xaml line 829
+            case 338: // MainWindow.xaml line 830
                 {
                     this.FssInstallProgress = (global::Microsoft.UI.Xaml.Controls.ProgressBar)target;
                 }
                 break;
-            case 339: // MainWindow.xaml line 830
+            case 339: // MainWindow.xaml line 831
                 {
                     this.FssStatusText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 340: // MainWindow.xaml line 831
+            case 340: // MainWindow.xaml line 832
                 {
                     this.FssDownloadControls = (global::Microsoft.UI.Xaml.Controls.StackPanel)target;
                 }
                 break;
-            case 341: // MainWindow.xaml line 833
+            case 341: // MainWindow.xaml line 834
                 {
                     this.FssPauseBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.FssPauseBtn).Click += this.FssPause_Click;
                 }
                 break;
-            case 342: // MainWindow.xaml line 834
+            case 342: // MainWindow.xaml line 835
                 {
                     this.FssCancelBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.FssCancelBtn).Click += this.FssCancel_Click;
                 }
                 break;
-            case 343: // MainWindow.xaml line 836
+            case 343: // MainWindow.xaml line 837
                 {
                     this.FssThreadProgressPanel = (global::Microsoft.UI.Xaml.Controls.StackPanel)target;
                 }
                 break;
-            case 344: // MainWindow.xaml line 842
+            case 344: // MainWindow.xaml line 843
                 {
                     this.BlueBirdGrid = (global::Microsoft.UI.Xaml.Controls.Grid)target;
                 }
                 break;
-            case 345: // MainWindow.xaml line 846
+            case 345: // MainWindow.xaml line 847
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element345 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element345).Click += this.BackToNavData_Click;
                 }
                 break;
-            case 346: // MainWindow.xaml line 850
+            case 346: // MainWindow.xaml line 851
                 {
                     this.TabBlueBird2020 = (global::Microsoft.UI.Xaml.Controls.RadioButton)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.TabBlueBird2020).Checked += this.BlueBirdTab_Checked;
                 }
                 break;
-            case 347: // MainWindow.xaml line 851
+            case 347: // MainWindow.xaml line 852
                 {
                     this.TabBlueBird2024 = (global::Microsoft.UI.Xaml.Controls.RadioButton)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)this.TabBlueBird2024).Checked += this.BlueBirdTab_Checked;
                 }
                 break;
-            case 348: // MainWindow.xaml line 859
+            case 348: // MainWindow.xaml line 860
                 {
                     this.BlueBirdCurrentPath = (global::Microsoft.UI.Xaml.Controls.TextBox)target;
                 }
                 break;
-            case 349: // MainWindow.xaml line 860
+            case 349: // MainWindow.xaml line 861
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element349 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element349).Click += this.BlueBirdBrowse_Click;
                 }
                 break;
-            case 350: // MainWindow.xaml line 861
+            case 350: // MainWindow.xaml line 862
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element350 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element350).Click += this.BlueBirdAutoDetect_Click;
                 }
                 break;
-            case 351: // MainWindow.xaml line 863
+            case 351: // MainWindow.xaml line 864
                 {
                     this.BlueBirdAircraftListView = (global::Microsoft.UI.Xaml.Controls.ListView)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.BlueBirdAircraftListView).SelectionChanged += this.BlueBirdAircraftListView_SelectionChanged;
                 }
                 break;
-            case 352: // MainWindow.xaml line 865
+            case 352: // MainWindow.xaml line 866
                 {
                     this.BlueBirdCycleCombo = (global::Microsoft.UI.Xaml.Controls.ComboBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.BlueBirdCycleCombo).SelectionChanged += this.BlueBirdCycleCombo_SelectionChanged;
                 }
                 break;
-            case 353: // MainWindow.xaml line 866
+            case 353: // MainWindow.xaml line 867
                 {
                     this.BlueBirdRevCombo = (global::Microsoft.UI.Xaml.Controls.ComboBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.BlueBirdRevCombo).SelectionChanged += this.BlueBirdRevCombo_SelectionChanged;
                 }
                 break;
-            case 354: // MainWindow.xaml line 869
+            case 354: // MainWindow.xaml line 870
                 {
                     this.BlueBirdInstallButton = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.BlueBirdInstallButton).Click += this.BlueBirdInstallBtn_Click;
                 }
                 break;
-            case 355: // MainWindow.xaml line 870
+            case 355: // MainWindow.xaml line 871
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element355 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element355).Click += this.BlueBirdRestore_Click;
                 }
                 break;
-            case 356: // MainWindow.xaml line 872
+            case 356: // MainWindow.xaml line 873
                 {
                     this.BlueBirdInstallProgress = (global::Microsoft.UI.Xaml.Controls.ProgressBar)target;
                 }
                 break;
-            case 357: // MainWindow.xaml line 873
+            case 357: // MainWindow.xaml line 874
                 {
                     this.BlueBirdStatusText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 358: // MainWindow.xaml line 874
+            case 358: // MainWindow.xaml line 875
                 {
                     this.BlueBirdDownloadControls = (global::Microsoft.UI.Xaml.Controls.StackPanel)target;
                 }
                 break;
-            case 359: // MainWindow.xaml line 876
+            case 359: // MainWindow.xaml line 877
                 {
                     this.BlueBirdPauseBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.BlueBirdPauseBtn).Click += this.BlueBirdPause_Click;
                 }
                 break;
-            case 360: // MainWindow.xaml line 877
+            case 360: // MainWindow.xaml line 878
                 {
                     this.BlueBirdCancelBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.BlueBirdCancelBtn).Click += this.BlueBirdCancel_Click;
                 }
                 break;
-            case 361: // MainWindow.xaml line 879
+            case 361: // MainWindow.xaml line 880
                 {
                     this.BlueBirdThreadProgressPanel = (global::Microsoft.UI.Xaml.Controls.StackPanel)target;
                 }
                 break;
-            case 362: // MainWindow.xaml line 886
+            case 362: // MainWindow.xaml line 887
                 {
                     this.RestoreGrid = (global::Microsoft.UI.Xaml.Controls.Grid)target;
                 }
                 break;
-            case 363: // MainWindow.xaml line 888
+            case 363: // MainWindow.xaml line 889
                 {
                     this.RestoreTitleText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 364: // MainWindow.xaml line 889
+            case 364: // MainWindow.xaml line 890
                 {
                     this.SelectedBackupTargetText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 365: // MainWindow.xaml line 890
+            case 365: // MainWindow.xaml line 891
                 {
                     this.BackupListView = (global::Microsoft.UI.Xaml.Controls.ListView)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.BackupListView).SelectionChanged += this.BackupListView_SelectionChanged;
                 }
                 break;
-            case 366: // MainWindow.xaml line 891
+            case 366: // MainWindow.xaml line 892
                 {
                     this.BackupTotalSizeText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 367: // MainWindow.xaml line 892
+            case 367: // MainWindow.xaml line 893
                 {
                     this.RestoreProgress = (global::Microsoft.UI.Xaml.Controls.ProgressBar)target;
                 }
                 break;
-            case 368: // MainWindow.xaml line 893
+            case 368: // MainWindow.xaml line 894
                 {
                     this.RestoreStatusText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 369: // MainWindow.xaml line 895
+            case 369: // MainWindow.xaml line 896
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element369 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element369).Click += this.RestoreConfirm_Click;
                 }
                 break;
-            case 370: // MainWindow.xaml line 896
+            case 370: // MainWindow.xaml line 897
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element370 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element370).Click += this.ClearAllBackups_Click;
                 }
                 break;
-            case 371: // MainWindow.xaml line 897
+            case 371: // MainWindow.xaml line 898
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element371 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element371).Click += this.RestoreCancel_Click;
                 }
                 break;
-            case 372: // MainWindow.xaml line 903
+            case 372: // MainWindow.xaml line 904
                 {
                     this.BackupManageGrid = (global::Microsoft.UI.Xaml.Controls.Grid)target;
                 }
                 break;
-            case 373: // MainWindow.xaml line 906
+            case 373: // MainWindow.xaml line 907
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element373 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element373).Click += this.BackupManageBack_Click;
                 }
                 break;
-            case 374: // MainWindow.xaml line 909
+            case 374: // MainWindow.xaml line 911
                 {
                     this.BackupManageListView = (global::Microsoft.UI.Xaml.Controls.ListView)target;
                 }
                 break;
-            case 375: // MainWindow.xaml line 910
+            case 375: // MainWindow.xaml line 912
                 {
                     this.BackupManageStatusText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 376: // MainWindow.xaml line 911
+            case 376: // MainWindow.xaml line 913
                 {
                     this.BackupManageTotalText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 377: // MainWindow.xaml line 916
+            case 377: // MainWindow.xaml line 918
                 {
                     this.LogGrid = (global::Microsoft.UI.Xaml.Controls.Grid)target;
                 }
                 break;
-            case 378: // MainWindow.xaml line 917
+            case 378: // MainWindow.xaml line 919
                 {
                     this.LogTextBox = (global::Microsoft.UI.Xaml.Controls.TextBox)target;
                 }
                 break;
-            case 379: // MainWindow.xaml line 921
+            case 379: // MainWindow.xaml line 923
                 {
                     this.SettingsGrid = (global::Microsoft.UI.Xaml.Controls.Grid)target;
                 }
                 break;
-            case 380: // MainWindow.xaml line 925
+            case 380: // MainWindow.xaml line 927
                 {
                     this.BackupToggle = (global::Microsoft.UI.Xaml.Controls.ToggleSwitch)target;
                     ((global::Microsoft.UI.Xaml.Controls.ToggleSwitch)this.BackupToggle).Toggled += this.Setting_Toggled;
                 }
                 break;
-            case 381: // MainWindow.xaml line 926
+            case 381: // MainWindow.xaml line 928
                 {
                     this.MirrorToggle = (global::Microsoft.UI.Xaml.Controls.ToggleSwitch)target;
                     ((global::Microsoft.UI.Xaml.Controls.ToggleSwitch)this.MirrorToggle).Toggled += this.MirrorToggle_Toggled;
                 }
                 break;
-            case 382: // MainWindow.xaml line 928
+            case 382: // MainWindow.xaml line 930
                 {
                     this.ProxyTextBox = (global::Microsoft.UI.Xaml.Controls.TextBox)target;
                     ((global::Microsoft.UI.Xaml.UIElement)this.ProxyTextBox).LostFocus += this.ProxyTextBox_LostFocus;
                 }
                 break;
-            case 383: // MainWindow.xaml line 929
+            case 383: // MainWindow.xaml line 931
                 {
                     this.TestProxyBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.TestProxyBtn).Click += this.TestProxy_Click;
                 }
                 break;
-            case 384: // MainWindow.xaml line 931
+            case 384: // MainWindow.xaml line 933
                 {
                     this.ProxyTestResultPanel = (global::Microsoft.UI.Xaml.Controls.StackPanel)target;
                 }
                 break;
-            case 385: // MainWindow.xaml line 932
+            case 385: // MainWindow.xaml line 934
                 {
                     this.ProxyTestRing = (global::Microsoft.UI.Xaml.Controls.ProgressRing)target;
                 }
                 break;
-            case 386: // MainWindow.xaml line 933
+            case 386: // MainWindow.xaml line 935
                 {
                     this.ProxyTestResultText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 387: // MainWindow.xaml line 935
+            case 387: // MainWindow.xaml line 937
                 {
                     this.ThemeComboBox = (global::Microsoft.UI.Xaml.Controls.ComboBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.ThemeComboBox).SelectionChanged += this.ThemeComboBox_SelectionChanged;
                 }
                 break;
-            case 388: // MainWindow.xaml line 940
+            case 388: // MainWindow.xaml line 942
                 {
                     this.LayoutComboBox = (global::Microsoft.UI.Xaml.Controls.ComboBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.LayoutComboBox).SelectionChanged += this.LayoutComboBox_SelectionChanged;
                 }
                 break;
-            case 389: // MainWindow.xaml line 945
+            case 389: // MainWindow.xaml line 947
                 {
                     this.ThreadCountCombo = (global::Microsoft.UI.Xaml.Controls.ComboBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.ThreadCountCombo).SelectionChanged += this.Setting_SelectionChanged;
                 }
                 break;
-            case 390: // MainWindow.xaml line 963
+            case 390: // MainWindow.xaml line 965
                 {
                     this.CloseBehaviorCombo = (global::Microsoft.UI.Xaml.Controls.ComboBox)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.CloseBehaviorCombo).SelectionChanged += this.CloseBehaviorCombo_SelectionChanged;
                 }
                 break;
-            case 391: // MainWindow.xaml line 969
+            case 391: // MainWindow.xaml line 971
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element391 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element391).Click += this.ResetMap_Click;
                 }
                 break;
-            case 392: // MainWindow.xaml line 970
+            case 392: // MainWindow.xaml line 972
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element392 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element392).Click += this.ResetChart_Click;
                 }
                 break;
-            case 393: // MainWindow.xaml line 971
+            case 393: // MainWindow.xaml line 973
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element393 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element393).Click += this.ResetMetar_Click;
                 }
                 break;
-            case 394: // MainWindow.xaml line 972
+            case 394: // MainWindow.xaml line 974
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element394 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element394).Click += this.ResetSimBrief_Click;
                 }
                 break;
-            case 395: // MainWindow.xaml line 975
+            case 395: // MainWindow.xaml line 977
                 {
                     this.ReloadAllDataBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.ReloadAllDataBtn).Click += this.ReloadAllData_Click;
                 }
                 break;
-            case 396: // MainWindow.xaml line 976
+            case 396: // MainWindow.xaml line 978
                 {
                     this.ReloadAllDataRing = (global::Microsoft.UI.Xaml.Controls.ProgressRing)target;
                 }
                 break;
-            case 397: // MainWindow.xaml line 978
+            case 397: // MainWindow.xaml line 980
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element397 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element397).Click += this.SaveSettings_Click;
                 }
                 break;
-            case 398: // MainWindow.xaml line 984
+            case 398: // MainWindow.xaml line 986
                 {
                     this.UserCenterGrid = (global::Microsoft.UI.Xaml.Controls.Grid)target;
                 }
                 break;
-            case 399: // MainWindow.xaml line 988
+            case 399: // MainWindow.xaml line 990
                 {
                     this.UserAvatar = (global::Microsoft.UI.Xaml.Controls.PersonPicture)target;
                 }
                 break;
-            case 400: // MainWindow.xaml line 990
+            case 400: // MainWindow.xaml line 992
                 {
                     this.UserNicknameText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 401: // MainWindow.xaml line 991
+            case 401: // MainWindow.xaml line 993
                 {
                     this.UserVipText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 402: // MainWindow.xaml line 995
+            case 402: // MainWindow.xaml line 997
                 {
                     this.UserFullNameRow = (global::Microsoft.UI.Xaml.Controls.Grid)target;
                 }
                 break;
-            case 403: // MainWindow.xaml line 1001
+            case 403: // MainWindow.xaml line 1003
                 {
                     this.UserFullNameText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 404: // MainWindow.xaml line 1003
+            case 404: // MainWindow.xaml line 1005
                 {
                     this.UserLevelRow = (global::Microsoft.UI.Xaml.Controls.Grid)target;
                 }
                 break;
-            case 405: // MainWindow.xaml line 1009
+            case 405: // MainWindow.xaml line 1011
                 {
                     this.UserLevelText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 406: // MainWindow.xaml line 1011
+            case 406: // MainWindow.xaml line 1013
                 {
                     this.UserVipExpRow = (global::Microsoft.UI.Xaml.Controls.Grid)target;
                 }
                 break;
-            case 407: // MainWindow.xaml line 1017
+            case 407: // MainWindow.xaml line 1019
                 {
                     this.UserVipExpText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 408: // MainWindow.xaml line 1019
+            case 408: // MainWindow.xaml line 1021
                 {
                     this.UserDescRow = (global::Microsoft.UI.Xaml.Controls.Grid)target;
                 }
                 break;
-            case 409: // MainWindow.xaml line 1025
+            case 409: // MainWindow.xaml line 1027
                 {
                     this.UserDescText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 410: // MainWindow.xaml line 1027
+            case 410: // MainWindow.xaml line 1029
                 {
                     this.UserLoginRow = (global::Microsoft.UI.Xaml.Controls.Grid)target;
                 }
                 break;
-            case 411: // MainWindow.xaml line 1033
+            case 411: // MainWindow.xaml line 1035
                 {
                     this.UserLoginText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 412: // MainWindow.xaml line 1035
+            case 412: // MainWindow.xaml line 1037
                 {
                     this.UserEmailRow = (global::Microsoft.UI.Xaml.Controls.Grid)target;
                 }
                 break;
-            case 413: // MainWindow.xaml line 1041
+            case 413: // MainWindow.xaml line 1043
                 {
                     this.UserEmailText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 414: // MainWindow.xaml line 1043
+            case 414: // MainWindow.xaml line 1045
                 {
                     this.UserRegDateRow = (global::Microsoft.UI.Xaml.Controls.Grid)target;
                 }
                 break;
-            case 415: // MainWindow.xaml line 1049
+            case 415: // MainWindow.xaml line 1051
                 {
                     this.UserRegDateText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 416: // MainWindow.xaml line 1052
+            case 416: // MainWindow.xaml line 1054
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element416 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element416).Click += this.AppLogout_Click;
                 }
                 break;
-            case 417: // MainWindow.xaml line 1055
+            case 417: // MainWindow.xaml line 1057
                 {
                     this.WebAccountLoginPanel = (global::Microsoft.UI.Xaml.Controls.StackPanel)target;
                 }
                 break;
-            case 418: // MainWindow.xaml line 1056
+            case 418: // MainWindow.xaml line 1058
                 {
                     this.UcWebUsernameBox = (global::Microsoft.UI.Xaml.Controls.TextBox)target;
                 }
                 break;
-            case 419: // MainWindow.xaml line 1057
+            case 419: // MainWindow.xaml line 1059
                 {
                     this.UcWebPasswordBox = (global::Microsoft.UI.Xaml.Controls.PasswordBox)target;
                 }
                 break;
-            case 420: // MainWindow.xaml line 1058
+            case 420: // MainWindow.xaml line 1060
                 {
                     this.UcWebLoginErrorText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 421: // MainWindow.xaml line 1059
+            case 421: // MainWindow.xaml line 1061
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element421 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element421).Click += this.UcWebLogin_Click;
                 }
                 break;
-            case 422: // MainWindow.xaml line 1061
+            case 422: // MainWindow.xaml line 1063
                 {
                     this.WebAccountInfoPanel = (global::Microsoft.UI.Xaml.Controls.StackPanel)target;
                 }
                 break;
-            case 423: // MainWindow.xaml line 1062
+            case 423: // MainWindow.xaml line 1064
                 {
                     this.WebUsernameText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 424: // MainWindow.xaml line 1063
+            case 424: // MainWindow.xaml line 1065
                 {
                     this.WebExpireText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 425: // MainWindow.xaml line 1064
+            case 425: // MainWindow.xaml line 1066
                 {
                     this.WebBindStatusText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 426: // MainWindow.xaml line 1066
+            case 426: // MainWindow.xaml line 1068
                 {
                     this.WebBindBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.WebBindBtn).Click += this.WebBindBtn_Click;
                 }
                 break;
-            case 427: // MainWindow.xaml line 1067
+            case 427: // MainWindow.xaml line 1069
                 {
                     this.WebUnbindBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.WebUnbindBtn).Click += this.WebUnbindBtn_Click;
                 }
                 break;
-            case 428: // MainWindow.xaml line 1068
+            case 428: // MainWindow.xaml line 1070
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element428 = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element428).Click += this.WebLogout_Click;
                 }
                 break;
-            case 429: // MainWindow.xaml line 1076
+            case 429: // MainWindow.xaml line 1078
                 {
                     this.AboutGrid = (global::Microsoft.UI.Xaml.Controls.Grid)target;
                 }
                 break;
-            case 430: // MainWindow.xaml line 1079
+            case 430: // MainWindow.xaml line 1081
                 {
                     this.AppVersionText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 431: // MainWindow.xaml line 1080
+            case 431: // MainWindow.xaml line 1082
                 {
                     this.CurrentVersionText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 432: // MainWindow.xaml line 1081
+            case 432: // MainWindow.xaml line 1083
                 {
                     this.LatestVersionText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 433: // MainWindow.xaml line 1083
+            case 433: // MainWindow.xaml line 1085
                 {
                     this.CheckUpdateButton = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.CheckUpdateButton).Click += this.CheckUpdateButton_Click;
                 }
                 break;
-            case 434: // MainWindow.xaml line 1084
+            case 434: // MainWindow.xaml line 1086
                 {
                     this.UpdateCheckRing = (global::Microsoft.UI.Xaml.Controls.ProgressRing)target;
                 }
                 break;
-            case 435: // MainWindow.xaml line 1086
+            case 435: // MainWindow.xaml line 1088
                 {
                     this.UpdateStrip = (global::Microsoft.UI.Xaml.Controls.Border)target;
                 }
                 break;
-            case 436: // MainWindow.xaml line 1087
+            case 436: // MainWindow.xaml line 1089
                 {
                     this.UpdateText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 437: // MainWindow.xaml line 1090
+            case 437: // MainWindow.xaml line 1092
                 {
                     this.AppUpdateLogRing = (global::Microsoft.UI.Xaml.Controls.ProgressRing)target;
                 }
                 break;
-            case 438: // MainWindow.xaml line 1091
+            case 438: // MainWindow.xaml line 1093
                 {
                     this.AppUpdateLogText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 439: // MainWindow.xaml line 1092
+            case 439: // MainWindow.xaml line 1094
                 {
                     this.AppUpdateLogRetryBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.AppUpdateLogRetryBtn).Click += this.RetryAppInfo_Click;
                 }
                 break;
-            case 440: // MainWindow.xaml line 1094
+            case 440: // MainWindow.xaml line 1096
                 {
                     this.AboutInfoRing = (global::Microsoft.UI.Xaml.Controls.ProgressRing)target;
                 }
                 break;
-            case 441: // MainWindow.xaml line 1095
+            case 441: // MainWindow.xaml line 1097
                 {
                     this.AboutInfoText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 442: // MainWindow.xaml line 1096
+            case 442: // MainWindow.xaml line 1098
                 {
                     this.AboutInfoRetryBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.AboutInfoRetryBtn).Click += this.RetryAppInfo_Click;
                 }
                 break;
-            case 443: // MainWindow.xaml line 1104
+            case 443: // MainWindow.xaml line 1106
                 {
                     this.AppLoginGrid = (global::Microsoft.UI.Xaml.Controls.Grid)target;
                 }
                 break;
-            case 444: // MainWindow.xaml line 1107
+            case 444: // MainWindow.xaml line 1109
                 {
                     this.AppUsernameBox = (global::Microsoft.UI.Xaml.Controls.TextBox)target;
                 }
                 break;
-            case 445: // MainWindow.xaml line 1108
+            case 445: // MainWindow.xaml line 1110
                 {
                     this.AppPasswordBox = (global::Microsoft.UI.Xaml.Controls.PasswordBox)target;
                     ((global::Microsoft.UI.Xaml.UIElement)this.AppPasswordBox).GotFocus += this.AppPasswordBox_GotFocus;
@@ -3236,80 +3237,92 @@ namespace RalvoRio
                     ((global::Microsoft.UI.Xaml.UIElement)this.AppPasswordBox).KeyUp += this.AppPasswordBox_KeyUp;
                 }
                 break;
-            case 446: // MainWindow.xaml line 1109
+            case 446: // MainWindow.xaml line 1111
                 {
                     this.AppCapsLockWarning = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 447: // MainWindow.xaml line 1111
+            case 447: // MainWindow.xaml line 1113
                 {
                     this.AppRememberMeCheck = (global::Microsoft.UI.Xaml.Controls.CheckBox)target;
                 }
                 break;
-            case 448: // MainWindow.xaml line 1112
+            case 448: // MainWindow.xaml line 1114
                 {
                     this.AppAutoLoginCheck = (global::Microsoft.UI.Xaml.Controls.CheckBox)target;
                 }
                 break;
-            case 449: // MainWindow.xaml line 1114
+            case 449: // MainWindow.xaml line 1116
                 {
                     this.AppLoginBtn = (global::Microsoft.UI.Xaml.Controls.Button)target;
                     ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.AppLoginBtn).Click += this.DoAppLogin_Click;
                 }
                 break;
-            case 450: // MainWindow.xaml line 1115
+            case 450: // MainWindow.xaml line 1117
                 {
                     this.AppLoginErrorText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 451: // MainWindow.xaml line 1116
+            case 451: // MainWindow.xaml line 1118
                 {
                     this.LoginVersionText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 452: // MainWindow.xaml line 1119
+            case 452: // MainWindow.xaml line 1121
                 {
                     this.LoginApiSpeedText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 453: // MainWindow.xaml line 1121
+            case 453: // MainWindow.xaml line 1123
                 {
                     this.LoginDlSpeedText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 454: // MainWindow.xaml line 1127
+            case 454: // MainWindow.xaml line 1129
                 {
                     this.StartupLoadingGrid = (global::Microsoft.UI.Xaml.Controls.Grid)target;
                 }
                 break;
-            case 455: // MainWindow.xaml line 1129
+            case 455: // MainWindow.xaml line 1131
                 {
                     this.StartupProgressRing = (global::Microsoft.UI.Xaml.Controls.ProgressRing)target;
                 }
                 break;
-            case 456: // MainWindow.xaml line 1130
+            case 456: // MainWindow.xaml line 1132
                 {
                     this.StartupSuccessIcon = (global::Microsoft.UI.Xaml.Controls.FontIcon)target;
                 }
                 break;
-            case 457: // MainWindow.xaml line 1131
+            case 457: // MainWindow.xaml line 1133
                 {
                     this.StartupWarningIcon = (global::Microsoft.UI.Xaml.Controls.FontIcon)target;
                 }
                 break;
-            case 458: // MainWindow.xaml line 1132
+            case 458: // MainWindow.xaml line 1134
                 {
                     this.StartupStatusText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 459: // MainWindow.xaml line 1133
+            case 459: // MainWindow.xaml line 1135
                 {
                     this.StartupVersionText = (global::Microsoft.UI.Xaml.Controls.TextBlock)target;
                 }
                 break;
-            case 460: // MainWindow.xaml line 1137
+            case 460: // MainWindow.xaml line 1139
                 {
                     this.AppToast = (global::Microsoft.UI.Xaml.Controls.InfoBar)target;
+                }
+                break;
+            case 461: // MainWindow.xaml line 477
+                {
+                    global::Microsoft.UI.Xaml.Controls.Button element461 = (global::Microsoft.UI.Xaml.Controls.Button)target;
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element461).Click += this.BackupIni_Click;
+                }
+                break;
+            case 462: // MainWindow.xaml line 908
+                {
+                    global::Microsoft.UI.Xaml.Controls.Button element462 = (global::Microsoft.UI.Xaml.Controls.Button)target;
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element462).Click += this.DeleteAllVendorBackups_Click;
                 }
                 break;
             default:
