@@ -240,6 +240,8 @@ namespace RalvoRio
                 AddLog("保存网页登录信息失败: " + ex.Message);
             }
 
+            // 登录浮层在此刻读取：弹窗登录在本方法返回后立即关闭浮层，早于下面排队的步骤
+            bool loginOverlayShown = NativeLoginGrid != null && NativeLoginGrid.Visibility == Visibility.Visible;
             DispatcherQueue.TryEnqueue(() =>
             {
                 if (UcWebUsernameBox != null) UcWebUsernameBox.Text = username ?? "";
@@ -268,7 +270,9 @@ namespace RalvoRio
                 // 登录前加载的是未登录页面，清掉已加载标记让两个页面按新会话重新加载
                 isMapLoaded = false;
                 isChartLoaded = false;
-                if (NativeLoginGrid != null && NativeLoginGrid.Visibility == Visibility.Visible)
+                // 撤下地图上的「需要登录网页账号」页面，让重新加载的地图露出来
+                if (MapContainer != null) MapContainer.Content = null;
+                if (loginOverlayShown)
                 {
                     NativeLoginGrid.Visibility = Visibility.Collapsed;
                     var selectedTag = (NavView.SelectedItem as NavigationViewItem)?.Tag?.ToString();
