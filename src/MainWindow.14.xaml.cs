@@ -242,9 +242,9 @@ namespace RalvoRio
             var urlTests = new[] {
                 TestUrlSpeedAsync("https://naip.navhub.example/map/index.php", NaipSpeedText),
                 TestUrlSpeedAsync("https://www.navhub.example/", WwwSpeedText),
-                TestUrlSpeedAsync("http://203.0.113.10:3001/", MirrorApiSpeedText, _mirrorClient),
+                TestUrlSpeedAsync("https://203.0.113.10:3001/", MirrorApiSpeedText, _mirrorClient),
                 TestDownloadBandwidthAsync("https://dl.navhub.example/test50mb.zip", DlSpeedText),
-                TestMirrorDownloadSpeedAsync("http://203.0.113.10:3001/test50mb.zip", MirrorDlSpeedText)
+                TestMirrorDownloadSpeedAsync("https://203.0.113.10:3001/test50mb.zip", MirrorDlSpeedText)
             };
 
             // All five tests run at once, so each latency figure is taken while the two downloads
@@ -443,7 +443,7 @@ namespace RalvoRio
         {
             MirrorApiSpeedText.Text = "测速中...";
             MirrorApiSpeedText.Foreground = new SolidColorBrush(Colors.Gray);
-            await TestUrlSpeedAsync("http://203.0.113.10:3001/", MirrorApiSpeedText, _mirrorClient);
+            await TestUrlSpeedAsync("https://203.0.113.10:3001/", MirrorApiSpeedText, _mirrorClient);
         }
 
         private async void TestMainDl_Click(object sender, TappedRoutedEventArgs e)
@@ -457,7 +457,7 @@ namespace RalvoRio
         {
             MirrorDlSpeedText.Text = "测速中...";
             MirrorDlSpeedText.Foreground = new SolidColorBrush(Colors.Gray);
-            await TestMirrorDownloadSpeedAsync("http://203.0.113.10:3001/test50mb.zip", MirrorDlSpeedText);
+            await TestMirrorDownloadSpeedAsync("https://203.0.113.10:3001/test50mb.zip", MirrorDlSpeedText);
         }
     }
 }

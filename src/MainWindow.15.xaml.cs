@@ -476,7 +476,7 @@ namespace RalvoRio
         private void CheckCapsLockState(TextBlock warningBlock)
         {
             short capsLockState = GetKeyState(VK_CAPITAL);
-            bool isCapsLockOn = (capsLockState & 0xFFFF) != 0;
+            bool isCapsLockOn = (capsLockState & 0x0001) != 0;
             warningBlock.Visibility = isCapsLockOn ? Visibility.Visible : Visibility.Collapsed;
         }
 

@@ -436,6 +436,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         private const int TPM_RIGHTBUTTON = 0x0002, TPM_RETURNCMD = 0x0100;
         private const int IMAGE_ICON = 1;
         private const int LR_LOADFROMFILE = 0x0010;
+        private const int IDI_APPLICATION = 32512;
 
         public event Action? RestoreRequested;
         public event Action? ExitRequested;
@@ -447,6 +448,8 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         /// </summary>
         private bool _added;
         private SUBCLASSPROC? _subclassProc;
+        /// <summary>The icon loaded from ron.ico, kept across Show calls and destroyed in Dispose.</summary>
+        private nint _hicon;
         /// <summary>
         /// The subclass procedure is static, so it reaches the live instance through this field.
         /// Only one tray icon can receive clicks at a time.
@@ -464,7 +467,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
 
             // 加载 .ico 文件
             var iconPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets", "ron.ico");
-            nint hicon = LoadImage(System.IntPtr.Zero, iconPath, IMAGE_ICON, 0, 0, LR_LOADFROMFILE);
+            if (_hicon == nint.Zero) _hicon = LoadImage(System.IntPtr.Zero, iconPath, IMAGE_ICON, 0, 0, LR_LOADFROMFILE);
 
             var data = new NOTIFYICONDATA
             {
@@ -473,7 +476,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
                 uID = 1,
                 uFlags = NIF_MESSAGE | NIF_ICON | NIF_TIP,
                 uCallbackMessage = WM_NOTIFYICON,
-                hIcon = hicon != nint.Zero ? hicon : System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle,
+                hIcon = _hicon != nint.Zero ? _hicon : LoadIcon(nint.Zero, IDI_APPLICATION),
                 szTip = "RalvoRio",
             };
             Shell_NotifyIcon(NIM_ADD, ref data);
@@ -502,7 +505,11 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             s_current = null;
         }
 
-        public void Dispose() => Hide();
+        public void Dispose()
+        {
+            Hide();
+            if (_hicon != nint.Zero) { DestroyIcon(_hicon); _hicon = nint.Zero; }
+        }
 
         private static nint SubclassWndProc(nint hWnd, uint uMsg, nint wParam, nint lParam, nuint uIdSubclass, nuint dwRefData)
         {
@@ -549,6 +556,8 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         [DllImport("user32.dll")] private static extern bool SetForegroundWindow(nint hWnd);
         [DllImport("user32.dll")] private static extern bool GetCursorPos(out POINT lpPoint);
         [DllImport("user32.dll", SetLastError = true)] private static extern nint LoadImage(nint hInst, string name, int type, int cx, int cy, int fuLoad);
+        [DllImport("user32.dll")] private static extern nint LoadIcon(nint hInstance, nint lpIconName);
+        [DllImport("user32.dll")] private static extern bool DestroyIcon(nint hIcon);
         [DllImport("Comctl32.dll", SetLastError = true)] private static extern bool SetWindowSubclass(nint hWnd, SUBCLASSPROC pfnSubclass, nuint uIdSubclass, nuint dwRefData);
         [DllImport("Comctl32.dll", SetLastError = true)] private static extern bool RemoveWindowSubclass(nint hWnd, SUBCLASSPROC pfnSubclass, nuint uIdSubclass);
         [DllImport("Comctl32.dll", SetLastError = true)] private static extern nint DefSubclassProc(nint hWnd, uint uMsg, nint wParam, nint lParam);

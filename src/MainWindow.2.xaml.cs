@@ -671,6 +671,8 @@ namespace RalvoRio
             WebBindStatusText.Text = "查询中...";
             WebBindBtn.Visibility = Visibility.Collapsed;
             WebUnbindBtn.Visibility = Visibility.Collapsed;
+            // A bind or unbind click disabled its button; whichever one is shown below is usable.
+            WebBindBtn.IsEnabled = WebUnbindBtn.IsEnabled = true;
 
             var payload = new BindApiPayload
             {
@@ -723,7 +725,7 @@ namespace RalvoRio
             if (res != null && res.success)
             {
                 ShowToast("绑定成功", "Dalreno Ocean Nav账号已成功与当前主站账号绑定！", InfoBarSeverity.Success);
-                // On success the button stays disabled; the refresh hides it or shows the unbind
+                // On success the refresh re-enables the button and hides it or shows the unbind
                 // button depending on the new state.
                 await RefreshBindStatusAsync();
             }

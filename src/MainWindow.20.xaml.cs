@@ -314,6 +314,7 @@ namespace RalvoRio
         private async void CheckUpdateButton_Click(object sender, RoutedEventArgs e)
         {
             if (CheckUpdateButton == null || UpdateCheckRing == null) return;
+            bool retry = false;
 
             try
             {
@@ -350,12 +351,10 @@ namespace RalvoRio
                         XamlRoot = this.Content.XamlRoot
                     };
                     var result = await dialog.ShowAsync();
-                    if (result == Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary)
-                    {
-                        // Retry calls the whole handler again with the same arguments, which
-                        // repeats the fetch, the 500 ms delay and the dialog.
-                        CheckUpdateButton_Click(sender, e);
-                    }
+                    // Retry calls the whole handler again with the same arguments, which repeats the
+                    // fetch, the 500 ms delay and the dialog. It starts from the finally block,
+                    // after this run has restored the button, so the two runs never overlap.
+                    retry = result == Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary;
                     return;
                 }
 
@@ -534,6 +533,7 @@ namespace RalvoRio
                 // 6. 恢复按钮状态和转圈
                 if (CheckUpdateButton != null) CheckUpdateButton.IsEnabled = true;
                 if (UpdateCheckRing != null) UpdateCheckRing.Visibility = Visibility.Collapsed;
+                if (retry) CheckUpdateButton_Click(sender, e);
             }
         }
 
@@ -623,20 +623,24 @@ namespace RalvoRio
             Grid.SetRowSpan(overlay, Math.Max(1, rootGrid.RowDefinitions.Count));
             Grid.SetColumnSpan(overlay, Math.Max(1, rootGrid.ColumnDefinitions.Count));
 
-            SizeChanged += (s, args) =>
+            Windows.Foundation.TypedEventHandler<object, WindowSizeChangedEventArgs> resize = (s, args) =>
             {
                 overlay.Width = args.Size.Width;
                 overlay.Height = args.Size.Height;
             };
-            // Click and Tapped both close the overlay. TrySetResult ignores a second completion,
-            // and removing a child that is already gone does nothing.
+            SizeChanged += resize;
+            // Click and Tapped both close the overlay and stop its resizing. TrySetResult ignores
+            // a second completion, and removing a child or handler that is already gone does
+            // nothing.
             closeButton.Click += (s, e) =>
             {
+                SizeChanged -= resize;
                 rootGrid.Children.Remove(overlay);
                 tcs.TrySetResult();
             };
             closeButton.Tapped += (s, e) =>
             {
+                SizeChanged -= resize;
                 rootGrid.Children.Remove(overlay);
                 tcs.TrySetResult();
             };

@@ -223,7 +223,7 @@ namespace RalvoRio
 
                 if (!string.IsNullOrEmpty(manifestJson))
                 {
-                    var doc = JsonDocument.Parse(manifestJson);
+                    using var doc = JsonDocument.Parse(manifestJson);
                     var root = doc.RootElement;
 
                     string latestVersionStr = "";
@@ -324,17 +324,18 @@ namespace RalvoRio
                                 updateUrl = updateUrlElement.GetString() ?? "";
                         }
 
-                        var result = await ShowAppUpdateDownloadDialogAsync(installerUrl, latestVersionStr);
+                        var result = await ShowAppUpdateDownloadDialogAsync(updateUrl, latestVersionStr);
                         if (result) return UpdateCheckResult.UpdateAvailable;
                     }
                     else
                     {
                         // Inno Setup 安装版已是最新，继续检查 portable 包更新
                         var portableResult = await CheckPortableUpdateAsync();
-                        if (portableResult) return UpdateCheckResult.Latest;
+                        if (portableResult) return UpdateCheckResult.UpdateAvailable;
                         return UpdateCheckResult.Latest;
                     }
-                    return UpdateCheckResult.Latest;
+                    // A newer build exists even when its download failed or was cancelled.
+                    return UpdateCheckResult.UpdateAvailable;
                 }
             }
             catch (System.Exception ex)
@@ -346,8 +347,9 @@ namespace RalvoRio
             // 兼容 ZIP 便携包版：update.json 不存在（空body或无网络），尝试 Portable 版本更新
             var portableUpdated = await CheckPortableUpdateAsync();
             if (portableUpdated) return UpdateCheckResult.UpdateAvailable;
-            // Portable 版也未找到更新 → 视为已是最新版本
-            return UpdateCheckResult.Latest;
+            // update.json could not be fetched or read and no portable update was found, so the
+            // version is unknown.
+            return UpdateCheckResult.Error;
         }
 
         private void TryOpenDownloadPage(string updateUrl)
@@ -436,6 +438,9 @@ namespace RalvoRio
                     else
                     {
                         DispatcherQueue.TryEnqueue(() => {
+                            // The flag is left over from an earlier download; this one failed, so
+                            // nothing is being prepared and the dialog may close.
+                            IsAppUpdatePreparing = false;
                             CloseWithStateSafety();
                             ShowToast("更新失败", "下载未完成，无法安装升级包", InfoBarSeverity.Error);
                         });

@@ -43,7 +43,7 @@ namespace RalvoRio
 
         // 远端拉取的证书 SHA256 指纹字典 (Host -> SHA256 Base64)
         private static Dictionary<string, string> PinnedCerts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        private static readonly string PinnedCertsUrl = $"{RootLatestUrl.TrimEnd('/')}/{RemoteCertsRelDir}/pinned_certs.json";
+        private static readonly string PinnedCertsUrl = $"{RootLatestUrl[..RootLatestUrl.LastIndexOf('/')]}/{RemoteCertsRelDir}/pinned_certs.json";
         private const string RemoteCertsRelDir = "certs";
         private static bool _fetchedRemoteCerts = false;
         private static bool _remoteFetchSucceeded = false;
@@ -131,7 +131,7 @@ namespace RalvoRio
         };
 
         // 镜像站 API Base URL
-        private const string MirrorBaseUrl = "http://203.0.113.10:3001/navdata_sep";
+        private const string MirrorBaseUrl = "https://203.0.113.10:3001/navdata_sep";
         private const string MirrorToken = "YOUR_MIRROR_TOKEN";
 
         // 第四次备用镜像请求的 HttpClient（固定 IP + mirror-token 认证）
