@@ -105,8 +105,8 @@ internal static class FssVfs
         cursor.read += 4;
 
         // A prefix above int.MaxValue casts to a negative length, so the negative check also
-        // rejects oversized lengths.
-        if (length < 0 || cursor.read + length > cursor.body.Length) throw new InvalidDataException();
+        // rejects oversized lengths; the remaining bytes are compared so the sum cannot overflow.
+        if (length < 0 || length > cursor.body.Length - cursor.read) throw new InvalidDataException();
 
         // FSS 内部元数据仅使用 UTF-8
         string text = Encoding.UTF8.GetString(cursor.body, cursor.read, length);

@@ -138,6 +138,9 @@ namespace RalvoRio
                     // being buffered whole in memory.
                     using var resp = await dlClient.SendAsync(rangeReq, HttpCompletionOption.ResponseHeadersRead, token);
                     resp.EnsureSuccessStatusCode();
+                    // A server that ignores Range answers 200 with the whole file, which must not
+                    // become a part file.
+                    if (resp.StatusCode != HttpStatusCode.PartialContent) throw new NotSupportedException("服务器不支持分块下载");
 
                     using var stream = await resp.Content.ReadAsStreamAsync();
                     using var partFs = new FileStream(partFiles[idx], FileMode.Create, FileAccess.Write, FileShare.None, 128 * 1024, true);
@@ -261,8 +264,15 @@ namespace RalvoRio
             {
                 // When the failure came from cancellation, an OperationCanceledException is
                 // rethrown so callers can tell a user cancel apart from a network error. Any other
-                // failure is rethrown as is.
+                // failure is rethrown as is, except a server without range support, whose file is
+                // fetched again in one stream.
                 token.ThrowIfCancellationRequested();
+                if (tasks.Any(task => task.Exception?.InnerException is NotSupportedException))
+                {
+                    WriteUpdateLog("  服务器不支持 Range，回退单线程 GET");
+                    await DownloadFileAsync(url, destPath, pb, statusText, proxy, token, pauseEvent);
+                    return;
+                }
                 throw;
             }
 

@@ -301,6 +301,7 @@ namespace RalvoRio
                 SelectedBackupTargetText.Text = "请从上方列表中选择要恢复的备份";
                 
             RestoreStatusText.Text = "";
+            RestoreStatusText.ClearValue(TextBlock.ForegroundProperty);
             BackupListView.Items.Clear();
 
             long totalSize = 0;
@@ -575,10 +576,9 @@ namespace RalvoRio
                     HorizontalContentAlignment = HorizontalAlignment.Stretch
                 });
             }
-            // The status text is only ever set here and not cleared when rows exist, so an earlier
-            // "not found" message can stay visible.
-            if (BackupManageListView.Items.Count == 0)
-                BackupManageStatusText.Text = "未找到任何备份文件";
+            // The status text is cleared when rows exist, so an earlier "not found" message does
+            // not stay beside them.
+            BackupManageStatusText.Text = BackupManageListView.Items.Count == 0 ? "未找到任何备份文件" : "";
             BackupManageTotalText.Text = $"所有备份总大小: {grandTotal / 1024.0 / 1024.0:F2} MB";
         }
 

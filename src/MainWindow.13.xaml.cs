@@ -30,6 +30,8 @@ namespace RalvoRio
         /// </summary>
         private async void RestoreConfirm_Click(object sender, RoutedEventArgs e)
         {
+            // An earlier success left the text green; every message of this run starts uncoloured.
+            RestoreStatusText.ClearValue(TextBlock.ForegroundProperty);
             var selectedItem = BackupListView.SelectedItem as ListViewItem;
             // The list item's Tag holds the full zip path. An item without a string Tag counts as
             // no selection.
@@ -757,8 +759,7 @@ namespace RalvoRio
                 // log and the success text.
                 AddLog($"已成功恢复备份: {Path.GetFileName(zipPath)}");
                 RestoreStatusText.Text = "备份恢复成功";
-                // The colour is set only on success. The failure path changes the text but not the
-                // colour.
+                // The colour is set only on success; each run starts by clearing it.
                 RestoreStatusText.Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.Green);
 
                 // 若是刷新识别的话

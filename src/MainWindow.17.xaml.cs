@@ -68,14 +68,14 @@ namespace RalvoRio
                     }
                     else if (currentRestoreType == "Ifly")
                     {
-                        // 解析文件名 bak_ifly-aircraft-737_max_2024.zip
+                        // 解析文件名 ifly_ifly-aircraft-737_20240101_120000.zip
                         var fileName = Path.GetFileNameWithoutExtension(targetPath);
                         var parts = fileName.Split('_');
                         if (parts.Length >= 4)
                         {
                             // Takes the segments from index 1 up to, but not including, the last
-                            // two. For bak_ifly-aircraft-737_max_2024 that is only
-                            // "ifly-aircraft-737", shown as "iFly 737".
+                            // two (the backup's date and time), so a folder name holding '_'
+                            // stays whole: "ifly-aircraft-737" is shown as "iFly 737".
                             string modelName = string.Join("_", parts[1..^2]);
                             SelectedBackupTargetText.Text = $"恢复目标: iFly {modelName.Replace("ifly-aircraft-", "")}";
                         }
@@ -86,14 +86,13 @@ namespace RalvoRio
                     }
                     else if (currentRestoreType == "Tfdi")
                     {
-                        // 解析文件名 bak_tfdidesign-aircraft-737_800_2024.zip
+                        // 解析文件名 tfdi_tfdidesign-aircraft-737_20240101_120000.zip
                         var fileName = Path.GetFileNameWithoutExtension(targetPath);
                         var parts = fileName.Split('_');
                         if (parts.Length >= 4)
                         {
-                            // Same slice as the iFly branch. For
-                            // bak_tfdidesign-aircraft-737_800_2024 it keeps only
-                            // "tfdidesign-aircraft-737", shown as "TFDi 737".
+                            // Same slice as the iFly branch: "tfdidesign-aircraft-737" is shown
+                            // as "TFDi 737".
                             string modelName = string.Join("_", parts[1..^2]);
                             SelectedBackupTargetText.Text = $"恢复目标: TFDi {modelName.Replace("tfdidesign-aircraft-", "")}";
                         }
@@ -127,11 +126,11 @@ namespace RalvoRio
                     }
                     else if (currentRestoreType == "Aerosoft")
                     {
-                        // 解析文件名 bak_aerosoft-crj.zip 或 bak_aerosoft-a320-neo_cycle2502.zip
+                        // 解析文件名 aerosoft_aerosoft-crj_20240101_120000.zip 或 aerosoft_aerosoft-aircraft-a346-pro_cycle2502_cache_20240101_120000.zip
                         var fileName = Path.GetFileNameWithoutExtension(targetPath);
                         var parts = fileName.Split('_');
-                        // The CRJ check needs at least three segments, so a bare bak_aerosoft-crj
-                        // name falls through to the later branches.
+                        // Every backup name carries a date and time after the folder name, so a
+                        // CRJ name has at least four segments and an A346 one at least six.
                         if (parts.Length >= 3 && parts[1] == "aerosoft-crj")
                         {
                             SelectedBackupTargetText.Text = $"恢复目标: Aerosoft CRJ";

@@ -239,47 +239,57 @@ private List<PmdgAircraftModel> ScanPmdgCommunity(string path, string prefix, st
                 if (File.Exists(dbPath))
                 {
                     // The database is opened read-only with pooling off, so no pooled handle stays
-                    // open on the aircraft's file once the using block ends.
-                    using (Microsoft.Data.Sqlite.SqliteConnection conn = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={dbPath};Mode=ReadOnly;Pooling=False;"))
+                    // open on the aircraft's file once the using block ends. Any database error
+                    // turns into a "读取异常" row, so one broken aircraft does not stop the scan.
+                    try
                     {
-                        conn.Open();
-                        Microsoft.Data.Sqlite.SqliteCommand cmd = conn.CreateCommand();
-                        cmd.CommandText = "SELECT current_airac, revision FROM tbl_header LIMIT 1";
-                        using (Microsoft.Data.Sqlite.SqliteDataReader reader = cmd.ExecuteReader())
+                        using (Microsoft.Data.Sqlite.SqliteConnection conn = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={dbPath};Mode=ReadOnly;Pooling=False;"))
                         {
-                            // If the header table has no rows, the version text and colour are
-                            // never set.
-                            if (reader.Read())
+                            conn.Open();
+                            Microsoft.Data.Sqlite.SqliteCommand cmd = conn.CreateCommand();
+                            cmd.CommandText = "SELECT current_airac, revision FROM tbl_header LIMIT 1";
+                            using (Microsoft.Data.Sqlite.SqliteDataReader reader = cmd.ExecuteReader())
                             {
-                                string acVal = reader["current_airac"]?.ToString() ?? "";
-                                string revVal = reader["revision"]?.ToString() ?? "";
-                                // The version is the cycle and revision joined with no separator.
-                                // Example: cycle "2403" and revision "1" give "24031", which must
-                                // match latestVersion exactly as text.
-                                string currentVersion = acVal + revVal;
-
-                                // When no latest version is known, the installed one is shown in
-                                // grey without a current or updatable mark.
-                                if (!string.IsNullOrEmpty(latestVersion))
+                                // If the header table has no rows, the version text and colour are
+                                // never set.
+                                if (reader.Read())
                                 {
-                                    if (currentVersion != latestVersion)
+                                    string acVal = reader["current_airac"]?.ToString() ?? "";
+                                    string revVal = reader["revision"]?.ToString() ?? "";
+                                    // The version is the cycle and revision joined with no separator.
+                                    // Example: cycle "2403" and revision "1" give "24031", which must
+                                    // match latestVersion exactly as text.
+                                    string currentVersion = acVal + revVal;
+
+                                    // When no latest version is known, the installed one is shown in
+                                    // grey without a current or updatable mark.
+                                    if (!string.IsNullOrEmpty(latestVersion))
                                     {
-                                        aircraftModel.VersionInfo = currentVersion + " (可更新)";
-                                        aircraftModel.VersionColor = new SolidColorBrush(Microsoft.UI.Colors.OrangeRed);
+                                        if (currentVersion != latestVersion)
+                                        {
+                                            aircraftModel.VersionInfo = currentVersion + " (可更新)";
+                                            aircraftModel.VersionColor = new SolidColorBrush(Microsoft.UI.Colors.OrangeRed);
+                                        }
+                                        else
+                                        {
+                                            aircraftModel.VersionInfo = currentVersion + " (最新)";
+                                            aircraftModel.VersionColor = new SolidColorBrush(Microsoft.UI.Colors.Green);
+                                        }
                                     }
                                     else
                                     {
-                                        aircraftModel.VersionInfo = currentVersion + " (最新)";
-                                        aircraftModel.VersionColor = new SolidColorBrush(Microsoft.UI.Colors.Green);
+                                        aircraftModel.VersionInfo = currentVersion;
+                                        aircraftModel.VersionColor = new SolidColorBrush(Microsoft.UI.Colors.Gray);
                                     }
-                                }
-                                else
-                                {
-                                    aircraftModel.VersionInfo = currentVersion;
-                                    aircraftModel.VersionColor = new SolidColorBrush(Microsoft.UI.Colors.Gray);
                                 }
                             }
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        AddLog($"读取 PMDG 数据库失败 ({folderName}): {ex.Message}");
+                        aircraftModel.VersionInfo = "读取异常";
+                        aircraftModel.VersionColor = new SolidColorBrush(Microsoft.UI.Colors.OrangeRed);
                     }
                 }
                 else

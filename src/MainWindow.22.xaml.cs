@@ -71,8 +71,8 @@ namespace RalvoRio
             var timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
 
             // The loop runs off the UI thread, so log lines are marshalled back through
-            // DispatcherQueue. The task is not awaited, so an exception from zip creation or
-            // directory creation goes unobserved and the remaining aircraft are not backed up.
+            // DispatcherQueue. The task is not awaited, so each aircraft catches its own failure,
+            // logs it and the loop goes on with the next one.
             Task.Run(() =>
             {
                 foreach (var aircraft in selectedAircrafts)
@@ -96,18 +96,30 @@ namespace RalvoRio
                     // FolderName.
                     var rawFolderName = aircraft.FolderName.Replace("inibuilds-aircraft-", "");
                     var backupDir = Path.Combine(backupBaseDir, simVersionFolder, rawFolderName);
-                    Directory.CreateDirectory(backupDir);
+                    try
+                    {
+                        Directory.CreateDirectory(backupDir);
 
-                    var zipFileName = $"ini_{aircraft.FolderName}_{timestamp}.zip";
-                    var backupZipPath = Path.Combine(backupDir, zipFileName);
+                        var zipFileName = $"ini_{aircraft.FolderName}_{timestamp}.zip";
+                        var backupZipPath = Path.Combine(backupDir, zipFileName);
 
-                    // The archive holds only the folder's contents (includeBaseDirectory is false)
-                    // and is stored without compression. The call throws if the file already
-                    // exists, and within one click every aircraft shares the same timestamp, so
-                    // two aircraft with the same FolderName would collide on the second write.
-                    ZipFile.CreateFromDirectory(aircraft.CacheDataPath, backupZipPath, CompressionLevel.NoCompression, false);
+                        // The archive holds only the folder's contents (includeBaseDirectory is
+                        // false) and is stored without compression. The call throws if the file
+                        // already exists, and within one click every aircraft shares the same
+                        // timestamp, so two aircraft with the same FolderName would collide on the
+                        // second write.
+                        ZipFile.CreateFromDirectory(aircraft.CacheDataPath, backupZipPath, CompressionLevel.NoCompression, false);
 
-                    DispatcherQueue.TryEnqueue(() => AddLog($"已备份 {aircraft.DisplayName} 至: {backupZipPath}"));
+                        DispatcherQueue.TryEnqueue(() => AddLog($"已备份 {aircraft.DisplayName} 至: {backupZipPath}"));
+                    }
+                    catch (Exception ex)
+                    {
+                        DispatcherQueue.TryEnqueue(() =>
+                        {
+                            AddLog($"[错误] 备份 {aircraft.DisplayName} 失败: {ex.Message}");
+                            ShowToast("备份失败", $"{aircraft.DisplayName}: {ex.Message}", InfoBarSeverity.Error);
+                        });
+                    }
                 }
             });
         }

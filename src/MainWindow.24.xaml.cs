@@ -92,13 +92,15 @@ namespace RalvoRio
                             await bmpForce.SetSourceAsync(stream.AsRandomAccessStream());
                             BannerImage.Source = bmpForce;
                             
-                            // The ring is collapsed only on the mirror path. The direct-URI path
-                            // leaves it visible.
                             if (BannerLoadingRing != null) BannerLoadingRing.Visibility = Visibility.Collapsed;
                         }
                         else
                         {
-                            BannerImage.Source = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri(latestInfo.cover_image));
+                            // BitmapImage downloads the URI itself, so the ring goes once the
+                            // image has opened.
+                            var bmp = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri(latestInfo.cover_image));
+                            bmp.ImageOpened += (s, a) => { if (BannerLoadingRing != null) BannerLoadingRing.Visibility = Visibility.Collapsed; };
+                            BannerImage.Source = bmp;
                         }
                     }
                     catch (Exception ex)

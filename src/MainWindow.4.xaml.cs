@@ -492,7 +492,9 @@ public sealed partial class MainWindow : Window
                                 Foreground = new SolidColorBrush(Microsoft.UI.Colors.LimeGreen),
                                 FontWeight = Microsoft.UI.Text.FontWeights.Bold
                             });
-                            selectedIndex = i;
+                            // Revisions without a file are not listed, so the index is the item's
+                            // place in the combo, not in revs.
+                            selectedIndex = revCombo.Items.Count;
                         }
 
                         // The Tag holds the file entry itself, for the install step to read.

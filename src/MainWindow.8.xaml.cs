@@ -114,6 +114,13 @@ public sealed partial class MainWindow : Window
 
     private async void BlueBirdInstall_Click(object sender, RoutedEventArgs e)
     {
+        // A run holds _blueBirdCts from its start to its end, so a second click starts nothing
+        // while the first is still installing.
+        if (isOperationRunning || _blueBirdCts != null)
+        {
+            ShowToast("任务冲突", "当前已有任务正在运行，请等待完成后再操作", InfoBarSeverity.Warning);
+            return;
+        }
         // 1. 获取共用的版本信息
         string cycle = (string)BlueBirdCycleCombo.SelectedItem;
         // Both a cycle and a revision item are required; without either, nothing starts and no

@@ -46,6 +46,12 @@ public class DownloadTests
         Assert.Equal(large, File.ReadAllBytes(Path.Combine(dir, "l.zip")));
         Assert.Equal(new[] { "l.zip", "s.zip" }, Directory.GetFiles(dir).Select(Path.GetFileName).Order());
 
+        // A server that ignores Range gets the file in one stream, not four whole copies merged.
+        server.IgnoreRange = true;
+        await (Task)Win.Call(w, "DownloadFileParallelAsync", server.BaseUrl + "large.zip", Path.Combine(dir, "l.zip"), null, null, null, CancellationToken.None, null, 4, null);
+        Assert.Equal(large, File.ReadAllBytes(Path.Combine(dir, "l.zip")));
+        Assert.Equal(new[] { "l.zip", "s.zip" }, Directory.GetFiles(dir).Select(Path.GetFileName).Order());
+
         // A missing file is an HTTP error, not an empty download.
         await Assert.ThrowsAsync<HttpRequestException>(() => (Task)Win.Call(w, "DownloadFileAsync", server.BaseUrl + "none.zip", Path.Combine(dir, "n.zip"), null, null, null, CancellationToken.None, null));
     }

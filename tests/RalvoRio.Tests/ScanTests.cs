@@ -173,10 +173,12 @@ public class ScanTests : IDisposable
         NavData.Sql(Path.Combine(community, "pmdg-aircraft-738", "Config", "NavData", "e_dfd_PMDG.s3db"),
             "CREATE TABLE tbl_header(current_airac TEXT, revision TEXT); INSERT INTO tbl_header VALUES('2403','1');");
         Directory.CreateDirectory(Path.Combine(community, "pmdg-aircraft-77w"));
+        NavData.Write(Path.Combine(community, "pmdg-aircraft-77l", "Config", "NavData", "e_dfd_PMDG.s3db"), "not a database");
 
         var rows = Scan("ScanPmdgCommunity", "2020", "24031");
 
-        Assert.Equal(new[] { "pmdg-aircraft-738", "pmdg-aircraft-77w" }, rows.Select(r => r.FolderName));
+        Assert.Equal(new[] { "pmdg-aircraft-738", "pmdg-aircraft-77w", "pmdg-aircraft-77l" }, rows.Select(r => r.FolderName));
+        Assert.Equal("读取异常", rows[2].VersionInfo);
         Assert.Equal("[2020] PMDG 738", rows[0].DisplayName);
         Assert.Equal(Path.Combine(community, "pmdg-aircraft-738", "Config", "NavData"), rows[0].NavDataPath);
         Assert.Equal(Sim2020("pmdg-aircraft-738", "NavigationData"), rows[0].CacheDataPath);

@@ -130,6 +130,8 @@ sealed class LocalServer : IDisposable
 {
     readonly HttpListener _listener;
     public readonly Dictionary<string, byte[]> Files = new();
+    /// <summary>Answers every GET with 200 and the whole file, as a server without range support does.</summary>
+    public bool IgnoreRange;
     public string BaseUrl { get; }
 
     public LocalServer()
@@ -165,7 +167,7 @@ sealed class LocalServer : IDisposable
             }
             long from = 0, to = body.Length - 1;
             var range = ctx.Request.Headers["Range"];
-            if (range != null && range.StartsWith("bytes="))
+            if (range != null && range.StartsWith("bytes=") && !IgnoreRange)
             {
                 var parts = range[6..].Split('-');
                 from = long.Parse(parts[0]);
