@@ -25,7 +25,7 @@ namespace RalvoRio
 {
     public sealed partial class MainWindow : Window
     {
-        #region §1 代理设置 UI 事件
+        #region 代理设置 UI 事件
 
         /// <summary>点击"测试代理"按钮 — 发起真实 HTTP 请求验证连通性</summary>
         private async void TestProxy_Click(object sender, RoutedEventArgs e)
@@ -122,7 +122,7 @@ namespace RalvoRio
         }
         #endregion
 
-        #region §2 设置保存 / 事件
+        #region 设置保存 / 事件
 
         /// <summary>点击"保存全部设置"按钮（手动保存，显示通知）</summary>
         private void SaveSettings_Click(object sender, RoutedEventArgs e)
@@ -208,7 +208,7 @@ namespace RalvoRio
         }
         #endregion
 
-        #region §3 路径持久化 + 日志
+        #region 路径持久化 + 日志
 
         /// <summary>保存所有路径设置到注册表</summary>
         private void SavePathSettings()
@@ -272,7 +272,7 @@ namespace RalvoRio
         }
 
         #endregion
-        #region §4 备份恢复（国际服）ShowRestorePage
+        #region 备份恢复（国际服）ShowRestorePage
     
         private void ShowRestorePage(string type, UIElement prevGrid)
         {
@@ -472,7 +472,7 @@ namespace RalvoRio
         }
         #endregion
 
-        #region §5 恢复按钮（国际服）Click
+        #region 恢复按钮（国际服）Click
     
         private void FenixRestoreButton_Click(object sender, RoutedEventArgs e)
         {
@@ -498,7 +498,7 @@ namespace RalvoRio
 
         #endregion
 
-        #region §6 备份管理 UI（国际服）
+        #region 备份管理 UI（国际服）
 
         // 进入前必须隐藏主页并显示备份管理
         private void OpenBackupManage_Click(object sender, RoutedEventArgs e)
@@ -528,7 +528,6 @@ namespace RalvoRio
             foreach (var kv in _backupManageGrids)
             {
                 string typeId = kv.Key;
-                _ = kv.Value;
                 long size = GetDirTotalBytes(Path.Combine(WritableDir, "backup", typeId.ToLower()));
                 // The grand total is summed before zero-size types are skipped, and an empty type
                 // adds nothing to it.
@@ -549,7 +548,7 @@ namespace RalvoRio
                     TextWrapping = TextWrapping.Wrap
                 };
                 Grid.SetColumn(label, 0);
-                var btngrid = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Center };
+                var buttonPanel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Center };
                 var gotoBtn = new Button
                 {
                     Content = "前往恢复",
@@ -557,7 +556,7 @@ namespace RalvoRio
                     Style = (Style)Application.Current.Resources["DefaultButtonStyle"]
                 };
                 gotoBtn.Click += BackupManageGotoRestore_Click;
-                btngrid.Children.Add(gotoBtn);
+                buttonPanel.Children.Add(gotoBtn);
                 var delBtn = new Button
                 {
                     Content = "删除",
@@ -565,10 +564,10 @@ namespace RalvoRio
                     Style = (Style)Application.Current.Resources["DefaultButtonStyle"]
                 };
                 delBtn.Click += DeleteVendorBackup_Click;
-                btngrid.Children.Add(delBtn);
-                Grid.SetColumn(btngrid, 1);
+                buttonPanel.Children.Add(delBtn);
+                Grid.SetColumn(buttonPanel, 1);
                 grid.Children.Add(label);
-                grid.Children.Add(btngrid);
+                grid.Children.Add(buttonPanel);
                 BackupManageListView.Items.Add(new ListViewItem
                 {
                     Content = grid,
