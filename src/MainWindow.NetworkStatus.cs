@@ -19,7 +19,6 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml.Input;
-using WinObjects = Microsoft.UI.Xaml.Controls.InfoBarSeverity;
 using Microsoft.Win32;
 using Windows.Globalization;
 using System.ComponentModel;
@@ -48,7 +47,7 @@ namespace RalvoRio
             // confirm a delete that cannot happen.
             if (string.IsNullOrWhiteSpace(installPath) || !Directory.Exists(installPath))
             {
-                ShowToast("无法删除", "请先提供有效的 Fenix 安装路径", WinObjects.Error);
+                ShowToast("无法删除", "请先提供有效的 Fenix 安装路径", InfoBarSeverity.Error);
                 return;
             }
 
@@ -70,14 +69,14 @@ namespace RalvoRio
                 // The version label is refreshed after deleting, so it reflects that the cycle
                 // files are gone.
                 UpdateFenixCurrentVersion(installPath);
-                ShowToast("删除成功", "Fenix 导航数据已清理完毕", WinObjects.Success);
+                ShowToast("删除成功", "Fenix 导航数据已清理完毕", InfoBarSeverity.Success);
             }
             catch (Exception ex)
             {
                 AddLog($"[错误] 删除 Fenix 数据失败: {ex.Message}");
                 // Any failure stops the loop where it happened. Files already deleted stay deleted
                 // and are not restored.
-                ShowToast("删除失败", "文件可能被占用", WinObjects.Error);
+                ShowToast("删除失败", "文件可能被占用", InfoBarSeverity.Error);
             }
         }
 
@@ -202,12 +201,12 @@ namespace RalvoRio
                 // The rescan rebuilds the aircraft list from the current path, so the shown
                 // versions match what is now on disk.
                 ScanPmdgAircrafts(PMDGCurrentPath.Text);
-                ShowToast("删除成功", $"已成功清理 {selectedAircrafts.Count} 个 PMDG 机模的数据", WinObjects.Success);
+                ShowToast("删除成功", $"已成功清理 {selectedAircrafts.Count} 个 PMDG 机模的数据", InfoBarSeverity.Success);
             }
             catch (Exception ex)
             {
                 AddLog($"[错误] 删除 PMDG 数据失败: {ex.Message}");
-                ShowToast("删除失败", "文件可能被占用", WinObjects.Error);
+                ShowToast("删除失败", "文件可能被占用", InfoBarSeverity.Error);
             }
         }
 
