@@ -292,7 +292,7 @@ namespace RalvoRio
         {
             try
             {
-                var cookies = handler.CookieContainer;
+                var cookies = loginHandler.CookieContainer;
                 var own = cookies.GetCookies(new Uri(AuthDomain))["PHPSESSID"];
                 if (own != null && !own.Expired && !string.IsNullOrEmpty(own.Value)) return own.Value;
                 var any = cookies.GetAllCookies().FirstOrDefault(c => c.Name == "PHPSESSID" && !c.Expired && !string.IsNullOrEmpty(c.Value));

@@ -197,12 +197,12 @@ namespace RalvoRio
 
             // The login client neither pins nor shares cookies with the other clients; its cookie
             // jar keeps the session between the two login steps.
-            handler = new HttpClientHandler
+            loginHandler = new HttpClientHandler
             {
                 UseCookies = true,
                 CookieContainer = new System.Net.CookieContainer()
             };
-            loginClient = new HttpClient(handler);
+            loginClient = new HttpClient(loginHandler);
             FssAircraftFolders = new[] { "fss-aircraft-e19x", "fss-aircraft-e17x", "fss-aircraft-e19xfreighter" };
             System.Net.ServicePointManager.DefaultConnectionLimit = 128;
             System.Net.ServicePointManager.Expect100Continue = false;

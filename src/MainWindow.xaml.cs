@@ -262,7 +262,7 @@ namespace RalvoRio
         private bool isUpdatingSelection = false;
 
         // 【复用】已配置好的 HttpClientHandler（允许自定义代理的场景）
-        private static readonly HttpClientHandler handler = authHandler;
+        private static readonly HttpClientHandler loginHandler = authHandler;
 
         // 普通账户登录专用 HttpClient
         private static readonly HttpClient loginClient = authClient;
