@@ -481,26 +481,26 @@ namespace RalvoRio
                 loginClient.DefaultRequestHeaders.Add("User-Agent", $"NAVDATA UPDATER W 9.{DateTime.Now.DayOfWeek}");
 
                 HttpResponseMessage response = await loginClient.SendAsync(checkRequest);
-                string pre1 = await response.Content.ReadAsStringAsync();
+                string checkReply = await response.Content.ReadAsStringAsync();
 
                 // Anything not starting with the prefix is an error: an empty body is reported as
                 // a timeout, otherwise the server text is shown to the user.
-                if (!pre1.StartsWith("VRFY:"))
-                    throw new Exception(string.IsNullOrWhiteSpace(pre1) ? LNG.Get("ServerTimeout") : LNG.Get("ServerRejected") + pre1);
+                if (!checkReply.StartsWith("VRFY:"))
+                    throw new Exception(string.IsNullOrWhiteSpace(checkReply) ? LNG.Get("ServerTimeout") : LNG.Get("ServerRejected") + checkReply);
 
                 // The first response is "VRFY:" plus a value that may contain the updater token;
                 // removing both leaves the credential that is sent as field c in the second step.
-                string finalCred = pre1.Replace("VRFY:", "").Replace(dynamicUpdaterToken, "");
+                string finalCred = checkReply.Replace("VRFY:", "").Replace(dynamicUpdaterToken, "");
                 loginClient.DefaultRequestHeaders.Referrer = new Uri(AuthDomain + "member/login/");
                 var htmlContent = new StringContent($"a={Uri.EscapeDataString(username)}&b={Uri.EscapeDataString(password)}&c=" + finalCred, Encoding.UTF8, "application/x-www-form-urlencoded");
                 HttpResponseMessage htmlResponse = await loginClient.PostAsync($"{AuthDomain}member/login/login.php?jstamp=" + loginTime, htmlContent);
 
-                string pre2 = await htmlResponse.Content.ReadAsStringAsync();
+                string loginHtml = await htmlResponse.Content.ReadAsStringAsync();
                 // Failure needs all three conditions; a 2xx response counts as success even when
                 // neither marker text appears.
-                if (!pre2.Contains("Current Update Status:") && !pre2.Contains("登录成功") && !htmlResponse.IsSuccessStatusCode)
+                if (!loginHtml.Contains("Current Update Status:") && !loginHtml.Contains("登录成功") && !htmlResponse.IsSuccessStatusCode)
                 {
-                    if (errorText != null) errorText.Text = await ParseErrorWithGpt(pre2);
+                    if (errorText != null) errorText.Text = await ParseErrorWithGpt(loginHtml);
                     return;
                 }
 
@@ -508,7 +508,7 @@ namespace RalvoRio
 
                 // The expiry is taken from the HTML; if the pattern is missing, a placeholder text
                 // is shown instead of failing.
-                var expMatch = Regex.Match(pre2, @"<strong>账号有效期:? *</strong> *([\d\-: ]+|永久)");
+                var expMatch = Regex.Match(loginHtml, @"<strong>账号有效期:? *</strong> *([\d\-: ]+|永久)");
                 string expire = expMatch.Success ? expMatch.Groups[1].Value.Trim() : "永久 / 未知";
 
                 ApplyWebLoginSuccess(username, password, expire);
@@ -530,24 +530,22 @@ namespace RalvoRio
         {
             try
             {
-                var pwdStr = wpPassword;
-
                 try
                 {
                     // The existing session on httpClient is tried first; if it already reports
                     // this username, the two-step login is skipped. Any error here falls through
                     // to a full login.
-                    var sessReq1 = new HttpRequestMessage(HttpMethod.Get, "https://www.navdata.example/chart/api.php?action=get_session_user");
-                    var sessRes1 = await httpClient.SendAsync(sessReq1);
-                    if (sessRes1.IsSuccessStatusCode)
+                    var sessionRequest = new HttpRequestMessage(HttpMethod.Get, "https://www.navdata.example/chart/api.php?action=get_session_user");
+                    var sessionResponse = await httpClient.SendAsync(sessionRequest);
+                    if (sessionResponse.IsSuccessStatusCode)
                     {
-                        var js1 = await sessRes1.Content.ReadAsStringAsync();
+                        var sessionJson = await sessionResponse.Content.ReadAsStringAsync();
                         // This is a plain substring test on the JSON text, so a username with
                         // quotes or escaped characters never matches and a full login follows.
-                        if (js1.Contains($"\"username\":\"{wpUsername}\""))
+                        if (sessionJson.Contains($"\"username\":\"{wpUsername}\""))
                         {
                             isWebLoggedIn = true;
-                            ApplyWebLoginSuccess(wpUsername, pwdStr, "聊天系统已在线 (自动续期)");
+                            ApplyWebLoginSuccess(wpUsername, wpPassword, "聊天系统已在线 (自动续期)");
                             return;
                         }
                     }
@@ -556,7 +554,7 @@ namespace RalvoRio
 
                 var loginTime = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
                 string encUsername = HttpUtility.UrlEncode(wpUsername);
-                string encPassword = HttpUtility.UrlEncode(pwdStr);
+                string encPassword = HttpUtility.UrlEncode(wpPassword);
 
                 // 1. 发送第一步凭据校验
                 var checkRequest = new HttpRequestMessage(HttpMethod.Post, $"{ChartDomain}check_login_cred_3.php?t=" + loginTime);
@@ -568,31 +566,31 @@ namespace RalvoRio
                 loginClient.DefaultRequestHeaders.Add("User-Agent", $"NAVDATA UPDATER W 9.{DateTime.Now.DayOfWeek}");
 
                 HttpResponseMessage response = await loginClient.SendAsync(checkRequest);
-                string pre1 = await response.Content.ReadAsStringAsync();
+                string checkReply = await response.Content.ReadAsStringAsync();
 
-                if (!pre1.StartsWith("VRFY:"))
-                    throw new Exception(string.IsNullOrWhiteSpace(pre1) ? LNG.Get("ServerTimeout") : LNG.Get("ServerRejected") + pre1);
+                if (!checkReply.StartsWith("VRFY:"))
+                    throw new Exception(string.IsNullOrWhiteSpace(checkReply) ? LNG.Get("ServerTimeout") : LNG.Get("ServerRejected") + checkReply);
 
                 // ==========================================
                 // ✅ 剥开外层，提取内部令牌
                 // ==========================================
-                string finalCred = pre1.Replace("VRFY:", "").Replace(dynamicUpdaterToken, "");
+                string finalCred = checkReply.Replace("VRFY:", "").Replace(dynamicUpdaterToken, "");
 
                 // 2. 用内部令牌进行第二步最终验证
                 loginClient.DefaultRequestHeaders.Referrer = new Uri(AuthDomain + "member/login/");
-                var htmlContent = new StringContent($"a={Uri.EscapeDataString(wpUsername)}&b={Uri.EscapeDataString(pwdStr)}&c=" + finalCred, Encoding.UTF8, "application/x-www-form-urlencoded");
+                var htmlContent = new StringContent($"a={Uri.EscapeDataString(wpUsername)}&b={Uri.EscapeDataString(wpPassword)}&c=" + finalCred, Encoding.UTF8, "application/x-www-form-urlencoded");
                 HttpResponseMessage htmlResponse = await loginClient.PostAsync($"{AuthDomain}member/login/login.php?jstamp=" + loginTime, htmlContent);
 
-                string pre2 = await htmlResponse.Content.ReadAsStringAsync();
+                string loginHtml = await htmlResponse.Content.ReadAsStringAsync();
                 // Unlike manual login, a 2xx response without the markers is still treated as
                 // logged in, with a renewal placeholder as the expiry; a non-2xx response returns
                 // without changing state.
-                if (!pre2.Contains("Current Update Status:") && !pre2.Contains("登录成功"))
+                if (!loginHtml.Contains("Current Update Status:") && !loginHtml.Contains("登录成功"))
                 {
                     if (htmlResponse.IsSuccessStatusCode)
                     {
                         isWebLoggedIn = true;
-                        ApplyWebLoginSuccess(wpUsername, pwdStr, "自动登录 (会话续期)");
+                        ApplyWebLoginSuccess(wpUsername, wpPassword, "自动登录 (会话续期)");
                     }
                     return;
                 }
@@ -600,10 +598,10 @@ namespace RalvoRio
                 isWebLoggedIn = true;
 
                 // 从 HTML 提取到期时间
-                var expMatch = Regex.Match(pre2, @"<strong>账号有效期:? *</strong> *([\d\-: ]+|永久)");
+                var expMatch = Regex.Match(loginHtml, @"<strong>账号有效期:? *</strong> *([\d\-: ]+|永久)");
                 string expire = expMatch.Success ? expMatch.Groups[1].Value.Trim() : "永久";
 
-                ApplyWebLoginSuccess(wpUsername, pwdStr, expire);
+                ApplyWebLoginSuccess(wpUsername, wpPassword, expire);
             }
             catch (Exception ex)
             {
