@@ -251,11 +251,11 @@ namespace RalvoRio
                         else
                         {
                             // 正式版 major.minor.patch：解析 build 数字
-                            int parsedBuids = 0;
-                            if (dateParts.Length == 2 && int.TryParse(dateParts[0] + dateParts[1].PadLeft(2, '0'), out parsedBuids))
-                                latestBuildInt = parsedBuids;
-                            else if (dateParts.Length >= 3 && int.TryParse(dateParts[0] + dateParts[1].PadLeft(2, '0') + dateParts[2].PadLeft(2, '0'), out parsedBuids))
-                                latestBuildInt = parsedBuids;
+                            int parsedBuild = 0;
+                            if (dateParts.Length == 2 && int.TryParse(dateParts[0] + dateParts[1].PadLeft(2, '0'), out parsedBuild))
+                                latestBuildInt = parsedBuild;
+                            else if (dateParts.Length >= 3 && int.TryParse(dateParts[0] + dateParts[1].PadLeft(2, '0') + dateParts[2].PadLeft(2, '0'), out parsedBuild))
+                                latestBuildInt = parsedBuild;
                             else
                                 latestBuildInt = 0;
                         }
@@ -287,9 +287,9 @@ namespace RalvoRio
                         // 找安装包下载链接
                         if (root.TryGetProperty("installers", out var installersElement))
                         {
-                            if (installersElement.TryGetProperty("x64", out var installersElem))
+                            if (installersElement.TryGetProperty("x64", out var x64Element))
                             {
-                                if (installersElem.TryGetProperty("url", out var urlElem))
+                                if (x64Element.TryGetProperty("url", out var urlElem))
                                 {
                                     var urlVal = urlElem.GetString() ?? "";
                                     if (urlVal.ToLower().EndsWith(".exe") || urlVal.ToLower().EndsWith(".zip"))
@@ -378,7 +378,7 @@ namespace RalvoRio
         {
             var cacheDir = GetAppUpdateCacheDir();
             string targetPath = Path.Combine(cacheDir, $"RalvoRio_Update_{latestVersionStr:yyyyMMdd}_{Path.GetRandomFileName()}.exe");
-            long totalPaid = 0;
+            long downloadedBytes = 0;
             string progressHtml = $"<!DOCTYPE html><html><head><meta charset=\"utf-8\"><style>body{{margin:0;font-family:'Segoe UI',Arial,sans-serif;background:#111;color:#eee;font-size:13px;padding:16px;}}h3{{color:#00E5FF;margin:0 0 14px 0;font-size:14px;}}.pr{{width:100%;height:8px;background:rgba(255,255,255,0.12);border-radius:4px;overflow:hidden;margin-bottom:10px;}}.fi{{height:100%;width:0%;background:#00E5FF;transition:width .3s;}}.lb{{display:flex;justify-content:space-between;font-size:11px;color:#999;margin-bottom:12px;}}.tx{{padding:10px;background:rgba(15,15,15,0.92);border-radius:4px;border:1px solid rgba(0,229,255,0.2);font-size:12px;max-height:220px;overflow-y:auto;margin-bottom:6px;line-height:1.6;}}.tx p{{margin:4px 0;}}.cf{{color:#00E5FF;font-weight:bold;}}.di{{color:#FFD54F;}}.er{{color:#EF5350;}}.hl{{color:#99FFFF;font-weight:bold;}}</style></head><body><h3>🚀 正在下载应用更新安装包...</h3><div class=\"pr\"><div class=\"fi\" id=\"b\"></div></div><div class=\"lb\"><span id=\"dt\">0 MB / 0 MB</span><span id=\"pc\">0%</span></div><div class=\"tx\" id=\"l\"></div><p id=\"sm\" style=\"color:#00E5FF;font-size:12px;margin:8px 0 0;\">下载期间此窗口禁止关闭，请稍候...</p></body></html>";
             
             var progressDialog = new ContentDialog
@@ -395,9 +395,9 @@ namespace RalvoRio
                 downloaded = Math.Max(0, downloaded);
                 if (total <= 0) total = downloaded;
                 var pct = total > 0 ? Math.Min(100, (int)(downloaded * 100 / total)) : 0;
-                var paidMb = (downloaded / 1024.0 / 1024.0).ToString("F1");
+                var downloadedMb = (downloaded / 1024.0 / 1024.0).ToString("F1");
                 var totalMb = (total / 1024.0 / 1024.0).ToString("F1");
-                (progressDialog.Content as WebView2)?.ExecuteScriptAsync($"try{{document.getElementById('b').style.width='{pct}%';document.getElementById('pc').innerText='{pct}%';document.getElementById('dt').innerText='{paidMb} MB / {totalMb} MB';}}catch(e){{}}");
+                (progressDialog.Content as WebView2)?.ExecuteScriptAsync($"try{{document.getElementById('b').style.width='{pct}%';document.getElementById('pc').innerText='{pct}%';document.getElementById('dt').innerText='{downloadedMb} MB / {totalMb} MB';}}catch(e){{}}");
             }
 
             void CloseWithStateSafety()
@@ -422,7 +422,7 @@ namespace RalvoRio
 
                 var progress = new Progress<(long Downloaded, long Total)>(p => 
                 {
-                    totalPaid = p.Downloaded;
+                    downloadedBytes = p.Downloaded;
                     UpdateProgress(p.Downloaded, p.Total);
                 });
 
@@ -550,10 +550,10 @@ namespace RalvoRio
 
                         if (fenixManifest.releases.TryGetValue(newCycle, out var release) && release.revisions != null)
                         {
-                            var payload = release.revisions.FirstOrDefault(x => x.rev == newRev);
-                            if (payload?.file != null)
+                            var revision = release.revisions.FirstOrDefault(x => x.rev == newRev);
+                            if (revision?.file != null)
                             {
-                                latestCycleVersion = payload.file.version ?? "";
+                                latestCycleVersion = revision.file.version ?? "";
                             }
                         }
                     }
@@ -606,14 +606,14 @@ namespace RalvoRio
             try
             {
                 if (string.IsNullOrWhiteSpace(installPath)) return;
-                string fileccExtra = Path.Combine(
+                string fenixCacheDir = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), 
                     "Fenix",
                     "Navdata");
 
-                if (Directory.Exists(fileccExtra))
+                if (Directory.Exists(fenixCacheDir))
                 {
-                    foreach (var file in Directory.GetFiles(fileccExtra))
+                    foreach (var file in Directory.GetFiles(fenixCacheDir))
                     {
                         File.Delete(file);
                         var fileName = Path.GetFileName(file);
