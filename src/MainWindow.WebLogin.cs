@@ -492,8 +492,8 @@ namespace RalvoRio
                 // removing both leaves the credential that is sent as field c in the second step.
                 string finalCred = checkReply.Replace("VRFY:", "").Replace(dynamicUpdaterToken, "");
                 loginClient.DefaultRequestHeaders.Referrer = new Uri(AuthDomain + "member/login/");
-                var htmlContent = new StringContent($"a={Uri.EscapeDataString(username)}&b={Uri.EscapeDataString(password)}&c=" + finalCred, Encoding.UTF8, "application/x-www-form-urlencoded");
-                HttpResponseMessage htmlResponse = await loginClient.PostAsync($"{AuthDomain}member/login/login.php?jstamp=" + loginTime, htmlContent);
+                var loginForm = new StringContent($"a={Uri.EscapeDataString(username)}&b={Uri.EscapeDataString(password)}&c=" + finalCred, Encoding.UTF8, "application/x-www-form-urlencoded");
+                HttpResponseMessage htmlResponse = await loginClient.PostAsync($"{AuthDomain}member/login/login.php?jstamp=" + loginTime, loginForm);
 
                 string loginHtml = await htmlResponse.Content.ReadAsStringAsync();
                 // Failure needs all three conditions; a 2xx response counts as success even when
@@ -578,8 +578,8 @@ namespace RalvoRio
 
                 // 2. 用内部令牌进行第二步最终验证
                 loginClient.DefaultRequestHeaders.Referrer = new Uri(AuthDomain + "member/login/");
-                var htmlContent = new StringContent($"a={Uri.EscapeDataString(wpUsername)}&b={Uri.EscapeDataString(wpPassword)}&c=" + finalCred, Encoding.UTF8, "application/x-www-form-urlencoded");
-                HttpResponseMessage htmlResponse = await loginClient.PostAsync($"{AuthDomain}member/login/login.php?jstamp=" + loginTime, htmlContent);
+                var loginForm = new StringContent($"a={Uri.EscapeDataString(wpUsername)}&b={Uri.EscapeDataString(wpPassword)}&c=" + finalCred, Encoding.UTF8, "application/x-www-form-urlencoded");
+                HttpResponseMessage htmlResponse = await loginClient.PostAsync($"{AuthDomain}member/login/login.php?jstamp=" + loginTime, loginForm);
 
                 string loginHtml = await htmlResponse.Content.ReadAsStringAsync();
                 // Unlike manual login, a 2xx response without the markers is still treated as
