@@ -162,12 +162,12 @@ namespace RalvoRio
                     // not parse as an int leaves both the registry value and downloadThreadCount
                     // unchanged.
                     if (ThreadCountCombo.SelectedItem is ComboBoxItem threadItem && threadItem.Tag != null
-                        && int.TryParse(threadItem.Tag.ToString(), out int tc))
+                        && int.TryParse(threadItem.Tag.ToString(), out int threadCount))
                     {
-                        key.SetValue("DownloadThreads", tc, RegistryValueKind.DWord);
+                        key.SetValue("DownloadThreads", threadCount, RegistryValueKind.DWord);
                         // The in-memory count is updated together with the stored value, so the
                         // next download uses the new setting without a restart.
-                        downloadThreadCount = tc;
+                        downloadThreadCount = threadCount;
                     }
                 }
 
