@@ -261,7 +261,7 @@ namespace RalvoRio
         // Tab 切换防重入锁：防止用户快速连续点击导致 UI 状态竞争
         private bool isUpdatingSelection = false;
 
-        // 【复用】已配置好的 HttpClientHandler（允许自定义代理的场景）
+        // 登录客户端的 HttpClientHandler（静态构造函数换成带 Cookie 容器的处理器，保存登录会话）
         private static readonly HttpClientHandler loginHandler = authHandler;
 
         // 普通账户登录专用 HttpClient
