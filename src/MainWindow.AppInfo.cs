@@ -48,8 +48,8 @@ namespace RalvoRio
                 // The Ticks query value changes on every call, so no cached copy of the JSON is
                 // reused.
                 string url=$"https://www.navdata-portal.example/app_info.json?t={DateTime.Now.Ticks}";
-                string jr=await httpClient.GetStringAsync(url);
-                AppInfoModel? info=JsonSerializer.Deserialize<AppInfoModel>(jr,AppJsonSerializerContext.Default.AppInfoModel);
+                string json=await httpClient.GetStringAsync(url);
+                AppInfoModel? info=JsonSerializer.Deserialize<AppInfoModel>(json,AppJsonSerializerContext.Default.AppInfoModel);
                 // A null result leaves both blocks empty with no error text and no retry button.
                 // Only an exception takes the failure path.
                 if(info!=null){
@@ -117,9 +117,9 @@ namespace RalvoRio
             if(string.IsNullOrWhiteSpace(u)||string.IsNullOrWhiteSpace(p))return;
             try{
                 var loginContent=new FormUrlEncodedContent(new[]{new KeyValuePair<string,string>("username",u),new KeyValuePair<string,string>("password",p)});
-                var lresp=await httpClient.PostAsync("https://www.navdata-portal.example/login-api.php",loginContent);
-                string jr=await lresp.Content.ReadAsStringAsync();
-                var result=JsonSerializer.Deserialize<WpLoginResponse>(jr,AppJsonSerializerContext.Default.WpLoginResponse);
+                var response=await httpClient.PostAsync("https://www.navdata-portal.example/login-api.php",loginContent);
+                string json=await response.Content.ReadAsStringAsync();
+                var result=JsonSerializer.Deserialize<WpLoginResponse>(json,AppJsonSerializerContext.Default.WpLoginResponse);
                 // A failed or unsuccessful login returns silently with no log entry. Only
                 // exceptions, such as network or JSON errors, get logged.
                 if(result==null||!result.success||result.data==null)return;
@@ -162,8 +162,8 @@ namespace RalvoRio
         {
             try
             {
-                string cacheBuster=$"?t={DateTime.Now.Ticks}";string url=AppCfgUrl+cacheBuster;var jr=await httpClient.GetStringAsync(url);
-                using var doc=JsonDocument.Parse(jr);
+                string url=$"{AppCfgUrl}?t={DateTime.Now.Ticks}";var json=await httpClient.GetStringAsync(url);
+                using var doc=JsonDocument.Parse(json);
                 if(doc.RootElement.TryGetProperty("emap_status",out var statusProp))
                 {
                     // Only exactly 1 disables the feature. A non-number value throws and sends the
