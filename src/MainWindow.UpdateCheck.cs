@@ -115,7 +115,7 @@ namespace RalvoRio
                 // 给予WebView2网页的一点时间接收Token并保存
                 await Task.Delay(1000);
 
-                var res = await NaipClient.DotNetLoginAsync(NaipClient.Token);
+                var res = await NaipClient.TokenLoginAsync(NaipClient.Token);
                 System.Diagnostics.Debug.WriteLine($"[自动登录] Dalreno Ocean Nav登录返回 ok={res?.ok}, user={res?.user}, expire={res?.expire_at}, msg={res?.message}");
                 if (res != null && res.ok)
                 {
@@ -236,12 +236,12 @@ namespace RalvoRio
                 var myVersionParts = pureMy.Split('.').Select(p => int.TryParse(p, out var val) ? val : 0).ToArray();
                 var latestVersionParts = pureLat.Split('.').Select(p => int.TryParse(p, out var val) ? val : 0).ToArray();
 
-                int maxLen1 = Math.Max(myVersionParts.Length, latestVersionParts.Length);
+                int maxLen = Math.Max(myVersionParts.Length, latestVersionParts.Length);
                 bool needsUpdate = false;
                 // Compares the versions part by part, and the first part that differs decides. A
                 // missing trailing part counts as 0, so "1.5" equals "1.5.0", and "1.5.3" against
                 // "1.6" needs an update because 6 > 5.
-                for (int i = 0; i < maxLen1; i++)
+                for (int i = 0; i < maxLen; i++)
                 {
                     int myPart = i < myVersionParts.Length ? myVersionParts[i] : 0;
                     int latestPart = i < latestVersionParts.Length ? latestVersionParts[i] : 0;
@@ -387,25 +387,25 @@ namespace RalvoRio
                 var myVersionParts = pureMy.Split('.').Select(p => int.TryParse(p, out var val) ? val : 0).ToArray();
                 var latestVersionParts = pureLat.Split('.').Select(p => int.TryParse(p, out var val) ? val : 0).ToArray();
 
-                int maxLen2 = Math.Max(myVersionParts.Length, latestVersionParts.Length);
-                bool needsUpdate2 = false;
-                for (int i = 0; i < maxLen2; i++)
+                int maxLen = Math.Max(myVersionParts.Length, latestVersionParts.Length);
+                bool needsUpdate = false;
+                for (int i = 0; i < maxLen; i++)
                 {
                     int myPart = i < myVersionParts.Length ? myVersionParts[i] : 0;
                     int latestPart = i < latestVersionParts.Length ? latestVersionParts[i] : 0;
                     if (latestPart > myPart)
                     {
-                        needsUpdate2 = true;
+                        needsUpdate = true;
                         break;
                     }
                     else if (latestPart < myPart)
                     {
-                        needsUpdate2 = false;
+                        needsUpdate = false;
                         break;
                     }
                 }
 
-                if (needsUpdate2)
+                if (needsUpdate)
                 {
                     // 发布了新版本
                     if (UpdateStrip != null)
@@ -445,12 +445,12 @@ namespace RalvoRio
                         // the dialog is shown only if the remote leading number is still larger. A
                         // missing or unparsable number counts as 0.
                         var myMajor = System.Text.RegularExpressions.Regex.Match(currentVersionStr, @"(\d+)\.").Groups[1].Value;
-                        var latMajor = System.Text.RegularExpressions.Regex.Match(latest.latest_version ?? "", @"(\d+)\.").Groups[1].Value;
+                        var latestMajor = System.Text.RegularExpressions.Regex.Match(latest.latest_version ?? "", @"(\d+)\.").Groups[1].Value;
 
-                        int myM = int.TryParse(myMajor, out var mm) ? mm : 0;
-                        int latM = int.TryParse(latMajor, out var lm) ? lm : 0;
+                        int myMajorNum = int.TryParse(myMajor, out var myParsed) ? myParsed : 0;
+                        int latestMajorNum = int.TryParse(latestMajor, out var latestParsed) ? latestParsed : 0;
 
-                        if (latM > myM) wasMajorChange = true;
+                        if (latestMajorNum > myMajorNum) wasMajorChange = true;
                     }
                     catch { }
 
@@ -650,7 +650,7 @@ namespace RalvoRio
             return tcs.Task;
         }
 
-        private async Task BackupAircrafts(System.Collections.Generic.List<PmdgAircraftModel> selectedAircrafts)
+        private async Task BackupBlueBirdAircrafts(System.Collections.Generic.List<PmdgAircraftModel> selectedAircrafts)
         {
             var baseDir = WritableDir;
             try

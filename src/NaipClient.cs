@@ -53,7 +53,7 @@ namespace RalvoRio
             /// 用 Token 登录绑定的网页账号。服务器应答按 NaipLoginResponse 解析；
             /// 网络异常抛给调用方（调用方记录日志）。
             /// </summary>
-            internal static async Task<LoginResult> DotNetLoginAsync(string token)
+            internal static async Task<LoginResult> TokenLoginAsync(string token)
             {
                 if (string.IsNullOrWhiteSpace(token))
                     return new LoginResult { ok = false, message = "未找到登录 Token" };
@@ -121,8 +121,8 @@ namespace RalvoRio
                 string version = "";
                 if (root.TryGetProperty("tag_name", out var tag))
                     version = (tag.GetString() ?? "").TrimStart('v', 'V');
-                else if (root.TryGetProperty("latest_version", out var lv))
-                    version = lv.GetString() ?? "";
+                else if (root.TryGetProperty("latest_version", out var latestVersion))
+                    version = latestVersion.GetString() ?? "";
 
                 string installerUrl = "";
                 if (root.TryGetProperty("installers", out var installers)
