@@ -109,10 +109,10 @@ namespace RalvoRio
                                 if (!hasInstaller)
                                     dlg.SecondaryButtonText = null;
 
-                                var dRes = await dlg.ShowAsync();
-                                WriteUpdateLog($"更新提示框返回: {dRes}");
+                                var choice = await dlg.ShowAsync();
+                                WriteUpdateLog($"更新提示框返回: {choice}");
 
-                                if (dRes == ContentDialogResult.Primary && hasInstaller)
+                                if (choice == ContentDialogResult.Primary && hasInstaller)
                                 {
                                     // ★ 自动下载：进入程序内下载流程
                                     WriteUpdateLog("进入程序内下载流程");
@@ -134,8 +134,8 @@ namespace RalvoRio
                                     TryOpenDownloadPage(updateUrl);
                                     return UpdateCheckResult.UpdateAvailable;
                                 }
-                                else if (dRes == ContentDialogResult.Secondary ||
-                                        (dRes == ContentDialogResult.Primary && !hasInstaller))
+                                else if (choice == ContentDialogResult.Secondary ||
+                                        (choice == ContentDialogResult.Primary && !hasInstaller))
                                 {
                                     // 手动下载 / 无安装包时点"自动下载"（等同手动下载）
                                     TryOpenDownloadPage(updateUrl);
@@ -189,7 +189,7 @@ namespace RalvoRio
 
         /// 删除勾选的机模相关数据
 
-        private async void DeleteSelectedAircraftData()
+        private async void DeleteSelectedFycycAircraftData()
         {
             if (isOperationRunning) return;
 
