@@ -106,7 +106,7 @@ private void MetarWebView_NavigationCompleted(global::Microsoft.UI.Xaml.Controls
 /// Loads the report page after a 1.5 s delay. The load is posted back to the UI thread because the
 /// page load touches controls.
 /// </summary>
-private async Task DelayedLoadOtherPages()
+private async Task DelayedLoadMetarPage()
         {
             await Task.Delay(1500);
             this.DispatcherQueue.TryEnqueue(() =>
@@ -176,7 +176,7 @@ private async Task DelayedLoadMainWebViews()
                 LoadWebPageIfNeeded("Chart");
     });
         }
-private Task RunAfterWebViewReadyAsync() => Task.WhenAll(DelayedLoadMainWebViews(), DelayedLoadOtherPages());
+private Task RunAfterWebViewReadyAsync() => Task.WhenAll(DelayedLoadMainWebViews(), DelayedLoadMetarPage());
 /// <summary>
 /// Builds one row per installed PMDG aircraft folder found under the path. Returns an empty list
 /// when the path is blank or missing. latestVersion is only read here.
@@ -190,9 +190,9 @@ private List<PmdgAircraftModel> ScanPmdgCommunity(string path, string prefix, st
                 return foundAircrafts;
 
             // Any version string other than "2024" is handled with the 2020 layout.
-            bool isTargetVersion = version == "2024";
-            bool useStore = isTargetVersion ? is2024Store : is2020Store;
-            string storePackagePath = FindStorePackageRoot(isTargetVersion);
+            bool is2024 = version == "2024";
+            bool useStore = is2024 ? is2024Store : is2020Store;
+            string storePackagePath = FindStorePackageRoot(is2024);
 
             string[] allCandidatePaths = {
         Path.Combine(pmdgDirPath, "pmdg-aircraft-736"), Path.Combine(pmdgDirPath, "pmdg-aircraft-737"),
@@ -212,7 +212,7 @@ private List<PmdgAircraftModel> ScanPmdgCommunity(string path, string prefix, st
                 // The cache path stays empty when a store install is selected but no store package
                 // root was found. The row is still added with that empty path.
                 string cachePathForAircraft = "";
-                if (isTargetVersion)
+                if (is2024)
                 {
                     if (useStore && storePackagePath != null)
                         cachePathForAircraft = Path.Combine(storePackagePath, "LocalState", "WASM", "MSFS2024", folderName, "work", "NavigationData");
@@ -254,12 +254,12 @@ private List<PmdgAircraftModel> ScanPmdgCommunity(string path, string prefix, st
                                 // never set.
                                 if (reader.Read())
                                 {
-                                    string acVal = reader["current_airac"]?.ToString() ?? "";
+                                    string cycleVal = reader["current_airac"]?.ToString() ?? "";
                                     string revVal = reader["revision"]?.ToString() ?? "";
                                     // The version is the cycle and revision joined with no separator.
                                     // Example: cycle "2403" and revision "1" give "24031", which must
                                     // match latestVersion exactly as text.
-                                    string currentVersion = acVal + revVal;
+                                    string currentVersion = cycleVal + revVal;
 
                                     // When no latest version is known, the installed one is shown in
                                     // grey without a current or updatable mark.
@@ -315,9 +315,9 @@ private List<PmdgAircraftModel> ScanIniCommunity(string path, string prefix, str
             if (string.IsNullOrWhiteSpace(iniDirPath) || !Directory.Exists(iniDirPath))
                 return foundAircrafts;
 
-            bool isTargetVersion = version == "2024";
-            bool useStore = isTargetVersion ? isIni2024Store : isIni2020Store;
-            string storePackagePath = FindStorePackageRoot(isTargetVersion);
+            bool is2024 = version == "2024";
+            bool useStore = is2024 ? isIni2024Store : isIni2020Store;
+            string storePackagePath = FindStorePackageRoot(is2024);
 
             // 三款 iniBuilds 机型: A340, A350, A220
             string[] iniFolders = {
@@ -334,7 +334,7 @@ private List<PmdgAircraftModel> ScanIniCommunity(string path, string prefix, str
                 string navDataPath = Path.Combine(acPath, "work", "NavigationData");
 
                 string cachePathForAircraft = "";
-                if (isTargetVersion)
+                if (is2024)
                 {
                     if (useStore && storePackagePath != null)
                         cachePathForAircraft = Path.Combine(storePackagePath, "LocalState", "WASM", "MSFS2024", folderName, "work", "NavigationData");
@@ -448,7 +448,7 @@ private List<PmdgAircraftModel> ScanBlueBirdCommunity(string path, string prefix
             if (string.IsNullOrWhiteSpace(path) || !Directory.Exists(path))
                 return foundAircrafts;
 
-            bool isTargetVersion = version == "2024";
+            bool is2024 = version == "2024";
             string acPath = System.IO.Path.Combine(path, "bluebirdsim-aircraft-757-200");
             if (!Directory.Exists(acPath))
                 return foundAircrafts;
@@ -457,9 +457,9 @@ private List<PmdgAircraftModel> ScanBlueBirdCommunity(string path, string prefix
 
             // Unlike the other methods, the cache root is resolved by a helper. The row is still
             // built when it returns empty.
-            string cachePathForAircraft = ResolveBlueBirdCachePath(isTargetVersion, "bluebirdsim-aircraft-757-200");
+            string cachePathForAircraft = ResolveBlueBirdCachePath(is2024, "bluebirdsim-aircraft-757-200");
             if (string.IsNullOrEmpty(cachePathForAircraft))
-                AddLog($"BlueBird: 未找到 MSFS {(isTargetVersion ? "2024" : "2020")} 的缓存根，本次不写入缓存目录");
+                AddLog($"BlueBird: 未找到 MSFS {(is2024 ? "2024" : "2020")} 的缓存根，本次不写入缓存目录");
 
             var aircraftModel = new PmdgAircraftModel
             {
@@ -539,9 +539,9 @@ private List<PmdgAircraftModel> ScanAerosoftModels(string path, string prefix, s
             if (string.IsNullOrWhiteSpace(aerosoftDirPath) || !Directory.Exists(aerosoftDirPath))
                 return foundAircrafts;
 
-            bool isTargetVersion = version == "2024";
-            bool useStore = isTargetVersion ? isAerosoft2024Store : isAerosoft2020Store;
-            string storePackagePath = FindStorePackageRoot(isTargetVersion);
+            bool is2024 = version == "2024";
+            bool useStore = is2024 ? isAerosoft2024Store : isAerosoft2020Store;
+            string storePackagePath = FindStorePackageRoot(is2024);
 
             // 目前 Aerosoft 只有 A346 Pro
             string[] aerosoftFolders = { "aerosoft-aircraft-a346-pro" };
@@ -554,7 +554,7 @@ private List<PmdgAircraftModel> ScanAerosoftModels(string path, string prefix, s
                 string navDataPath = Path.Combine(acPath, "work", "FMSData");
 
                 string cachePathForAircraft = "";
-                if (isTargetVersion)
+                if (is2024)
                 {
                     if (useStore && storePackagePath != null)
                         cachePathForAircraft = Path.Combine(storePackagePath, "LocalState", "WASM", "MSFS2024", folderName, "work", "FMSData");
