@@ -76,11 +76,11 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             {
                 try
                 {
-                    var nd = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(cycleFile));
+                    var root = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(cycleFile));
                     var val = "";
                     // JSON that parses but is not an object leaves val empty, and the row shows
                     // "无数据".
-                    if (nd is System.Text.Json.Nodes.JsonObject obj)
+                    if (root is System.Text.Json.Nodes.JsonObject obj)
                     {
                         // The displayed value is cycle and revision joined with no separator, e.g.
                         // cycle "2401" and revision "1" give "24011". It is compared as a string
@@ -263,10 +263,10 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             {
                 try
                 {
-                    var nd = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(cycleFile));
+                    var root = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(cycleFile));
                     // A non-object JSON root leaves the default "未知版本" text, unlike the CRJ path,
                     // which shows "无数据".
-                    if (nd is System.Text.Json.Nodes.JsonObject obj)
+                    if (root is System.Text.Json.Nodes.JsonObject obj)
                     {
                         var val = (obj["cycle"]?.ToString() ?? "") + (obj["revision"]?.ToString() ?? "");
                         if (!string.IsNullOrEmpty(latestVersion)) { if (val != latestVersion) { item.VersionInfo = val + " (可更新)"; item.VersionColor = new SolidColorBrush(Colors.OrangeRed); } else { item.VersionInfo = val + " (最新)"; item.VersionColor = new SolidColorBrush(Colors.Green); } }
@@ -325,8 +325,8 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             {
                 try
                 {
-                    var nd = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(cycleFile));
-                    if (nd is System.Text.Json.Nodes.JsonObject obj)
+                    var root = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(cycleFile));
+                    if (root is System.Text.Json.Nodes.JsonObject obj)
                     {
                         var val = (obj["cycle"]?.ToString() ?? "") + (obj["revision"]?.ToString() ?? "");
                         if (!string.IsNullOrEmpty(latestVersion)) { if (val != latestVersion) { item.VersionInfo = val + " (可更新)"; item.VersionColor = new SolidColorBrush(Colors.OrangeRed); } else { item.VersionInfo = val + " (最新)"; item.VersionColor = new SolidColorBrush(Colors.Green); } }

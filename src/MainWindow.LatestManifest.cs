@@ -88,9 +88,9 @@ namespace RalvoRio
                             string coverUrl = latestInfo.cover_image!;
                             var imageBytes = await _mirrorClient.GetByteArrayAsync(coverUrl);
                             using var stream = new MemoryStream(imageBytes);
-                            var bmpForce = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage();
-                            await bmpForce.SetSourceAsync(stream.AsRandomAccessStream());
-                            BannerImage.Source = bmpForce;
+                            var coverBitmap = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage();
+                            await coverBitmap.SetSourceAsync(stream.AsRandomAccessStream());
+                            BannerImage.Source = coverBitmap;
                             
                             if (BannerLoadingRing != null) BannerLoadingRing.Visibility = Visibility.Collapsed;
                         }
