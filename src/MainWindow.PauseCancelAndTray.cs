@@ -50,8 +50,8 @@ namespace RalvoRio
                         if (parts.Length >= 3)
                         {
                             // Only parts[1] names the model. For bak_pmdg-aircraft-757_777_2020
-                            // this gives "PMDG AIRCRAFT-757"-style text after ToUpper, and the
-                            // later segments are not used.
+                            // this gives "PMDG 757" after ToUpper, and the later segments are not
+                            // used.
                             string modelName = parts[1].Replace("pmdg-aircraft-", "PMDG ").ToUpper();
                             var dirInfo = new DirectoryInfo(Path.GetDirectoryName(targetPath) ?? "");
                             // The simulator year comes from the grandparent folder of the zip, not
