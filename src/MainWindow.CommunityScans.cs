@@ -183,10 +183,9 @@ private Task RunAfterWebViewReadyAsync() => Task.WhenAll(DelayedLoadMainWebViews
 /// </summary>
 private List<PmdgAircraftModel> ScanPmdgCommunity(string path, string prefix, string version, string latestVersion)
         {
-            string pmdgDirPath = path;
             List<PmdgAircraftModel> foundAircrafts = new List<PmdgAircraftModel>();
 
-            if (string.IsNullOrWhiteSpace(pmdgDirPath) || !Directory.Exists(pmdgDirPath))
+            if (string.IsNullOrWhiteSpace(path) || !Directory.Exists(path))
                 return foundAircrafts;
 
             // Any version string other than "2024" is handled with the 2020 layout.
@@ -195,10 +194,10 @@ private List<PmdgAircraftModel> ScanPmdgCommunity(string path, string prefix, st
             string storePackagePath = FindStorePackageRoot(is2024);
 
             string[] allCandidatePaths = {
-        Path.Combine(pmdgDirPath, "pmdg-aircraft-736"), Path.Combine(pmdgDirPath, "pmdg-aircraft-737"),
-        Path.Combine(pmdgDirPath, "pmdg-aircraft-738"), Path.Combine(pmdgDirPath, "pmdg-aircraft-739"),
-        Path.Combine(pmdgDirPath, "pmdg-aircraft-77w"), Path.Combine(pmdgDirPath, "pmdg-aircraft-77l"),
-        Path.Combine(pmdgDirPath, "pmdg-aircraft-77f")
+        Path.Combine(path, "pmdg-aircraft-736"), Path.Combine(path, "pmdg-aircraft-737"),
+        Path.Combine(path, "pmdg-aircraft-738"), Path.Combine(path, "pmdg-aircraft-739"),
+        Path.Combine(path, "pmdg-aircraft-77w"), Path.Combine(path, "pmdg-aircraft-77l"),
+        Path.Combine(path, "pmdg-aircraft-77f")
     };
 
             // Only folders that exist on disk become rows, so missing models are skipped silently.
@@ -309,10 +308,9 @@ private List<PmdgAircraftModel> ScanPmdgCommunity(string path, string prefix, st
 /// </summary>
 private List<PmdgAircraftModel> ScanIniCommunity(string path, string prefix, string version, string latestVersion)
         {
-            string iniDirPath = path;
             List<PmdgAircraftModel> foundAircrafts = new();
 
-            if (string.IsNullOrWhiteSpace(iniDirPath) || !Directory.Exists(iniDirPath))
+            if (string.IsNullOrWhiteSpace(path) || !Directory.Exists(path))
                 return foundAircrafts;
 
             bool is2024 = version == "2024";
@@ -326,7 +324,7 @@ private List<PmdgAircraftModel> ScanIniCommunity(string path, string prefix, str
         "inibuilds-aircraft-a220"
     };
 
-            var validPaths = iniFolders.Select(f => Path.Combine(iniDirPath, f)).Where(Directory.Exists).ToArray();
+            var validPaths = iniFolders.Select(f => Path.Combine(path, f)).Where(Directory.Exists).ToArray();
 
             foreach (var acPath in validPaths)
             {
@@ -533,10 +531,9 @@ private List<PmdgAircraftModel> ScanBlueBirdCommunity(string path, string prefix
 /// </summary>
 private List<PmdgAircraftModel> ScanAerosoftModels(string path, string prefix, string version, ref string latestVersion)
         {
-            string aerosoftDirPath = path;
             List<PmdgAircraftModel> foundAircrafts = new List<PmdgAircraftModel>();
 
-            if (string.IsNullOrWhiteSpace(aerosoftDirPath) || !Directory.Exists(aerosoftDirPath))
+            if (string.IsNullOrWhiteSpace(path) || !Directory.Exists(path))
                 return foundAircrafts;
 
             bool is2024 = version == "2024";
@@ -546,7 +543,7 @@ private List<PmdgAircraftModel> ScanAerosoftModels(string path, string prefix, s
             // 目前 Aerosoft 只有 A346 Pro
             string[] aerosoftFolders = { "aerosoft-aircraft-a346-pro" };
 
-            var validPaths = aerosoftFolders.Select(f => Path.Combine(aerosoftDirPath, f)).Where(Directory.Exists).ToArray();
+            var validPaths = aerosoftFolders.Select(f => Path.Combine(path, f)).Where(Directory.Exists).ToArray();
 
             foreach (var acPath in validPaths)
             {
