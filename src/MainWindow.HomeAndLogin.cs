@@ -267,8 +267,7 @@ namespace RalvoRio
             var item = ThemeComboBox.SelectedItem as ComboBoxItem;
             if (item != null && item.Tag != null)
             {
-                string themeTag = item.Tag.ToString();
-                ApplyTheme(themeTag);
+                ApplyTheme(item.Tag.ToString());
             }
             // Saved even when no item or tag is selected, so the stored settings always mirror the
             // current controls.
@@ -572,8 +571,7 @@ namespace RalvoRio
             var item = LayoutComboBox.SelectedItem as ComboBoxItem;
             if (item != null && item.Tag != null)
             {
-                string layoutTag = item.Tag.ToString();
-                ApplyLayout(layoutTag);
+                ApplyLayout(item.Tag.ToString());
             }
 
             // Saved even without a valid tag, the same as for the theme combo.
