@@ -62,8 +62,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
                 else if (!isStore) workPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft Flight Simulator", "Packages", folderName, "work", "Data", "NavData");
             }
 
-            var type = "Aerosoft CRJ";
-            var item = new PmdgAircraftModel { FolderName = folderName, DisplayName = prefix + type, NavDataPath = navPath, CacheDataPath = workPath };
+            var item = new PmdgAircraftModel { FolderName = folderName, DisplayName = prefix + "Aerosoft CRJ", NavDataPath = navPath, CacheDataPath = workPath };
             var cycleFile = Path.Combine(workPath, "cycle.json");
             // The per-user work copy is preferred, and the cycle.json shipped in the package is
             // read only when the work copy has none.

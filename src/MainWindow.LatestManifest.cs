@@ -43,8 +43,7 @@ namespace RalvoRio
                 
                 // The tick count is a cache-busting query value, so each call requests latest.json
                 // under a new URL.
-                string ts = DateTime.Now.Ticks.ToString();
-                string latestInfoJson = await FetchWithFallbackAsync($"https://dl.navdata-host.example/navdata_sep/latest.json?t={ts}");
+                string latestInfoJson = await FetchWithFallbackAsync($"https://dl.navdata-host.example/navdata_sep/latest.json?t={DateTime.Now.Ticks}");
                 
                 var latestInfo = JsonSerializer.Deserialize<RootLatest>(latestInfoJson, options);
 
@@ -85,8 +84,7 @@ namespace RalvoRio
                         // from memory, instead of letting BitmapImage download the URI itself.
                         if (_useMirror)
                         {
-                            string coverUrl = latestInfo.cover_image!;
-                            var imageBytes = await _mirrorClient.GetByteArrayAsync(coverUrl);
+                            var imageBytes = await _mirrorClient.GetByteArrayAsync(latestInfo.cover_image);
                             using var stream = new MemoryStream(imageBytes);
                             var coverBitmap = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage();
                             await coverBitmap.SetSourceAsync(stream.AsRandomAccessStream());
