@@ -256,7 +256,7 @@ namespace RalvoRio
                 {
                     IntPtr hWnd = WinRT.Interop.WindowNative.GetWindowHandle(this);
                     int useImmersiveDarkModeValue = useDarkTitleBar ? 1 : 0;
-                    DwmSetWindowAttribute(hWnd, VK_CAPITAL, ref useImmersiveDarkModeValue, 4);
+                    DwmSetWindowAttribute(hWnd, DWMWA_USE_IMMERSIVE_DARK_MODE, ref useImmersiveDarkModeValue, 4);
                 }
                 catch { }
             }

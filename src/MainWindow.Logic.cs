@@ -308,7 +308,7 @@ namespace RalvoRio
         /// 从登录失败时返回的页面里取出简短的错误提示：依次找脚本 alert 的文字、class/id 带 error/alert/msg 等字样的元素、
         /// 页面正文；都没有时给出通用提示。
         /// </summary>
-        private static Task<string> ParseErrorWithGpt(string html)
+        private static Task<string> ParseLoginError(string html)
         {
             const string fallback = "登录失败，请检查用户名和密码";
             if (string.IsNullOrWhiteSpace(html)) return Task.FromResult(fallback);

@@ -500,7 +500,7 @@ namespace RalvoRio
                 // neither marker text appears.
                 if (!loginHtml.Contains("Current Update Status:") && !loginHtml.Contains("登录成功") && !htmlResponse.IsSuccessStatusCode)
                 {
-                    if (errorText != null) errorText.Text = await ParseErrorWithGpt(loginHtml);
+                    if (errorText != null) errorText.Text = await ParseLoginError(loginHtml);
                     return;
                 }
 

@@ -276,6 +276,7 @@ namespace RalvoRio
         };
 
         private const int VK_CAPITAL = 20;
+        private const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20;
 
         #region WindowsAPI
         [DllImport("dwmapi.dll")]
