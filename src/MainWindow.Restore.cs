@@ -61,10 +61,10 @@ namespace RalvoRio
                     // The backup file name carries the aircraft folder in the second '_' field.
                     // For example, "a_myplane_b" splits into three parts and gives "myplane".
                     // Fewer than three parts means the aircraft can't be identified.
-                    var origFname = Path.GetFileNameWithoutExtension(zipPath).Split('_');
-                    if (origFname.Length >= 3)
+                    var nameParts = Path.GetFileNameWithoutExtension(zipPath).Split('_');
+                    if (nameParts.Length >= 3)
                     {
-                        string folderName = origFname[1];
+                        string folderName = nameParts[1];
                         var parentDir = Path.GetDirectoryName(zipPath);
                         // The game version is the name of the zip's grandparent folder. For
                         // example, ...\2024\<sub>\name.zip gives "2024". Any other name makes
@@ -102,40 +102,40 @@ namespace RalvoRio
                         // Store or boxed is decided by flags set elsewhere for each version, not
                         // from the path itself.
                         bool isStore = is2024 ? is2024Store : is2020Store;
-                        string cachePbrDir = "";
+                        string cacheNavDir = "";
 
                         if (is2024)
                         {
                             // For Store installs the cache root is found by going three levels up
                             // from the Community folder and then into LocalState. For example,
                             // C:\X\LocalCache\Packages\Community becomes C:\X. If the path is too
-                            // shallow, GetDirectoryName returns null, cachePbrDir stays empty and
+                            // shallow, GetDirectoryName returns null, cacheNavDir stays empty and
                             // the cache refresh below is skipped.
-                            if (isStore) { var sp = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity))); if (sp != null) cachePbrDir = Path.Combine(sp, "LocalState", "WASM", "MSFS2024", folderName, "work", "NavigationData"); }
-                            else cachePbrDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft Flight Simulator 2024", "WASM", "MSFS2024", folderName, "work", "NavigationData");
+                            if (isStore) { var packageRoot = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity))); if (packageRoot != null) cacheNavDir = Path.Combine(packageRoot, "LocalState", "WASM", "MSFS2024", folderName, "work", "NavigationData"); }
+                            else cacheNavDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft Flight Simulator 2024", "WASM", "MSFS2024", folderName, "work", "NavigationData");
                         }
                         else
                         {
-                            if (isStore) { var sp = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity))); if (sp != null) cachePbrDir = Path.Combine(sp, "LocalState", "packages", folderName, "work", "NavigationData"); }
-                            else cachePbrDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft Flight Simulator", "Packages", folderName, "work", "NavigationData");
+                            if (isStore) { var packageRoot = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity))); if (packageRoot != null) cacheNavDir = Path.Combine(packageRoot, "LocalState", "packages", folderName, "work", "NavigationData"); }
+                            else cacheNavDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft Flight Simulator", "Packages", folderName, "work", "NavigationData");
                         }
 
                         // For this type only the top-level files in the cache are deleted.
                         // Subfolders in the cache are left in place.
-                        if (!string.IsNullOrEmpty(cachePbrDir) && Directory.Exists(cachePbrDir))
+                        if (!string.IsNullOrEmpty(cacheNavDir) && Directory.Exists(cacheNavDir))
                         {
-                            foreach (var f in Directory.GetFiles(cachePbrDir)) File.Delete(f);
+                            foreach (var f in Directory.GetFiles(cacheNavDir)) File.Delete(f);
                         }
-                        if (!string.IsNullOrEmpty(cachePbrDir))
+                        if (!string.IsNullOrEmpty(cacheNavDir))
                         {
-                            Directory.CreateDirectory(cachePbrDir);
+                            Directory.CreateDirectory(cacheNavDir);
                             // Only these three files are pushed into the cache, and a name missing
                             // from the restored folder is skipped. Anything else unpacked from the
                             // backup stays only in the Community folder.
                             foreach (string fName in new[] { "cycle.json", "cycle_info.txt", "e_dfd_PMDG.s3db" })
                             {
                                 string src = Path.Combine(targetNavDataPath, fName);
-                                string dst = Path.Combine(cachePbrDir, fName);
+                                string dst = Path.Combine(cacheNavDir, fName);
                                 if (File.Exists(src)) File.Copy(src, dst, true);
                             }
                         }
@@ -149,12 +149,12 @@ namespace RalvoRio
                 }
                 else if (currentRestoreType == "Ini")
                 {
-                    var origFname = Path.GetFileNameWithoutExtension(zipPath).Split('_');
+                    var nameParts = Path.GetFileNameWithoutExtension(zipPath).Split('_');
                     // Two fields are enough here because only the folder name is read from the
                     // file name.
-                    if (origFname.Length >= 2)
+                    if (nameParts.Length >= 2)
                     {
-                        string folderName = origFname[1]; // 获取备份时记录的机模原文件夹名
+                        string folderName = nameParts[1]; // 获取备份时记录的机模原文件夹名
                         var parentDir = Path.GetDirectoryName(zipPath);
                         string gameVer = new DirectoryInfo(parentDir ?? "").Parent?.Name ?? "";
 
@@ -196,12 +196,12 @@ namespace RalvoRio
                         {
                             // The last path segment of targetAcPath equals folderName, because
                             // targetAcPath was built as Community\folderName.
-                            if (isStore) { var sp = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity))); if (sp != null) cacheNavDir = Path.Combine(sp, "LocalState", "WASM", "MSFS2024", targetAcPath.Split(Path.DirectorySeparatorChar).Last(), "work", "NavigationData"); }
+                            if (isStore) { var packageRoot = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity))); if (packageRoot != null) cacheNavDir = Path.Combine(packageRoot, "LocalState", "WASM", "MSFS2024", targetAcPath.Split(Path.DirectorySeparatorChar).Last(), "work", "NavigationData"); }
                             else cacheNavDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft Flight Simulator 2024", "WASM", "MSFS2024", targetAcPath.Split(Path.DirectorySeparatorChar).Last(), "work", "NavigationData");
                         }
                         else
                         {
-                            if (isStore) { var sp = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity))); if (sp != null) cacheNavDir = Path.Combine(sp, "LocalState", "packages", targetAcPath.Split(Path.DirectorySeparatorChar).Last(), "work", "NavigationData"); }
+                            if (isStore) { var packageRoot = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity))); if (packageRoot != null) cacheNavDir = Path.Combine(packageRoot, "LocalState", "packages", targetAcPath.Split(Path.DirectorySeparatorChar).Last(), "work", "NavigationData"); }
                             else cacheNavDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft Flight Simulator", "Packages", targetAcPath.Split(Path.DirectorySeparatorChar).Last(), "work", "NavigationData");
                         }
 
@@ -230,10 +230,10 @@ namespace RalvoRio
                 }
                 else if (currentRestoreType == "BlueBird")
                 {
-                    var origFname = Path.GetFileNameWithoutExtension(zipPath).Split('_');
-                    if (origFname.Length >= 2)
+                    var nameParts = Path.GetFileNameWithoutExtension(zipPath).Split('_');
+                    if (nameParts.Length >= 2)
                     {
-                        string folderName = origFname[1];
+                        string folderName = nameParts[1];
                         var parentDir = Path.GetDirectoryName(zipPath);
                         // For this type the version is the name of the zip's own parent folder,
                         // not the grandparent. Only "2024" selects the 2024 path; anything else,
@@ -293,14 +293,14 @@ namespace RalvoRio
                 }
                 else if (currentRestoreType == "Aerosoft")
                 {
-                    var origFname = Path.GetFileNameWithoutExtension(zipPath).Split('_');
+                    var nameParts = Path.GetFileNameWithoutExtension(zipPath).Split('_');
                     var parentDir = Path.GetDirectoryName(zipPath);
                     string gameVer = new DirectoryInfo(parentDir ?? "").Parent?.Name ?? "";
 
                     // A backup whose second field is exactly "aerosoft-crj" uses the fixed folder
                     // name and the Data\NavData layout. Any other name with four or more fields is
                     // treated as an FMS cycle backup.
-                    if (origFname.Length >= 3 && origFname[1] == "aerosoft-crj")
+                    if (nameParts.Length >= 3 && nameParts[1] == "aerosoft-crj")
                     {
                         string folderName = "aerosoft-crj";
                         string? currentCommunity = TabAerosoftCrj2020.IsChecked == true ? aerosoftPath2020 : aerosoftPath2024;
@@ -341,11 +341,11 @@ namespace RalvoRio
                         {
                             if (isStore)
                             {
-                                var sp = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity)));
+                                var packageRoot = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity)));
                                 // For this aircraft the 2024 cache lives under a "MSFS2020" WASM
                                 // folder and one level deeper in Data\NavData, so the path can't
                                 // be shared with the PMDG or Ini layout.
-                                if (sp != null) cacheDataDir = Path.Combine(sp, "LocalState", "WASM", "MSFS2020", folderName, "work", "Data", "NavData");
+                                if (packageRoot != null) cacheDataDir = Path.Combine(packageRoot, "LocalState", "WASM", "MSFS2020", folderName, "work", "Data", "NavData");
                             }
                             else
                             {
@@ -356,8 +356,8 @@ namespace RalvoRio
                         {
                             if (isStore)
                             {
-                                var sp = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity)));
-                                if (sp != null) cacheDataDir = Path.Combine(sp, "LocalState", "packages", folderName, "work", "Data", "NavData");
+                                var packageRoot = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity)));
+                                if (packageRoot != null) cacheDataDir = Path.Combine(packageRoot, "LocalState", "packages", folderName, "work", "Data", "NavData");
                             }
                             else
                             {
@@ -375,12 +375,12 @@ namespace RalvoRio
                             CopyDirectoryContents(targetNavDataPath, cacheDataDir);
                         }
                     }
-                    else if (origFname.Length >= 4)
+                    else if (nameParts.Length >= 4)
                     {
-                        string folderName = origFname[1];
+                        string folderName = nameParts[1];
                         // 备份时将 "cycle1" 原样折叠存储，恢复时拆回纯数字
-                        string cycleNumStr = origFname[2].Replace("cycle", "");
-                        string cacheName = origFname[3];
+                        string cycleNumStr = nameParts[2].Replace("cycle", "");
+                        string cacheName = nameParts[3];
 
                         string? currentCommunity = TabAerosoft2020.IsChecked == true ? aerosoftPath2020 : aerosoftPath2024;
                         if (gameVer == "2020" && !string.IsNullOrEmpty(aerosoftPath2020)) currentCommunity = aerosoftPath2020;
@@ -403,12 +403,12 @@ namespace RalvoRio
                             
                             if (is2024)
                             {
-                                if (isStore) { var sp = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity))); if (sp != null) cacheFmsBase = Path.Combine(sp, "LocalState", "WASM", "MSFS2024", folderName, "work", "FMSData"); }
+                                if (isStore) { var packageRoot = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity))); if (packageRoot != null) cacheFmsBase = Path.Combine(packageRoot, "LocalState", "WASM", "MSFS2024", folderName, "work", "FMSData"); }
                                 else cacheFmsBase = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft Flight Simulator 2024", "WASM", "MSFS2024", folderName, "work", "FMSData");
                             }
                             else
                             {
-                                if (isStore) { var sp = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity))); if (sp != null) cacheFmsBase = Path.Combine(sp, "LocalState", "packages", folderName, "work", "FMSData"); }
+                                if (isStore) { var packageRoot = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity))); if (packageRoot != null) cacheFmsBase = Path.Combine(packageRoot, "LocalState", "packages", folderName, "work", "FMSData"); }
                                 else cacheFmsBase = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft Flight Simulator", "Packages", folderName, "work", "FMSData");
                             }
                             // The cycle folder is named "cycle_" plus the digits taken from the
@@ -443,14 +443,14 @@ namespace RalvoRio
                 }
                 else if (currentRestoreType == "Fycyc")
                 {
-                    var origFname = Path.GetFileNameWithoutExtension(zipPath).Split('_');
-                    if (origFname.Length >= 4)
+                    var nameParts = Path.GetFileNameWithoutExtension(zipPath).Split('_');
+                    if (nameParts.Length >= 4)
                     {
                         // The folder name is every field between the first one and the last two,
                         // joined back with '_', so folder names that contain '_' survive. For
                         // example, "a_my_plane_b_c" gives "my_plane". At least four fields are
                         // needed for the middle to be non-empty.
-                        string folderName = string.Join("_", origFname[1..^2]);
+                        string folderName = string.Join("_", nameParts[1..^2]);
                         var parentDir = Path.GetDirectoryName(zipPath);
                         string gameVer = new DirectoryInfo(parentDir ?? "").Parent?.Name ?? "";
 
@@ -489,12 +489,12 @@ namespace RalvoRio
                         {
                             // The 2024 cache path for this type also uses the "MSFS2020" WASM
                             // segment, and it differs from the Ini and PMDG layout.
-                            if (isStore) { var sp = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity))); if (sp != null) cacheNavDir = Path.Combine(sp, "LocalState", "WASM", "MSFS2020", folderName, "work", "NavigationData"); }
+                            if (isStore) { var packageRoot = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity))); if (packageRoot != null) cacheNavDir = Path.Combine(packageRoot, "LocalState", "WASM", "MSFS2020", folderName, "work", "NavigationData"); }
                             else cacheNavDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft Flight Simulator 2024", "WASM", "MSFS2020", folderName, "work", "NavigationData");
                         }
                         else
                         {
-                            if (isStore) { var sp = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity))); if (sp != null) cacheNavDir = Path.Combine(sp, "LocalState", "packages", folderName, "work", "NavigationData"); }
+                            if (isStore) { var packageRoot = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity))); if (packageRoot != null) cacheNavDir = Path.Combine(packageRoot, "LocalState", "packages", folderName, "work", "NavigationData"); }
                             else cacheNavDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft Flight Simulator", "Packages", folderName, "work", "NavigationData");
                         }
 
@@ -539,10 +539,10 @@ namespace RalvoRio
                 }
                 else if (currentRestoreType == "Ifly")
                 {
-                    var origFname = Path.GetFileNameWithoutExtension(zipPath).Split('_');
-                    if (origFname.Length >= 4)
+                    var nameParts = Path.GetFileNameWithoutExtension(zipPath).Split('_');
+                    if (nameParts.Length >= 4)
                     {
-                        string folderName = string.Join("_", origFname[1..^2]);
+                        string folderName = string.Join("_", nameParts[1..^2]);
                         var parentDir = Path.GetDirectoryName(zipPath);
                         string gameVer = new DirectoryInfo(parentDir ?? "").Parent?.Name ?? "";
 
@@ -583,10 +583,10 @@ namespace RalvoRio
                         {
                             if (isStore)
                             {
-                                var sp = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity)));
+                                var packageRoot = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity)));
                                 // The 2024 cache path uses the "MSFS2020" WASM segment and mirrors
                                 // the Data\navdata\Permanent tail under work.
-                                if (sp != null) cacheDataDir = Path.Combine(sp, "LocalState", "WASM", "MSFS2020", folderName, "work", "navdata", "Permanent");
+                                if (packageRoot != null) cacheDataDir = Path.Combine(packageRoot, "LocalState", "WASM", "MSFS2020", folderName, "work", "navdata", "Permanent");
                             }
                             else
                             {
@@ -597,8 +597,8 @@ namespace RalvoRio
                         {
                             if (isStore)
                             {
-                                var sp = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity)));
-                                if (sp != null) cacheDataDir = Path.Combine(sp, "LocalState", "packages", folderName, "work", "navdata", "Permanent");
+                                var packageRoot = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity)));
+                                if (packageRoot != null) cacheDataDir = Path.Combine(packageRoot, "LocalState", "packages", folderName, "work", "navdata", "Permanent");
                             }
                             else
                             {
@@ -622,10 +622,10 @@ namespace RalvoRio
                 }
                 else if (currentRestoreType == "Tfdi")
                 {
-                    var origFname = Path.GetFileNameWithoutExtension(zipPath).Split('_');
-                    if (origFname.Length >= 4)
+                    var nameParts = Path.GetFileNameWithoutExtension(zipPath).Split('_');
+                    if (nameParts.Length >= 4)
                     {
-                        string folderName = string.Join("_", origFname[1..^2]);
+                        string folderName = string.Join("_", nameParts[1..^2]);
                         string gameVer = new DirectoryInfo(Path.GetDirectoryName(zipPath) ?? "").Parent?.Name ?? "";
 
                         string? currentCommunity = TabTfdi2020 != null && TabTfdi2020.IsChecked == true ? tfdiPath2020 : tfdiPath2024;
@@ -647,12 +647,12 @@ namespace RalvoRio
 
                         if (is2024)
                         {
-                            if (isStore) { var sp = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity))); if (sp != null) cacheNavDir = Path.Combine(sp, "LocalState", "WASM", "MSFS2024", folderName, "work", "Nav-Primary"); }
+                            if (isStore) { var packageRoot = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity))); if (packageRoot != null) cacheNavDir = Path.Combine(packageRoot, "LocalState", "WASM", "MSFS2024", folderName, "work", "Nav-Primary"); }
                             else cacheNavDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft Flight Simulator 2024", "WASM", "MSFS2024", folderName, "work", "Nav-Primary");
                         }
                         else
                         {
-                            if (isStore) { var sp = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity))); if (sp != null) cacheNavDir = Path.Combine(sp, "LocalState", "packages", folderName, "work", "Nav-Primary"); }
+                            if (isStore) { var packageRoot = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(currentCommunity))); if (packageRoot != null) cacheNavDir = Path.Combine(packageRoot, "LocalState", "packages", folderName, "work", "Nav-Primary"); }
                             else cacheNavDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft Flight Simulator", "Packages", folderName, "work", "Nav-Primary");
                         }
 
