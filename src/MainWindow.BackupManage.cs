@@ -101,8 +101,7 @@ public sealed partial class MainWindow : Window
             var item = btn.DataContext as BackupItem;
             if (item == null) return;
 
-            var evt = sender as FrameworkElement;
-            string vendorFolder = evt?.Tag as string;
+            string vendorFolder = (sender as FrameworkElement)?.Tag as string;
 
             if (string.IsNullOrEmpty(vendorFolder))
             {
@@ -168,8 +167,7 @@ public sealed partial class MainWindow : Window
 
             // The Tag is read again because the variables from the try block are out of scope
             // here; the reload is attempted only when a vendor is known.
-            var evt = sender as FrameworkElement;
-            string vendorFolder = evt?.Tag as string;
+            string vendorFolder = (sender as FrameworkElement)?.Tag as string;
             if (!string.IsNullOrEmpty(vendorFolder))
             {
                 string displayName = GetBackupManageDisplayName(vendorFolder);
@@ -183,8 +181,7 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            var evt = sender as FrameworkElement;
-            string vendorFolder = evt?.Tag as string;
+            string vendorFolder = (sender as FrameworkElement)?.Tag as string;
 
             if (string.IsNullOrEmpty(vendorFolder))
             {
@@ -219,8 +216,7 @@ public sealed partial class MainWindow : Window
             _lastBackupDeleteError = ex.Message;
             ShowInfoBar(I18n.GetString("Backup_DeleteAllException") + $": {ex.Message}", InfoBarSeverity.Error);
 
-            var evt = sender as FrameworkElement;
-            string vendorFolder = evt?.Tag as string;
+            string vendorFolder = (sender as FrameworkElement)?.Tag as string;
             if (!string.IsNullOrEmpty(vendorFolder))
             {
                 string displayName = GetBackupManageDisplayName(vendorFolder);
