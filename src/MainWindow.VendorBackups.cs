@@ -220,9 +220,9 @@ namespace RalvoRio
             if (await confirmDialog.ShowAsync() != ContentDialogResult.Primary) return;
 
             // 用户确认，执行删除
-            if (DeleteVendorBackups(vendorKey, out int convertedCount))
+            if (DeleteVendorBackups(vendorKey, out int deletedCount))
             {
-                AddLog($"已删除 {vendorDisplayName} 的全部备份文件 ({convertedCount} 个)");
+                AddLog($"已删除 {vendorDisplayName} 的全部备份文件 ({deletedCount} 个)");
                 ShowToast("删除成功", $"已清空 {vendorDisplayName} 的全部备份", InfoBarSeverity.Success);
             }
             else
@@ -413,10 +413,10 @@ namespace RalvoRio
                 if (_bannerWebView?.CoreWebView2 != null)
                 {
                     // 彻底停止内部渲染进程资源与历史缓存
-                    string dummyHtml = "<html><head><meta http-equiv=\"refresh\" content=\"0;url=about:blank\"></head><body bgcolor=\"#ffffff\"></body></html>";
+                    string blankHtml = "<html><head><meta http-equiv=\"refresh\" content=\"0;url=about:blank\"></head><body bgcolor=\"#ffffff\"></body></html>";
                     // The page is switched to a blank document before Close so that the current
                     // content stops before the control is torn down.
-                    _bannerWebView.NavigateToString(dummyHtml);
+                    _bannerWebView.NavigateToString(blankHtml);
                     // 彻底释放底层 C++ 渲染引擎资源
                     _bannerWebView.Close();
                     AddLog("WebView2 核心扩展资源已释放");
