@@ -63,10 +63,10 @@ namespace RalvoRio
 
         private void AerosoftAutoDetect_Click(object sender, RoutedEventArgs e)
         {
-            var appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             var roamingData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 
-            var opt2020Store = System.IO.Path.Combine(appData, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+            var opt2020Store = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
             var opt2020Steam = System.IO.Path.Combine(roamingData, @"Microsoft Flight Simulator\UserCfg.opt");
             // Each edition tries the Store package's UserCfg.opt first and the Steam one second,
             // so a machine with both installs always ends up with the Store path.
@@ -83,7 +83,7 @@ namespace RalvoRio
                 isAerosoft2020Store = false;
             }
 
-            var opt2024Store = System.IO.Path.Combine(appData, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+            var opt2024Store = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
             var opt2024Steam = System.IO.Path.Combine(roamingData, @"Microsoft Flight Simulator 2024\UserCfg.opt");
             aerosoftPath2024 = FindPathInOpts(new[] { opt2024Store }) ?? "";
             isAerosoft2024Store = !string.IsNullOrEmpty(aerosoftPath2024);
@@ -124,8 +124,8 @@ namespace RalvoRio
             if (AerosoftPath == null) return;
             // This is the reverse of the Browse test. With neither tab checked, the 2020 path is
             // shown here while Browse would store into 2024.
-            var isNowActive = TabAerosoft2024.IsChecked == true;
-            var activePath = isNowActive ? aerosoftPath2024 : aerosoftPath2020;
+            var is2024 = TabAerosoft2024.IsChecked == true;
+            var activePath = is2024 ? aerosoftPath2024 : aerosoftPath2020;
             AerosoftPath.Text = activePath;
             RefreshAerosoftAllScans(activePath);
         }
@@ -175,8 +175,8 @@ namespace RalvoRio
         private void AerosoftCrjTab_Checked(object sender, RoutedEventArgs e)
         {
             if (AerosoftCrjPath == null) return;
-            var isNowActive = TabAerosoftCrj2024.IsChecked == true;
-            var activePath = isNowActive ? aerosoftPath2024 : aerosoftPath2020;
+            var is2024 = TabAerosoftCrj2024.IsChecked == true;
+            var activePath = is2024 ? aerosoftPath2024 : aerosoftPath2020;
             AerosoftCrjPath.Text = activePath;
             RefreshAerosoftAllScans(activePath);
         }
@@ -206,10 +206,10 @@ namespace RalvoRio
 
         private void AerosoftCrjAutoDetect_Click(object sender, RoutedEventArgs e)
         {
-            var appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             var roamingData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 
-            var opt2020Store = System.IO.Path.Combine(appData, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+            var opt2020Store = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
             var opt2020Steam = System.IO.Path.Combine(roamingData, @"Microsoft Flight Simulator\UserCfg.opt");
             aerosoftPath2020 = FindPathInOpts(new[] { opt2020Store }) ?? "";
             isAerosoft2020Store = !string.IsNullOrEmpty(aerosoftPath2020);
@@ -219,7 +219,7 @@ namespace RalvoRio
                 isAerosoft2020Store = false;
             }
 
-            var opt2024Store = System.IO.Path.Combine(appData, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+            var opt2024Store = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
             var opt2024Steam = System.IO.Path.Combine(roamingData, @"Microsoft Flight Simulator 2024\UserCfg.opt");
             aerosoftPath2024 = FindPathInOpts(new[] { opt2024Store }) ?? "";
             isAerosoft2024Store = !string.IsNullOrEmpty(aerosoftPath2024);
@@ -338,10 +338,10 @@ namespace RalvoRio
 
         private void FycycAutoDetect_Click(object sender, RoutedEventArgs e)
         {
-            var appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             var roamingData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 
-            var opt2020Store = System.IO.Path.Combine(appData, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+            var opt2020Store = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
             var opt2020Steam = System.IO.Path.Combine(roamingData, @"Microsoft Flight Simulator\UserCfg.opt");
             fycycPath2020 = FindPathInOpts(new[] { opt2020Store }) ?? "";
             isFycyc2020Store = !string.IsNullOrEmpty(fycycPath2020);
@@ -351,7 +351,7 @@ namespace RalvoRio
                 isFycyc2020Store = false;
             }
 
-            var opt2024Store = System.IO.Path.Combine(appData, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+            var opt2024Store = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
             var opt2024Steam = System.IO.Path.Combine(roamingData, @"Microsoft Flight Simulator 2024\UserCfg.opt");
             fycycPath2024 = FindPathInOpts(new[] { opt2024Store }) ?? "";
             isFycyc2024Store = !string.IsNullOrEmpty(fycycPath2024);
@@ -386,8 +386,8 @@ namespace RalvoRio
         private void FycycTab_Checked(object sender, RoutedEventArgs e)
         {
             if (FYCYCPath == null) return;
-            var isNowActive = TabFycyc2024.IsChecked == true;
-            var activePath = isNowActive ? fycycPath2024 : fycycPath2020;
+            var is2024 = TabFycyc2024.IsChecked == true;
+            var activePath = is2024 ? fycycPath2024 : fycycPath2020;
             FYCYCPath.Text = activePath;
             ScanFycycAircrafts(activePath);
         }
@@ -460,9 +460,9 @@ namespace RalvoRio
 
         private void CssAutoDetect_Click(object sender, RoutedEventArgs e)
         {
-            var appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             var roamingData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            var opt2020Store = System.IO.Path.Combine(appData, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+            var opt2020Store = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
             var opt2020Steam = System.IO.Path.Combine(roamingData, @"Microsoft Flight Simulator\UserCfg.opt");
             cssPath2020 = FindPathInOpts(new[] { opt2020Store }) ?? "";
             isCss2020Store = !string.IsNullOrEmpty(cssPath2020);
@@ -471,7 +471,7 @@ namespace RalvoRio
                 cssPath2020 = FindPathInOpts(new[] { opt2020Steam }) ?? "";
                 isCss2020Store = false;
             }
-            var opt2024Store = System.IO.Path.Combine(appData, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+            var opt2024Store = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
             var opt2024Steam = System.IO.Path.Combine(roamingData, @"Microsoft Flight Simulator 2024\UserCfg.opt");
             cssPath2024 = FindPathInOpts(new[] { opt2024Store }) ?? "";
             isCss2024Store = !string.IsNullOrEmpty(cssPath2024);
@@ -496,17 +496,16 @@ namespace RalvoRio
             ScanCssInstallStatus(active);
 
             bool found = !string.IsNullOrEmpty(cssPath2020) || !string.IsNullOrEmpty(cssPath2024);
-            string foundTitle = found ? "自动识别完成" : "N/A";
-            string foundMsg = found ? "已更新 CSS Community 路径" : "未检测到 MSFS Community 路径，请手动浏览";
-            InfoBarSeverity foundSeverity = found ? InfoBarSeverity.Success : InfoBarSeverity.Warning;
-            ShowToast(foundTitle, foundMsg, foundSeverity);
+            ShowToast(found ? "自动识别完成" : "N/A",
+                found ? "已更新 CSS Community 路径" : "未检测到 MSFS Community 路径，请手动浏览",
+                found ? InfoBarSeverity.Success : InfoBarSeverity.Warning);
         }
 
         private void CssTab_Checked(object sender, RoutedEventArgs e)
         {
             if (CSSPath == null) return;
-            var isNowActive = TabCss2024.IsChecked == true;
-            var activePath = isNowActive ? cssPath2024 : cssPath2020;
+            var is2024 = TabCss2024.IsChecked == true;
+            var activePath = is2024 ? cssPath2024 : cssPath2020;
             CSSPath.Text = activePath;
             ScanCssInstallStatus(activePath);
         }
