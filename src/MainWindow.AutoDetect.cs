@@ -40,7 +40,7 @@ namespace RalvoRio
 
             // LocalApplicationData holds the Store package folders, while roaming ApplicationData
             // holds the Steam UserCfg.opt files.
-            var homeDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 
             if (string.IsNullOrEmpty(FenixV3Path.Text))
@@ -54,7 +54,7 @@ namespace RalvoRio
                 // The Store install is tried first. The Store flag is true only when the Store
                 // UserCfg.opt produced a Community folder, and it is reset to false when the Steam
                 // file is used instead.
-                string opt2020Ms = System.IO.Path.Combine(homeDir, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+                string opt2020Ms = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
                 string opt2020Std = System.IO.Path.Combine(appData, @"Microsoft Flight Simulator\UserCfg.opt");
                 pmdgPath2020 = FindPathInOpts(new[] { opt2020Ms }) ?? "";
                 is2020Store = !string.IsNullOrEmpty(pmdgPath2020);
@@ -68,7 +68,7 @@ namespace RalvoRio
 
             if (string.IsNullOrEmpty(pmdgPath2024))
             {
-                string opt2024Ms = System.IO.Path.Combine(homeDir, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+                string opt2024Ms = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
                 string opt2024Std = System.IO.Path.Combine(appData, @"Microsoft Flight Simulator 2024\UserCfg.opt");
                 pmdgPath2024 = FindPathInOpts(new[] { opt2024Ms }) ?? "";
                 is2024Store = !string.IsNullOrEmpty(pmdgPath2024);
@@ -104,7 +104,7 @@ namespace RalvoRio
                 // independent of the PMDG page.
                 if (string.IsNullOrEmpty(iniPath2020))
             {
-                string opt2020Ms = System.IO.Path.Combine(homeDir, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+                string opt2020Ms = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
                 string opt2020Std = System.IO.Path.Combine(appData, @"Microsoft Flight Simulator\UserCfg.opt");
                 iniPath2020 = FindPathInOpts(new[] { opt2020Ms }) ?? "";
                 isIni2020Store = !string.IsNullOrEmpty(iniPath2020);
@@ -114,7 +114,7 @@ namespace RalvoRio
 
             if (string.IsNullOrEmpty(iniPath2024))
             {
-                string opt2024Ms = System.IO.Path.Combine(homeDir, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+                string opt2024Ms = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
                 string opt2024Std = System.IO.Path.Combine(appData, @"Microsoft Flight Simulator 2024\UserCfg.opt");
                 iniPath2024 = FindPathInOpts(new[] { opt2024Ms }) ?? "";
                 isIni2024Store = !string.IsNullOrEmpty(iniPath2024);
@@ -140,7 +140,7 @@ namespace RalvoRio
             if (string.IsNullOrEmpty(blueBirdPath2020))
             {
                 // BlueBird keeps no Store flag and logs nothing. It only needs the path.
-                string opt2020Ms = System.IO.Path.Combine(homeDir, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+                string opt2020Ms = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
                 string opt2020Std = System.IO.Path.Combine(appData, @"Microsoft Flight Simulator\UserCfg.opt");
                 blueBirdPath2020 = FindPathInOpts(new[] { opt2020Ms }) ?? "";
                 if (string.IsNullOrEmpty(blueBirdPath2020))
@@ -148,7 +148,7 @@ namespace RalvoRio
             }
             if (string.IsNullOrEmpty(blueBirdPath2024))
             {
-                string opt2024Ms = System.IO.Path.Combine(homeDir, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+                string opt2024Ms = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
                 string opt2024Std = System.IO.Path.Combine(appData, @"Microsoft Flight Simulator 2024\UserCfg.opt");
                 blueBirdPath2024 = FindPathInOpts(new[] { opt2024Ms }) ?? "";
                 if (string.IsNullOrEmpty(blueBirdPath2024))
@@ -171,7 +171,7 @@ namespace RalvoRio
             // ---- Aerosoft 自动检测 ----
             if (string.IsNullOrEmpty(aerosoftPath2020))
             {
-                string opt2020Ms = System.IO.Path.Combine(homeDir, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+                string opt2020Ms = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
                 string opt2020Std = System.IO.Path.Combine(appData, @"Microsoft Flight Simulator\UserCfg.opt");
                 aerosoftPath2020 = FindPathInOpts(new[] { opt2020Ms }) ?? "";
                 isAerosoft2020Store = !string.IsNullOrEmpty(aerosoftPath2020);
@@ -187,7 +187,7 @@ namespace RalvoRio
             }
             if (string.IsNullOrEmpty(aerosoftPath2024))
             {
-                string opt2024Ms = System.IO.Path.Combine(homeDir, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+                string opt2024Ms = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
                 string opt2024Std = System.IO.Path.Combine(appData, @"Microsoft Flight Simulator 2024\UserCfg.opt");
                 aerosoftPath2024 = FindPathInOpts(new[] { opt2024Ms }) ?? "";
                 isAerosoft2024Store = !string.IsNullOrEmpty(aerosoftPath2024);
@@ -238,7 +238,7 @@ namespace RalvoRio
             // ---- FYCYC 自动检测（首次启动：2020 无则 2024）----
             if (string.IsNullOrEmpty(fycycPath2020))
             {
-                string opt2020Ms = System.IO.Path.Combine(homeDir, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+                string opt2020Ms = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
                 string opt2020Std = System.IO.Path.Combine(appData, @"Microsoft Flight Simulator\UserCfg.opt");
                 fycycPath2020 = FindPathInOpts(new[] { opt2020Ms }) ?? "";
                 isFycyc2020Store = !string.IsNullOrEmpty(fycycPath2020);
@@ -251,7 +251,7 @@ namespace RalvoRio
             }
             if (string.IsNullOrEmpty(fycycPath2024))
             {
-                string opt2024Ms = System.IO.Path.Combine(homeDir, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+                string opt2024Ms = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
                 string opt2024Std = System.IO.Path.Combine(appData, @"Microsoft Flight Simulator 2024\UserCfg.opt");
                 fycycPath2024 = FindPathInOpts(new[] { opt2024Ms }) ?? "";
                 isFycyc2024Store = !string.IsNullOrEmpty(fycycPath2024);
@@ -279,7 +279,7 @@ namespace RalvoRio
 
             if (string.IsNullOrEmpty(cssPath2020))
             {
-                string opt2020Ms = System.IO.Path.Combine(homeDir, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+                string opt2020Ms = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
                 string opt2020Std = System.IO.Path.Combine(appData, @"Microsoft Flight Simulator\UserCfg.opt");
                 cssPath2020 = FindPathInOpts(new[] { opt2020Ms }) ?? "";
                 isCss2020Store = !string.IsNullOrEmpty(cssPath2020);
@@ -289,7 +289,7 @@ namespace RalvoRio
 
             if (string.IsNullOrEmpty(cssPath2024))
             {
-                string opt2024Ms = System.IO.Path.Combine(homeDir, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+                string opt2024Ms = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
                 string opt2024Std = System.IO.Path.Combine(appData, @"Microsoft Flight Simulator 2024\UserCfg.opt");
                 cssPath2024 = FindPathInOpts(new[] { opt2024Ms }) ?? "";
                 isCss2024Store = !string.IsNullOrEmpty(cssPath2024);
@@ -315,7 +315,7 @@ namespace RalvoRio
             // ---- IFLY 33-40 自动检测 ----
             if (string.IsNullOrEmpty(iflyPath2020))
             {
-                string opt2020Ms = System.IO.Path.Combine(homeDir, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+                string opt2020Ms = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
                 string opt2020Std = System.IO.Path.Combine(appData, @"Microsoft Flight Simulator\UserCfg.opt");
                 iflyPath2020 = FindPathInOpts(new[] { opt2020Ms }) ?? "";
                 isIfly2020Store = !string.IsNullOrEmpty(iflyPath2020);
@@ -331,7 +331,7 @@ namespace RalvoRio
             }
             if (string.IsNullOrEmpty(iflyPath2024))
             {
-                string opt2024Ms = System.IO.Path.Combine(homeDir, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+                string opt2024Ms = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
                 string opt2024Std = System.IO.Path.Combine(appData, @"Microsoft Flight Simulator 2024\UserCfg.opt");
                 iflyPath2024 = FindPathInOpts(new[] { opt2024Ms }) ?? "";
                 isIfly2024Store = !string.IsNullOrEmpty(iflyPath2024);
@@ -364,7 +364,7 @@ namespace RalvoRio
             // ---- TFDi MD-11 自动检测 ----
             if (string.IsNullOrEmpty(tfdiPath2020))
             {
-                string opt2020Ms = System.IO.Path.Combine(homeDir, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+                string opt2020Ms = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
                 string opt2020Std = System.IO.Path.Combine(appData, @"Microsoft Flight Simulator\UserCfg.opt");
                 tfdiPath2020 = FindPathInOpts(new[] { opt2020Ms }) ?? "";
                 isTfdi2020Store = !string.IsNullOrEmpty(tfdiPath2020);
@@ -380,7 +380,7 @@ namespace RalvoRio
             }
             if (string.IsNullOrEmpty(tfdiPath2024))
             {
-                string opt2024Ms = System.IO.Path.Combine(homeDir, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+                string opt2024Ms = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
                 string opt2024Std = System.IO.Path.Combine(appData, @"Microsoft Flight Simulator 2024\UserCfg.opt");
                 tfdiPath2024 = FindPathInOpts(new[] { opt2024Ms }) ?? "";
                 isTfdi2024Store = !string.IsNullOrEmpty(tfdiPath2024);
@@ -434,7 +434,7 @@ namespace RalvoRio
             // ---- FSS 自动检测（首次启动：2020 无则 2024）----
             if (string.IsNullOrEmpty(fssPath2020))
             {
-                string opt2020Ms = System.IO.Path.Combine(homeDir, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+                string opt2020Ms = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
                 string opt2020Std = System.IO.Path.Combine(appData, @"Microsoft Flight Simulator\UserCfg.opt");
                 fssPath2020 = FindPathInOpts(new[] { opt2020Ms }) ?? "";
                 isFss2020Store = !string.IsNullOrEmpty(fssPath2020);
@@ -447,7 +447,7 @@ namespace RalvoRio
             }
             if (string.IsNullOrEmpty(fssPath2024))
             {
-                string opt2024Ms = System.IO.Path.Combine(homeDir, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+                string opt2024Ms = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
                 string opt2024Std = System.IO.Path.Combine(appData, @"Microsoft Flight Simulator 2024\UserCfg.opt");
                 fssPath2024 = FindPathInOpts(new[] { opt2024Ms }) ?? "";
                 isFss2024Store = !string.IsNullOrEmpty(fssPath2024);
@@ -504,11 +504,11 @@ namespace RalvoRio
                                 if (firstQuote != -1 && lastQuote != -1 && lastQuote > firstQuote)
                                 {
                                     string basePath = line.Substring(firstQuote + 1, lastQuote - firstQuote - 1);
-                                    string pPath = System.IO.Path.Combine(basePath, "Community");
+                                    string communityPath = System.IO.Path.Combine(basePath, "Community");
                                     // An entry whose Community folder does not exist does not end
                                     // the search. Later lines and later files can still supply a
                                     // match.
-                                    if (Directory.Exists(pPath)) return pPath;
+                                    if (Directory.Exists(communityPath)) return communityPath;
                                 }
                             }
                         }
@@ -522,10 +522,10 @@ namespace RalvoRio
         // 返回整个 Community 文件夹所在的根容器目录
         private static string? FindStorePackageRoot(bool isMsfs2024)
         {
-            string homeDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             string opt = isMsfs2024
-                ? System.IO.Path.Combine(homeDir, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt")
-                : System.IO.Path.Combine(homeDir, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
+                ? System.IO.Path.Combine(localAppData, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt")
+                : System.IO.Path.Combine(localAppData, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
             if (!File.Exists(opt)) return null;
             return System.IO.Path.GetDirectoryName(System.IO.Path.GetDirectoryName(opt));
         }
