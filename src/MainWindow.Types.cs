@@ -37,9 +37,9 @@ namespace RalvoRio
         // ==================== INI 备份 ====================
         // BackupIni_Click reads the iniBuilds page's own state: its Community folder (null when
         // empty), the rows ScanIniAircrafts lists and the FolderNames of the rows selected there.
-        private string _ofpDirectory => string.IsNullOrEmpty(IniCurrentPath?.Text) ? null : IniCurrentPath.Text;
-        private List<PmdgAircraftModel> _pmdgAircrafts => IniAircraftListView?.ItemsSource as List<PmdgAircraftModel> ?? new List<PmdgAircraftModel>();
-        private HashSet<string> _enabledAircraftFolders => IniAircraftListView?.SelectedItems.Cast<PmdgAircraftModel>().Select(a => a.FolderName).ToHashSet() ?? new HashSet<string>();
+        private string _iniCommunityPath => string.IsNullOrEmpty(IniCurrentPath?.Text) ? null : IniCurrentPath.Text;
+        private List<PmdgAircraftModel> _iniAircrafts => IniAircraftListView?.ItemsSource as List<PmdgAircraftModel> ?? new List<PmdgAircraftModel>();
+        private HashSet<string> _selectedIniFolders => IniAircraftListView?.SelectedItems.Cast<PmdgAircraftModel>().Select(a => a.FolderName).ToHashSet() ?? new HashSet<string>();
 
         // 关闭窗口时的行为（注册表中按 0–2 存储）
         private enum CloseBehavior

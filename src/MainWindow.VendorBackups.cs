@@ -47,21 +47,21 @@ namespace RalvoRio
         /// </summary>
         private void BackupIni_Click(object sender, RoutedEventArgs e)
         {
-            if (_ofpDirectory == null)
+            if (_iniCommunityPath == null)
             {
                 AddLog("请选择 Microsoft Flight Simulator");
                 ShowToast("提示", "请选择 Microsoft Flight Simulator", InfoBarSeverity.Warning);
                 return;
             }
-            if (_pmdgAircrafts.Count == 0)
+            if (_iniAircrafts.Count == 0)
             {
                 AddLog("未发现 PMDG 飞机");
                 return;
             }
 
-            // Only aircraft whose FolderName is in _enabledAircraftFolders are backed up. If none
+            // Only aircraft whose FolderName is in _selectedIniFolders are backed up. If none
             // are enabled, the click returns without any log line or toast.
-            var selectedAircrafts = _pmdgAircrafts.Where(a => _enabledAircraftFolders.Contains(a.FolderName)).ToList();
+            var selectedAircrafts = _iniAircrafts.Where(a => _selectedIniFolders.Contains(a.FolderName)).ToList();
             if (selectedAircrafts.Count == 0) return;
 
             var baseDir = WritableDir;
