@@ -85,8 +85,7 @@ namespace RalvoRio
                 : PMDGRevCombo;
             // For FSS the Tag holds an FssRevision, not a DownloadFileInfo, so fileInfo is null
             // there. The FSS branch reads its own combo instead.
-            var selectedItem = revCombo?.SelectedItem as ComboBoxItem;
-            var fileInfo = selectedItem?.Tag as DownloadFileInfo;
+            var fileInfo = (revCombo?.SelectedItem as ComboBoxItem)?.Tag as DownloadFileInfo;
 
             // Aerosoft, Aerosoft CRJ and FSS validate their own selection later with their own
             // messages. Every other branch needs a URL here, and this is the check that lets the
@@ -331,7 +330,7 @@ namespace RalvoRio
 
                     // The cycle.json file is optional. A null result is handled separately in each
                     // mode.
-                    string cycleJson = Directory.GetFiles(extractDir, "cycle.json", SearchOption.AllDirectories).FirstOrDefault();
+                    string cycleJsonPath = Directory.GetFiles(extractDir, "cycle.json", SearchOption.AllDirectories).FirstOrDefault();
 
                     string cycle;
                     string revision;
@@ -339,8 +338,7 @@ namespace RalvoRio
                     // failure is rethrown with the table name so the log says where it failed.
                     try
                     {
-                        var (headerCycle, headerRevision) = ReadS3dbHeader(dbFile);
-                        cycle = headerCycle;
+                        (cycle, string headerRevision) = ReadS3dbHeader(dbFile);
                         // The raw header revision passes through FormatFenixRevision. The
                         // formatted text is used both in file names and when writing the revision
                         // back into the database.
@@ -386,11 +384,11 @@ namespace RalvoRio
                         SetS3dbRevision(importFile, revision);
                         AddLog("已写入待导入文件: " + importFile);
 
-                        if (cycleJson != null)
+                        if (cycleJsonPath != null)
                         {
                             // The package's cycle.json is copied unchanged next to the pending
                             // database.
-                            File.Copy(cycleJson, Path.Combine(importDir, "cycle.json"), true);
+                            File.Copy(cycleJsonPath, Path.Combine(importDir, "cycle.json"), true);
                             AddLog("已写入 Import\\cycle.json");
                         }
                         else
@@ -411,7 +409,7 @@ namespace RalvoRio
                         // The package's cycle.json path, which may be null, is handed over and
                         // WriteFenixCycleJson decides what to write. The DFD cache is then
                         // cleared, which the Import mode does not do.
-                        WriteFenixCycleJson(Path.Combine(defaultDataDir, "cycle.json"), cycleJson);
+                        WriteFenixCycleJson(Path.Combine(defaultDataDir, "cycle.json"), cycleJsonPath);
                         ClearFenixDfdCache(true);
                     }
 
