@@ -41,8 +41,7 @@ namespace RalvoRio
                 return;
             }
 
-            var revisionItem = BlueBirdRevCombo?.SelectedItem as ComboBoxItem;
-            var fileInfo = revisionItem?.Tag as global::App1.DownloadFileInfo;
+            var fileInfo = (BlueBirdRevCombo?.SelectedItem as ComboBoxItem)?.Tag as global::App1.DownloadFileInfo;
             if (fileInfo == null || string.IsNullOrEmpty(fileInfo.url))
             {
                 BlueBirdStatusText.Text = "请先选择数据版本";
@@ -291,10 +290,7 @@ namespace RalvoRio
             }
 
             string cssRoot = CSSPath?.Text ?? "";
-            string activeDir = Path.Combine(new string[]
-            {
-                cssRoot, "css-core", "Data", "NavData", "Active"
-            });
+            string activeDir = Path.Combine(cssRoot, "css-core", "Data", "NavData", "Active");
             if (!Directory.Exists(activeDir))
             {
                 ShowToast("提示", "未找到 CSS 导航数据目录", InfoBarSeverity.Warning);
