@@ -78,7 +78,7 @@ internal static class FssVfs
                 body = inflated.ToArray();
             }
 
-            var cursor = new ByteCursor { read = 0, body = body };
+            var cursor = new ByteCursor { position = 0, body = body };
             string provider = ReadLengthPrefixedString(ref cursor);
             string supplier = ReadLengthPrefixedString(ref cursor);
             string cycle = ReadLengthPrefixedString(ref cursor);
@@ -98,29 +98,29 @@ internal static class FssVfs
     {
         // A four-byte length prefix must fit before it is read, so a truncated body raises
         // InvalidDataException instead of reading past the array.
-        if (cursor.read + 4 > cursor.body.Length) throw new InvalidDataException();
+        if (cursor.position + 4 > cursor.body.Length) throw new InvalidDataException();
 
         // 读取字符串长度 (4 字节小端序)
-        int length = (int)BinaryPrimitives.ReadUInt32LittleEndian(cursor.body.AsSpan(cursor.read));
-        cursor.read += 4;
+        int length = (int)BinaryPrimitives.ReadUInt32LittleEndian(cursor.body.AsSpan(cursor.position));
+        cursor.position += 4;
 
         // A prefix above int.MaxValue casts to a negative length, so the negative check also
         // rejects oversized lengths; the remaining bytes are compared so the sum cannot overflow.
-        if (length < 0 || length > cursor.body.Length - cursor.read) throw new InvalidDataException();
+        if (length < 0 || length > cursor.body.Length - cursor.position) throw new InvalidDataException();
 
         // FSS 内部元数据仅使用 UTF-8
-        string text = Encoding.UTF8.GetString(cursor.body, cursor.read, length);
+        string text = Encoding.UTF8.GetString(cursor.body, cursor.position, length);
 
         // The cursor only advances after a successful decode, so a failed read leaves the position
         // unchanged.
-        cursor.read += length;
+        cursor.position += length;
         return text;
     }
 
     [StructLayout(LayoutKind.Auto)]
     private struct ByteCursor
     {
-        public int read;
+        public int position;
         public byte[] body;
     }
 }
