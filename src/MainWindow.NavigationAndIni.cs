@@ -220,12 +220,12 @@ namespace RalvoRio
             if (AerosoftSelectGrid != null) AerosoftSelectGrid.Visibility = Visibility.Visible;
         }
 
-        private async void AerosoftSelectA346_Click(object sender, RoutedEventArgs e)
+        private void AerosoftSelectA346_Click(object sender, RoutedEventArgs e)
         {
             if (AerosoftSelectGrid != null) AerosoftSelectGrid.Visibility = Visibility.Collapsed;
             if (AerosoftGrid != null)
             {
-                ((dynamic)AerosoftGrid).Visibility = Visibility.Visible;
+                AerosoftGrid.Visibility = Visibility.Visible;
             }
         }
 
