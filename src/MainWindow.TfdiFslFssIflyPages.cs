@@ -145,15 +145,15 @@ public sealed partial class MainWindow : Window
 
     private void FslAutoDetect_Click(object sender, RoutedEventArgs e)
     {
-        string project7644Path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FSLabs_NavData", "NavData");
+        string fslNavDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FSLabs_NavData", "NavData");
         // The check is on the parent FSLabs_NavData folder, not NavData itself. So detection
         // succeeds and NavData is used even when NavData has not been created yet.
-        if (Directory.Exists(Path.GetDirectoryName(project7644Path) ?? ""))
+        if (Directory.Exists(Path.GetDirectoryName(fslNavDataPath) ?? ""))
         {
-            fslPath2020 = project7644Path;
-            FslPath.Text = project7644Path;
-            AddLog("自动识别 FSL 数据目录: " + project7644Path);
-            ScanFslAircrafts(project7644Path);
+            fslPath2020 = fslNavDataPath;
+            FslPath.Text = fslNavDataPath;
+            AddLog("自动识别 FSL 数据目录: " + fslNavDataPath);
+            ScanFslAircrafts(fslNavDataPath);
             SavePathSettings();
             ShowToast("自动识别成功", "已找到 FSL 数据目录", InfoBarSeverity.Success);
         }
@@ -276,7 +276,7 @@ public sealed partial class MainWindow : Window
         string roamingAppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 
         string mssPath = Path.Combine(localAppData, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
-        string senPath = Path.Combine(roamingAppData, @"Microsoft Flight Simulator\UserCfg.opt");
+        string steamPath = Path.Combine(roamingAppData, @"Microsoft Flight Simulator\UserCfg.opt");
         // Same order as the other auto-detect: the Store config first, then the Steam config, with
         // the Store flag cleared on fallback.
         fssPath2020 = FindPathInOpts(new[] { mssPath }) ?? "";
@@ -284,18 +284,18 @@ public sealed partial class MainWindow : Window
 
         if (string.IsNullOrEmpty(fssPath2020))
         {
-            fssPath2020 = FindPathInOpts(new[] { senPath }) ?? "";
+            fssPath2020 = FindPathInOpts(new[] { steamPath }) ?? "";
             isFss2020Store = false;
         }
 
         string mss24Path = Path.Combine(localAppData, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
-        string sen24Path = Path.Combine(roamingAppData, @"Microsoft Flight Simulator 2024\UserCfg.opt");
+        string steam24Path = Path.Combine(roamingAppData, @"Microsoft Flight Simulator 2024\UserCfg.opt");
         fssPath2024 = FindPathInOpts(new[] { mss24Path }) ?? "";
         isFss2024Store = !string.IsNullOrEmpty(fssPath2024);
 
         if (string.IsNullOrEmpty(fssPath2024))
         {
-            fssPath2024 = FindPathInOpts(new[] { sen24Path }) ?? "";
+            fssPath2024 = FindPathInOpts(new[] { steam24Path }) ?? "";
             isFss2024Store = false;
         }
 
