@@ -226,10 +226,10 @@ public sealed partial class MainWindow : Window
         else
         {
             // 3. 单选逻辑
-            string aName = (BlueBirdAircraftListView.SelectedItem as AircraftModel)?.Name ?? "A320";
+            string aircraftName = (BlueBirdAircraftListView.SelectedItem as AircraftModel)?.Name ?? "A320";
             await DownloadAndExtractSingleModAsync(
                 downloadUrl, revision.@file.name, revision.@file.sha256, revision.@file.size,
-                downloadFolder, destPath, aName, isMultipart, volumesToInstall
+                downloadFolder, destPath, aircraftName, isMultipart, volumesToInstall
             );
         }
 
@@ -629,11 +629,11 @@ public sealed partial class MainWindow : Window
                     if (reader.Read())
                     {
                         string cycle = reader["cycle"]?.ToString() ?? "";
-                        string revi = reader["revision"]?.ToString() ?? "";
+                        string revision = reader["revision"]?.ToString() ?? "";
                         // The version is the plain concatenation with no separator; for example,
                         // cycle "2401" and revision "2" give "24012". This string is compared
                         // directly with the manifest version.
-                        simCycle = cycle + revi; // 直接拼接返回对应版本
+                        simCycle = cycle + revision; // 直接拼接返回对应版本
                     }
                 }
             }

@@ -47,8 +47,8 @@ namespace RalvoRio
             // below.
             if (string.Equals(Path.GetFileName(parentDir), "FenixSim A320", StringComparison.OrdinalIgnoreCase))
             {
-                string p2 = Path.Combine(parentDir, "deps", "DefaultData");
-                if (Directory.Exists(p2)) return p2;
+                string defaultDataDir = Path.Combine(parentDir, "deps", "DefaultData");
+                if (Directory.Exists(defaultDataDir)) return defaultDataDir;
             }
 
             // At depth 3 the folder name is checked but its children are not listed, which bounds
@@ -76,8 +76,8 @@ namespace RalvoRio
 
                     // First match wins: subfolders are visited in the order GetDirectories returns
                     // them, and the search stops at the first non-null result.
-                    string r = SearchForFenixDir(subDir, depth + 1);
-                    if (r != null) return r;
+                    string found = SearchForFenixDir(subDir, depth + 1);
+                    if (found != null) return found;
                 }
             }
             return null;
@@ -399,8 +399,8 @@ namespace RalvoRio
                     int rev   = pmdgManifest.current.rev;
                     if (pmdgManifest.releases.TryGetValue(cycle, out var rel) && rel.revisions != null)
                     {
-                        var rev2 = rel.revisions.FirstOrDefault(x => x.rev == rev);
-                        if (rev2?.file != null) latestVer = rev2.file.version ?? "";
+                        var currentRevision = rel.revisions.FirstOrDefault(x => x.rev == rev);
+                        if (currentRevision?.file != null) latestVer = currentRevision.file.version ?? "";
                     }
                 }
 
@@ -457,8 +457,8 @@ namespace RalvoRio
                     int rev   = iniManifest.current.rev;
                     if (iniManifest.releases.TryGetValue(cycle, out var rel) && rel.revisions != null)
                     {
-                        var rev2 = rel.revisions.FirstOrDefault(x => x.rev == rev);
-                        if (rev2?.file != null) latestVer = rev2.file.version ?? "";
+                        var currentRevision = rel.revisions.FirstOrDefault(x => x.rev == rev);
+                        if (currentRevision?.file != null) latestVer = currentRevision.file.version ?? "";
                     }
                 }
 
@@ -541,8 +541,8 @@ namespace RalvoRio
                     int rev   = iniManifest.current.rev;
                     if (iniManifest.releases.TryGetValue(cycle, out var rel) && rel.revisions != null)
                     {
-                        var rev2 = rel.revisions.FirstOrDefault(x => x.rev == rev);
-                        if (rev2?.file != null) latestVer = rev2.file.version ?? "";
+                        var currentRevision = rel.revisions.FirstOrDefault(x => x.rev == rev);
+                        if (currentRevision?.file != null) latestVer = currentRevision.file.version ?? "";
                     }
                 }
 

@@ -48,10 +48,10 @@ namespace RalvoRio
                     var rev = tfdiManifest.current.rev;
                     if (tfdiManifest.releases.TryGetValue(cycle, out var release) && release.revisions != null)
                     {
-                        var rev2 = release.revisions.FirstOrDefault(x => x.rev == rev);
-                        if (rev2?.file != null)
+                        var currentRevision = release.revisions.FirstOrDefault(x => x.rev == rev);
+                        if (currentRevision?.file != null)
                         {
-                            latestVersion = rev2.file.version ?? "";
+                            latestVersion = currentRevision.file.version ?? "";
                         }
                     }
                 }
@@ -115,8 +115,8 @@ namespace RalvoRio
                 var rev = fslManifest.current.rev;
                 if (fslManifest.releases.TryGetValue(cycle, out var release) && release.revisions != null)
                 {
-                    var rev2 = release.revisions.FirstOrDefault(x => x.rev == rev);
-                    if (rev2?.file != null) latestVersion = rev2.file.version ?? "";
+                    var currentRevision = release.revisions.FirstOrDefault(x => x.rev == rev);
+                    if (currentRevision?.file != null) latestVersion = currentRevision.file.version ?? "";
                 }
             }
 
@@ -461,16 +461,16 @@ namespace RalvoRio
                 };
                 using var conn = new Microsoft.Data.Sqlite.SqliteConnection(csb.ToString());
                 conn.Open();
-                var cmd2 = conn.CreateCommand();
+                var cmd = conn.CreateCommand();
                 // Only the first header row is read, and cycle and revision are joined in the same
                 // format used for the other version keys.
-                cmd2.CommandText = "SELECT cycle, revision FROM tbl_hdr_header LIMIT 1";
-                using var reader = cmd2.ExecuteReader();
+                cmd.CommandText = "SELECT cycle, revision FROM tbl_hdr_header LIMIT 1";
+                using var reader = cmd.ExecuteReader();
                 if (reader.Read())
                 {
-                    string c = reader["cycle"]?.ToString() ?? "";
+                    string cycle = reader["cycle"]?.ToString() ?? "";
                     string rev = reader["revision"]?.ToString() ?? "";
-                    return c + rev;
+                    return cycle + rev;
                 }
             }
             catch { }
