@@ -146,7 +146,6 @@ namespace RalvoRio
                     using var partFs = new FileStream(partFiles[idx], FileMode.Create, FileAccess.Write, FileShare.None, 128 * 1024, true);
 
                     byte[] buffer = new byte[128 * 1024];
-                    long localRead = 0;
                     while (true)
                     {
                         // A cleared pauseEvent stalls each chunk between buffer reads, polling
@@ -160,7 +159,6 @@ namespace RalvoRio
                         int read = await stream.ReadAsync(buffer, 0, buffer.Length, token);
                         if (read == 0) break;
                         await partFs.WriteAsync(buffer, 0, read, token);
-                        localRead += read;
                         // The progress loop reads these counters from another thread, so every
                         // increment is atomic.
                         Interlocked.Add(ref partProgress[idx], read);
@@ -445,14 +443,11 @@ namespace RalvoRio
                 {
                     // Defaults passed to GetValue apply when a single value is missing. The else
                     // branch below handles only a missing key.
-                    var doBackupVal = key.GetValue("DoBackup", 1);
-                    BackupToggle.IsOn = Convert.ToInt32(doBackupVal) != 0;
+                    BackupToggle.IsOn = Convert.ToInt32(key.GetValue("DoBackup", 1)) != 0;
 
-                    var proxyVal = key.GetValue("ProxyAddress", "");
-                    ProxyTextBox.Text = proxyVal?.ToString() ?? "";
+                    ProxyTextBox.Text = key.GetValue("ProxyAddress", "")?.ToString() ?? "";
 
-                    var themeVal = key.GetValue("AppTheme", "Default");
-                    string targetTheme = themeVal?.ToString() ?? "Default";
+                    string targetTheme = key.GetValue("AppTheme", "Default")?.ToString() ?? "Default";
 
                     foreach (ComboBoxItem item in ThemeComboBox.Items)
                     {
@@ -466,8 +461,7 @@ namespace RalvoRio
                     // in which case the selection is left unchanged.
                     ApplyTheme(targetTheme);
 
-                    var layoutVal = key.GetValue("AppLayout", "Left");
-                    string targetLayout = layoutVal?.ToString() ?? "Left";
+                    string targetLayout = key.GetValue("AppLayout", "Left")?.ToString() ?? "Left";
 
                     foreach (ComboBoxItem item in LayoutComboBox.Items)
                     {
@@ -501,30 +495,26 @@ namespace RalvoRio
 
                     AddLog("已加载设置");
 
-                    var fenixVal = key.GetValue("FenixPath", "");
-                    string fenixPath = fenixVal?.ToString() ?? "";
+                    string fenixPath = key.GetValue("FenixPath", "")?.ToString() ?? "";
                     if (!string.IsNullOrEmpty(fenixPath))
                     {
                         FenixPath.Text = fenixPath;
                         UpdateFenixCurrentVersion(fenixPath);
                     }
 
-                    var fenixV3Val = key.GetValue("FenixV3Path", "");
-                    string fenixV3Path = fenixV3Val?.ToString() ?? "";
+                    string fenixV3Path = key.GetValue("FenixV3Path", "")?.ToString() ?? "";
                     if (!string.IsNullOrEmpty(fenixV3Path))
                     {
                         FenixV3Path.Text = fenixV3Path;
                         UpdateFenixV3CurrentVersion(fenixV3Path);
                     }
 
-                    var pmdgPath2020Val = key.GetValue("PmdgPath2020", "");
-                    string savedPmdgPath2020 = pmdgPath2020Val?.ToString() ?? "";
+                    string savedPmdgPath2020 = key.GetValue("PmdgPath2020", "")?.ToString() ?? "";
                     // An empty stored path keeps the field's current value instead of overwriting
                     // it with an empty string.
                     if (!string.IsNullOrEmpty(savedPmdgPath2020)) pmdgPath2020 = savedPmdgPath2020;
 
-                    var pmdgPath2024Val = key.GetValue("PmdgPath2024", "");
-                    string savedPmdgPath2024 = pmdgPath2024Val?.ToString() ?? "";
+                    string savedPmdgPath2024 = key.GetValue("PmdgPath2024", "")?.ToString() ?? "";
                     if (!string.IsNullOrEmpty(savedPmdgPath2024)) pmdgPath2024 = savedPmdgPath2024;
 
                     int pmdg24Active = Convert.ToInt32(key.GetValue("Pmdg2024Active", 0));
@@ -553,8 +543,7 @@ namespace RalvoRio
                         }
                     }
 
-                    var fslPathVal = key.GetValue("FslPath2020", "");
-                    string savedFslPath = fslPathVal?.ToString() ?? "";
+                    string savedFslPath = key.GetValue("FslPath2020", "")?.ToString() ?? "";
                     if (!string.IsNullOrEmpty(savedFslPath)) fslPath2020 = savedFslPath;
                     if (FslPath != null && !string.IsNullOrEmpty(fslPath2020))
                     {
@@ -562,12 +551,10 @@ namespace RalvoRio
                         ScanFslAircrafts(fslPath2020);
                     }
 
-                    var fssPathVal = key.GetValue("FssPath2020", "");
-                    string savedFssPath = fssPathVal?.ToString() ?? "";
+                    string savedFssPath = key.GetValue("FssPath2020", "")?.ToString() ?? "";
                     if (!string.IsNullOrEmpty(savedFssPath)) fssPath2020 = savedFssPath;
 
-                    var fssPath2024Val = key.GetValue("FssPath2024", "");
-                    string savedFssPath2024 = fssPath2024Val?.ToString() ?? "";
+                    string savedFssPath2024 = key.GetValue("FssPath2024", "")?.ToString() ?? "";
                     if (!string.IsNullOrEmpty(savedFssPath2024)) fssPath2024 = savedFssPath2024;
 
                     int fss24Active = Convert.ToInt32(key.GetValue("Fss2024Active", 0));
