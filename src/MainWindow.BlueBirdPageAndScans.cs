@@ -457,8 +457,8 @@ public sealed partial class MainWindow : Window
             }
             // 🌟 核心对齐：设置正确的前缀和包名标识库，以区分 2020/2024 视图
             string targetPrefix = TabFycyc2024 != null && TabFycyc2024.IsChecked.GetValueOrDefault() ? "[2024] " : "[2020] ";
-            string targetPackage = TabFycyc2024 != null && TabFycyc2024.IsChecked.GetValueOrDefault() ? "2024" : "2020";
-            var list = ScanFYCYCModels(communityPath, targetPrefix, targetPackage, ref latestVersion);
+            string targetVersion = TabFycyc2024 != null && TabFycyc2024.IsChecked.GetValueOrDefault() ? "2024" : "2020";
+            var list = ScanFYCYCModels(communityPath, targetPrefix, targetVersion, ref latestVersion);
 
             // 3. UI 更新与勾选
             if (FYCYCAircraftListView != null)
@@ -700,10 +700,10 @@ public sealed partial class MainWindow : Window
 
             // 🌟 核心对齐：设置正确的前缀和包名标识库，以区分 2020/2024 视图
             string targetPrefix = TabIfly2024 != null && TabIfly2024.IsChecked.GetValueOrDefault() ? "[2024] " : "[2020] ";
-            string targetPackage = TabIfly2024 != null && TabIfly2024.IsChecked.GetValueOrDefault() ? "2024" : "2020";
+            string targetVersion = TabIfly2024 != null && TabIfly2024.IsChecked.GetValueOrDefault() ? "2024" : "2020";
 
             // 2. 核心扫描：仅扫描当前选中的那一个 Tab
-            var list = ScanIflyModels(communityPath, targetPrefix, targetPackage, ref latestVersion);
+            var list = ScanIflyModels(communityPath, targetPrefix, targetVersion, ref latestVersion);
 
             // 3. UI 更新与勾选
             if (IflyAircraftListView != null)
