@@ -17,8 +17,8 @@ namespace RalvoRio
     {
         private async void BlueBirdInstallBtn_Click(object sender, RoutedEventArgs e)
         {
-            var backupState = new ay();
-            backupState.op = this;
+            var backupState = new BlueBirdBackupState();
+            backupState.window = this;
             var button = sender as Button;
             if (button == null)
             {
@@ -86,7 +86,7 @@ namespace RalvoRio
                     {
                         BlueBirdStatusText.Text = "正在备份旧数据...";
                         BlueBirdInstallProgress.IsIndeterminate = true;
-                        await Task.Run(new Action(backupState.oq));
+                        await Task.Run(new Action(backupState.BackupSelected));
                         BlueBirdInstallProgress.IsIndeterminate = false;
                     }
 

@@ -74,13 +74,13 @@ namespace RalvoRio
         }
 
         // BlueBird 安装前备份的闭包状态
-        private sealed class ay
+        private sealed class BlueBirdBackupState
         {
-            public MainWindow op;
+            public MainWindow window;
             public List<PmdgAircraftModel> selectedAircrafts;
             public string baseDir;
 
-            internal void oq() => op.BackupBlueBirdData(baseDir, selectedAircrafts);
+            internal void BackupSelected() => window.BackupBlueBirdData(baseDir, selectedAircrafts);
         }
     }
 
