@@ -288,7 +288,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     /// The TFDi MD-11 uses Nav-Primary in the work folder, and under 2024 its folder sits in
     /// WASM\MSFS2024, not MSFS2020 as for the other aircraft.
     /// </summary>
-    private List<PmdgAircraftModel> ScanAircraftsForPmdg(string path, string prefix, string version, string latestVersion)
+    private List<PmdgAircraftModel> ScanAircraftsForTfdi(string path, string prefix, string version, string latestVersion)
     {
         var list = new List<PmdgAircraftModel>();
         if (string.IsNullOrWhiteSpace(path) || !Directory.Exists(path)) return list;

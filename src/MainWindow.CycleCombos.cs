@@ -292,7 +292,7 @@ public sealed partial class MainWindow : Window
     private async System.Threading.Tasks.Task FetchAllManifestsAsync()
     {
         // latest.json, notes, banner and every other product's manifest and cycle pickers
-        await UpdateNotesShimmer();
+        await LoadLatestManifestAsync();
         try
         {
             // Main thread for UI updates

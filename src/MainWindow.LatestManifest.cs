@@ -24,7 +24,7 @@ namespace RalvoRio
         /// alike, so scans always use whatever manifests are loaded at that point, which may be
         /// stale or null after a failed fetch.
         /// </summary>
-        private async Task UpdateNotesShimmer()
+        private async Task LoadLatestManifestAsync()
         {
             if (BannerRetryBtn != null) BannerRetryBtn.Visibility = Visibility.Collapsed;
             

@@ -60,7 +60,7 @@ namespace RalvoRio
                 // one that is not checked means 2020 here; the FSS tabs use the opposite default.
                 string filterPrefix = TabTfdi2024 != null && TabTfdi2024.IsChecked == true ? "[2024] " : "[2020] ";
                 string msfsVer = TabTfdi2024 != null && TabTfdi2024.IsChecked == true ? "2024" : "2020";
-                var models = ScanAircraftsForPmdg(communityPath, filterPrefix, msfsVer, latestVersion);
+                var models = ScanAircraftsForTfdi(communityPath, filterPrefix, msfsVer, latestVersion);
 
                 if (TfdiAircraftListView != null)
                 {
@@ -79,8 +79,8 @@ namespace RalvoRio
 
                 // 同时为概览页面扫描全量机型
                 var allModels = new List<PmdgAircraftModel>();
-                allModels.AddRange(ScanAircraftsForPmdg(tfdiPath2020, "[2020] ", "2020", latestVersion));
-                allModels.AddRange(ScanAircraftsForPmdg(tfdiPath2024, "[2024] ", "2024", latestVersion));
+                allModels.AddRange(ScanAircraftsForTfdi(tfdiPath2020, "[2020] ", "2020", latestVersion));
+                allModels.AddRange(ScanAircraftsForTfdi(tfdiPath2024, "[2024] ", "2024", latestVersion));
 
                 // When neither stored path gives any aircraft, the overview falls back to the
                 // current tab's results so it is not left empty while a community path is set.

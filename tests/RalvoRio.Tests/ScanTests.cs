@@ -160,7 +160,7 @@ public class ScanTests : IDisposable
     {
         var missing = Path.Combine(community, "nope");
         foreach (var scanner in new[] { "ScanPmdgCommunity", "ScanIniCommunity", "ScanBlueBirdCommunity", "ScanAerosoftModels",
-                     "ScanAerosoftCrjModels", "ScanFYCYCModels", "ScanIflyModels", "ScanAircraftsForPmdg", "ScanAircraftsForFss" })
+                     "ScanAerosoftCrjModels", "ScanFYCYCModels", "ScanIflyModels", "ScanAircraftsForTfdi", "ScanAircraftsForFss" })
         {
             Assert.Empty(Scan(scanner, "2020", "24031", ""));
             Assert.Empty(Scan(scanner, "2024", "24031", missing));
@@ -286,11 +286,11 @@ public class ScanTests : IDisposable
         var work = Sim2024("MSFS2024", "tfdidesign-aircraft-md11", "Nav-Primary");
         NavData.CycleJson(work, "2403", "1");
 
-        var row = Assert.Single(Scan("ScanAircraftsForPmdg", "2024", "24031"));
+        var row = Assert.Single(Scan("ScanAircraftsForTfdi", "2024", "24031"));
 
         Assert.Equal(("[2024] TFDi Design MD-11", Path.Combine(community, "tfdidesign-aircraft-md11", "Data", "Primary"), work),
             (row.DisplayName, row.NavDataPath, row.CacheDataPath));
-        Verdicts("24031", latest => Scan("ScanAircraftsForPmdg", "2024", latest)[0]);
+        Verdicts("24031", latest => Scan("ScanAircraftsForTfdi", "2024", latest)[0]);
     }
 
     [Fact]
