@@ -57,13 +57,13 @@ namespace RalvoRio
                 string opt2020Ms = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
                 string opt2020Std = System.IO.Path.Combine(appData, @"Microsoft Flight Simulator\UserCfg.opt");
                 pmdgPath2020 = FindPathInOpts(new[] { opt2020Ms }) ?? "";
-                is2020Store = !string.IsNullOrEmpty(pmdgPath2020);
+                isPmdg2020Store = !string.IsNullOrEmpty(pmdgPath2020);
                 if (string.IsNullOrEmpty(pmdgPath2020))
                 {
                     pmdgPath2020 = FindPathInOpts(new[] { opt2020Std }) ?? "";
-                    is2020Store = false;
+                    isPmdg2020Store = false;
                 }
-                if (!string.IsNullOrEmpty(pmdgPath2020)) { AddLog($"成功检测到 MSFS 2020 ({(is2020Store ? "MS Store" : "Steam")}) Community 路径: {pmdgPath2020}"); }
+                if (!string.IsNullOrEmpty(pmdgPath2020)) { AddLog($"成功检测到 MSFS 2020 ({(isPmdg2020Store ? "MS Store" : "Steam")}) Community 路径: {pmdgPath2020}"); }
             }
 
             if (string.IsNullOrEmpty(pmdgPath2024))
@@ -71,13 +71,13 @@ namespace RalvoRio
                 string opt2024Ms = System.IO.Path.Combine(localAppData, @"Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\UserCfg.opt");
                 string opt2024Std = System.IO.Path.Combine(appData, @"Microsoft Flight Simulator 2024\UserCfg.opt");
                 pmdgPath2024 = FindPathInOpts(new[] { opt2024Ms }) ?? "";
-                is2024Store = !string.IsNullOrEmpty(pmdgPath2024);
+                isPmdg2024Store = !string.IsNullOrEmpty(pmdgPath2024);
                 if (string.IsNullOrEmpty(pmdgPath2024))
                 {
                     pmdgPath2024 = FindPathInOpts(new[] { opt2024Std }) ?? "";
-                    is2024Store = false;
+                    isPmdg2024Store = false;
                 }
-                if (!string.IsNullOrEmpty(pmdgPath2024)) { AddLog($"成功检测到 MSFS 2024 ({(is2024Store ? "MS Store" : "Steam")}) Community 路径: {pmdgPath2024}"); }
+                if (!string.IsNullOrEmpty(pmdgPath2024)) { AddLog($"成功检测到 MSFS 2024 ({(isPmdg2024Store ? "MS Store" : "Steam")}) Community 路径: {pmdgPath2024}"); }
             }
 
             // A tab is switched only when exactly one edition was found. With both or neither

@@ -190,7 +190,7 @@ private List<PmdgAircraftModel> ScanPmdgCommunity(string path, string prefix, st
 
             // Any version string other than "2024" is handled with the 2020 layout.
             bool is2024 = version == "2024";
-            bool useStore = is2024 ? is2024Store : is2020Store;
+            bool useStore = is2024 ? isPmdg2024Store : isPmdg2020Store;
             string storePackagePath = FindStorePackageRoot(is2024);
 
             string[] allCandidatePaths = {

@@ -335,33 +335,33 @@ namespace RalvoRio
             string store2020Opts = Path.Combine(localAppData, "Packages\\Microsoft.FlightSimulator_8wekyb3d8bbwe\\LocalCache\\UserCfg.opt");
             string steam2020Opts = Path.Combine(roamingAppData, "Microsoft Flight Simulator\\UserCfg.opt");
             
-            // The Store install is tried first and Steam only if it yields nothing. is2020Store is
+            // The Store install is tried first and Steam only if it yields nothing. isPmdg2020Store is
             // true only when the path came from the Store config file.
             pmdgPath2020 = FindPathInOpts(new[] { store2020Opts }) ?? "";
-            is2020Store = !string.IsNullOrEmpty(pmdgPath2020);
+            isPmdg2020Store = !string.IsNullOrEmpty(pmdgPath2020);
             // When both lookups fail the path ends up as "" (never null), and later checks depend
             // on that.
             if (string.IsNullOrEmpty(pmdgPath2020)) 
             {
                 pmdgPath2020 = FindPathInOpts(new[] { steam2020Opts }) ?? "";
-                is2020Store = false;
+                isPmdg2020Store = false;
             }
 
             string store2024Opts = Path.Combine(localAppData, "Packages\\Microsoft.Limitless_8wekyb3d8bbwe\\LocalCache\\UserCfg.opt");
             string steam2024Opts = Path.Combine(roamingAppData, "Microsoft Flight Simulator 2024\\UserCfg.opt");
             
             pmdgPath2024 = FindPathInOpts(new[] { store2024Opts }) ?? "";
-            is2024Store = !string.IsNullOrEmpty(pmdgPath2024);
+            isPmdg2024Store = !string.IsNullOrEmpty(pmdgPath2024);
             if (string.IsNullOrEmpty(pmdgPath2024)) 
             {
                 pmdgPath2024 = FindPathInOpts(new[] { steam2024Opts }) ?? "";
-                is2024Store = false;
+                isPmdg2024Store = false;
             }
 
-            if (!string.IsNullOrEmpty(pmdgPath2024)) AddLog($"自动识别 MSFS 2024 ({(is2024Store ? "MS Store" : "Steam")}) Community 路径: {pmdgPath2024}");
+            if (!string.IsNullOrEmpty(pmdgPath2024)) AddLog($"自动识别 MSFS 2024 ({(isPmdg2024Store ? "MS Store" : "Steam")}) Community 路径: {pmdgPath2024}");
             else AddLog($"自动识别 MSFS 2024 失败");
 
-            if (!string.IsNullOrEmpty(pmdgPath2020)) AddLog($"自动识别 MSFS 2020 ({(is2020Store ? "MS Store" : "Steam")}) Community 路径: {pmdgPath2020}");
+            if (!string.IsNullOrEmpty(pmdgPath2020)) AddLog($"自动识别 MSFS 2020 ({(isPmdg2020Store ? "MS Store" : "Steam")}) Community 路径: {pmdgPath2020}");
             else AddLog($"自动识别 MSFS 2020 失败");
 
             // Detection always updates both simulators, but only the active tab's path is shown

@@ -101,7 +101,7 @@ namespace RalvoRio
                         bool is2024 = gameVer == "2024";
                         // Store or boxed is decided by flags set elsewhere for each version, not
                         // from the path itself.
-                        bool isStore = is2024 ? is2024Store : is2020Store;
+                        bool isStore = is2024 ? isPmdg2024Store : isPmdg2020Store;
                         string cacheNavDir = "";
 
                         if (is2024)

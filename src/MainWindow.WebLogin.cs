@@ -768,8 +768,8 @@ namespace RalvoRio
         private int downloadThreadCount = 4; // 多线程默认值
         private string pmdgPath2020 = "";
         private string pmdgPath2024 = "";
-        private bool is2020Store = true;
-        private bool is2024Store = true;
+        private bool isPmdg2020Store = true;
+        private bool isPmdg2024Store = true;
 
         // ==========================================
         // ✈️ INI Simulation 独立变量
