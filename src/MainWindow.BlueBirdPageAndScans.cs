@@ -188,7 +188,7 @@ public sealed partial class MainWindow : Window
         BlueBirdPauseBtn.IsEnabled = true;
         BlueBirdCancelBtn.IsEnabled = true;
 
-        // 2. 🌟 判断是多选还是单选逻辑 🌟
+        // 2. 判断是多选还是单选
         if (BlueBirdAircraftListView.SelectedItems.Count > 1)
         {
             // With more than one aircraft selected, the same package is downloaded and installed
@@ -212,7 +212,7 @@ public sealed partial class MainWindow : Window
                         revision.@file.size,
                         downloadFolder,
                         destPath,
-                        item.Name, // 🌟 这里传入循环里的单个机模名，而不是整个列表
+                        item.Name, // 这里传入循环里的单个机模名，而不是整个列表
                         isMultipart,
                         volumesToInstall
                     );
@@ -334,7 +334,7 @@ public sealed partial class MainWindow : Window
             if (AerosoftStatusText != null)
                 AerosoftStatusText.Text = $"共发现 {list.Count} 个 Aerosoft A346 Pro 机模";
 
-            // 🌟 4. 背后静默聚合所有可用的机模
+            // 4. 背后静默聚合所有可用的机模
             var combinedList = new List<PmdgAircraftModel>();
 
             // 强制从 2020 和 2024 的固有路径中再次抓取
@@ -367,7 +367,7 @@ public sealed partial class MainWindow : Window
 
         try
         {
-            // 1. 🌟 动态解析 CRJ 数据的 Manifest，获取真正的官方最新版号
+            // 1. 动态解析 CRJ 数据的 Manifest，获取真正的官方最新版号
             string latestVersionCrj = "";
             // The CRJ version comes from its own manifest, not from iniManifest, which the A346
             // scan uses.
@@ -387,7 +387,7 @@ public sealed partial class MainWindow : Window
             string targetPrefix = TabAerosoftCrj2020 != null && TabAerosoftCrj2020.IsChecked.GetValueOrDefault() ? "[2020] " : "[2024] ";
             string targetVersion = TabAerosoftCrj2020 != null && TabAerosoftCrj2020.IsChecked.GetValueOrDefault() ? "2020" : "2024";
 
-            // 🌟 直接将刚刚抓到的 latestVersionCrj 变量传给扫描方法
+            // 直接将刚刚抓到的 latestVersionCrj 变量传给扫描方法
             var list = ScanAerosoftCrjModels(communityPath, targetPrefix, targetVersion, ref latestVersionCrj);
 
             if (AerosoftCrjAircraftListView != null)
@@ -410,7 +410,7 @@ public sealed partial class MainWindow : Window
             // 3. 静默聚合
             var combinedList = new List<PmdgAircraftModel>();
 
-            // 🌟 背后静默扫描时，使用相同的数据集 string
+            // 背后静默扫描时，使用相同的数据集 string
             combinedList.AddRange(ScanAerosoftCrjModels(aerosoftPath2020, "[2020] ", "2020", ref latestVersionCrj));
             combinedList.AddRange(ScanAerosoftCrjModels(aerosoftPath2024, "[2024] ", "2024", ref latestVersionCrj));
 
@@ -455,7 +455,7 @@ public sealed partial class MainWindow : Window
                     }
                 }
             }
-            // 🌟 核心对齐：设置正确的前缀和包名标识库，以区分 2020/2024 视图
+            // 按当前标签设置前缀和模拟器版本，以区分 2020/2024 视图
             string targetPrefix = TabFycyc2024 != null && TabFycyc2024.IsChecked.GetValueOrDefault() ? "[2024] " : "[2020] ";
             string targetVersion = TabFycyc2024 != null && TabFycyc2024.IsChecked.GetValueOrDefault() ? "2024" : "2020";
             var list = ScanFYCYCModels(communityPath, targetPrefix, targetVersion, ref latestVersion);
@@ -478,7 +478,7 @@ public sealed partial class MainWindow : Window
             if (FYCYCStatusText != null)
                 FYCYCStatusText.Text = $"共发现 {list.Count} 个 FYCYC 机模";
 
-            // 🌟 最终聚合列表更新 🌟
+            // 最终聚合列表更新
             var combinedList = new List<PmdgAircraftModel>();
 
             combinedList.AddRange(ScanFYCYCModels(fycycPath2020, "[2020] ", "2020", ref latestVersion));
@@ -578,13 +578,13 @@ public sealed partial class MainWindow : Window
                 }
             }
 
-            // 3. 🌟 对齐 PMDG 写法：直接在这里把各个目录扫描出来的对象塞回主列表
+            // 3. 直接在这里把各个目录扫描出来的对象塞回主列表
             string v2020 = ReadCssVersion(cssPath2020);
             string v2024 = ReadCssVersion(cssPath2024);
 
             UpdateCssOverviewList(v2020, v2024, latestVersion);
 
-            // 4. 🌟 记录概览内的 2020/2024 版本是否可以更新
+            // 4. 记录概览内的 2020/2024 版本是否可以更新
             isCssUpdateAvailable = (!string.IsNullOrEmpty(v2020) && !string.IsNullOrEmpty(latestVersion) && v2020 != latestVersion) ||
                                    (!string.IsNullOrEmpty(v2024) && !string.IsNullOrEmpty(latestVersion) && v2024 != latestVersion);
 
@@ -656,7 +656,7 @@ public sealed partial class MainWindow : Window
         return simCycle;
     }
 
-    // 🌟 核心对齐：仿照 PMDG 风格，构建数据结构，实现打色统一
+    // 与 PMDG 相同的行数据结构与着色
     private void UpdateCssOverviewList(string v2020, string v2024, string latestVersion)
     {
         if (CSSOverviewList == null) return;
@@ -698,7 +698,7 @@ public sealed partial class MainWindow : Window
                 }
             }
 
-            // 🌟 核心对齐：设置正确的前缀和包名标识库，以区分 2020/2024 视图
+            // 按当前标签设置前缀和模拟器版本，以区分 2020/2024 视图
             string targetPrefix = TabIfly2024 != null && TabIfly2024.IsChecked.GetValueOrDefault() ? "[2024] " : "[2020] ";
             string targetVersion = TabIfly2024 != null && TabIfly2024.IsChecked.GetValueOrDefault() ? "2024" : "2020";
 
@@ -737,7 +737,7 @@ public sealed partial class MainWindow : Window
                 combinedList.AddRange(list);
             }
 
-            // 5. 🌟 强制覆写列表数据源
+            // 5. 强制覆写列表数据源
             if (IflyOverviewList != null)
             {
                 IflyOverviewList.ItemsSource = combinedList;

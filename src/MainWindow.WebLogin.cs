@@ -572,7 +572,7 @@ namespace RalvoRio
                     throw new Exception(string.IsNullOrWhiteSpace(checkReply) ? LNG.Get("ServerTimeout") : LNG.Get("ServerRejected") + checkReply);
 
                 // ==========================================
-                // ✅ 剥开外层，提取内部令牌
+                // 剥开外层，提取内部令牌
                 // ==========================================
                 string finalCred = checkReply.Replace("VRFY:", "").Replace(dynamicUpdaterToken, "");
 
