@@ -86,7 +86,7 @@ namespace RalvoRio
                     {
                         BlueBirdStatusText.Text = "正在备份旧数据...";
                         BlueBirdInstallProgress.IsIndeterminate = true;
-                        await Task.Run(new Action(backupState.BackupSelected));
+                        await Task.Run(backupState.BackupSelected);
                         BlueBirdInstallProgress.IsIndeterminate = false;
                     }
 
